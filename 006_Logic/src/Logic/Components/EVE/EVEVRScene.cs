@@ -1,0 +1,148 @@
+using System;
+using System.Linq;
+using System.Xml;
+using ILogicPlugin;
+using eve;
+using ILogicPlugin.Objects.Messages;
+
+namespace Logic.Components.EVE
+{
+    /// <summary>
+    /// Scene parameter stored as a byte. Incoming frames are read as a char and cast to byte.
+    /// </summary>
+    class EVEVRScene: EVEParameter
+    {
+
+        public override string execute(string info = null)
+        {
+
+            // Throws InvalidCastException unless IN1 holds a string.
+            value = (string)inputs[0].getValue();
+            outputs[0].setValue(value);
+
+            return "";
+        }
+
+        public EVEVRScene()
+        {
+            this.sendToEditor=true;
+
+        }
+
+        public override int init(PlugIn p)
+        {
+           
+            this.plugin=p;
+            this.value="";
+            setComponentInitVar();
+            this.name = "EVEVRScene";
+            setOriginalUID();
+            this.addInput("0","0", "bool", "IN1", "",null);
+            this.addOutput("0", "0", "string", "OUT1", "", null);
+            this.addOutput("0", "0", "int", "OUT2", "", null);
+
+
+            return 1;
+        }
+
+        /// <summary>
+        /// Sends the current value as text in a scope-1 frame on any input change, whichever
+        /// connector fired.
+        /// </summary>
+        public override void inChanged(object sender, PropertyChangeEventArgs ca)
+        {
+            ILogicPlugin.Connector from = (ILogicPlugin.Connector)sender;
+            ILogicPlugin.Component comp = from.component;
+            Console.WriteLine("COMPONENT inChanged: " + comp.uid + " " + from.name);
+
+            syvelinEdenFrame frame = new syvelinEdenFrame();
+            frame.SetParameterID(((uint)parameterID));
+            frame.SetFrameScope(1);
+            frame.SetAsString(value.ToString());
+
+            oEve.SendParameterValue(frame);
+
+            outputs[0].setValue(value);
+        }
+
+
+
+
+        /// <summary>
+        /// Convert.ToByte limits the value to 0 to 255. "256" throws OverflowException before the
+        /// bus send, after value has already been replaced.
+        /// </summary>
+        public override void updateValue(object newValue)
+        {
+            value = newValue;
+
+            oEve.SendParameterValue((uint)parameterID, Convert.ToByte(value));
+            this.outputs[0].setValue(value);
+
+            this.content = value.ToString();
+
+        }
+
+
+        public override int parameterChanged(syvelinEdenFrame o)
+        {
+           // In an unchecked context only the low 8 bits of the char survive, so 0x0203 becomes 3.
+           byte new_val = (byte) o.GetAsChar();
+                                                                                                                            
+            value = new_val;
+
+
+                this.content = value.ToString();
+                this.outputs[0].setValue(value);
+                // Always returns 1, even when the scene number did not change.
+                return 1;
+            
+        }
+
+        /// <summary>
+        /// Writes type="Info" and the current value without calling base.specific.
+        /// </summary>
+        public override void specific(XmlDocument xmlLogic, XmlNode comp)
+        {
+
+            XmlAttribute attrs = xmlLogic.CreateAttribute("type");
+            attrs.Value = "Info";
+            comp.Attributes.Append(attrs);
+
+            attrs = xmlLogic.CreateAttribute("value");
+            attrs.Value = value.ToString();
+            comp.Attributes.Append(attrs);
+            
+        }
+
+
+        /// <summary>
+        /// Reads the frame like parameterChanged and queues the byte via MessageManager instead of
+        /// setting OUT1.
+        /// </summary>
+        public override void busChangeValue(object newVal)
+        {
+            syvelinEdenFrame new_val = (syvelinEdenFrame)newVal;
+            value = (byte)new_val.GetAsChar();
+
+            MessageManager.add(null, this, value);
+        }
+
+
+        /// <summary>
+        /// Updates content and OUT1 only, with no bus send. Input outside 0 to 255 throws.
+        /// </summary>
+        public override void busChangeEvent(object newValue)
+        {
+            byte new_val = Convert.ToByte(newValue);
+
+
+            value = new_val;
+            content = value.ToString();
+
+            outputs[0].setValue(value);
+            
+        }
+
+    }
+}

@@ -1,0 +1,325 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+
+namespace ILogicPlugin
+{
+    public class ComponentList
+    {
+        //lista dei componenti
+        public ObservableCollection<Component> components { get; set; }
+
+        //evento di cambiamento dell'oggetto
+        public delegate void ChangingHandler(object sender, ComponentChangeEventArgs ca);
+        public event ChangingHandler ComponentChanged;
+
+        //evento di aggiunta di un componente
+        public event ChangingHandler ComponentAdded;
+
+        //evento di rimozione di un componente
+        public event ChangingHandler ComponentRemoved;
+
+        public string listName = "";
+
+        public ComponentList()
+        {
+            //inizializzazione componentList
+            components = new ObservableCollection<Component>();
+
+            components.CollectionChanged += this.listChanged;
+        }
+
+        private void listChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            Component c;
+            if (e.NewItems != null)
+                foreach (var it in e.NewItems)
+                {
+                    c = (Component)it;
+                    if (ComponentAdded != null) ComponentAdded(this, new ComponentChangeEventArgs("Added", c));
+
+                }
+            if (e.OldItems != null)
+                foreach (var it in e.OldItems)
+                {
+                    c = (Component)it;
+                    if (ComponentRemoved != null) ComponentRemoved(this, new ComponentChangeEventArgs("Removed", c));
+                }
+        }
+
+
+        public void component_added(object sender, ComponentChangeEventArgs ca)
+        {
+            try
+            {
+                Component c = ca.comp;
+                if(ComponentAdded != null)
+                {
+                    ComponentAdded(this, new ComponentChangeEventArgs("Added", c));
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("errore1111  " + ex.Message);
+            }
+        }
+
+        public void component_changed(object sender, ComponentChangeEventArgs ca)
+        {
+            try
+            {
+                if (ComponentChanged != null)
+                {
+                    ComponentChanged(this, ca);
+                }
+                else {
+                    Console.WriteLine("Component Changed not set");
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("errore1112 " + ex.Message);
+            }
+        }
+
+        public Component searchUID(string uid)
+        {
+
+            // cerca uid di un nodo
+            for (int i = 0; i < components.Count; i++)
+            {
+                if (uid.ToUpper() == components[i].uid.ToUpper())
+                {
+                    return components[i];
+                }
+
+                foreach (var c in components[i].subComponents.toList())
+                {
+                    if (uid.ToUpper() == c.uid.ToUpper())
+                    {
+                        return c;
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        public Component searchOriginalUID(string uid)
+        {
+            uid = uid.ToUpper();
+
+            // cerca uid di un nodo
+            for (int i = 0; i < components.Count; i++)
+            {
+                if (uid == components[i].originalUID.ToUpper())
+                {
+                    return components[i];
+                }
+
+                foreach (var c in components[i].subComponents.toList())
+                {
+                    if (uid.ToUpper() == c.originalUID.ToUpper())
+                    {
+                        return c;
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        public bool Empty()
+        {
+            if (components.Count == 0)
+                return true;
+            else
+                return false;
+
+        }
+
+        public void Remove(Component c)
+        {
+
+            components.Remove(c);
+
+        }
+
+        public void Add(Component x)
+        {
+
+            if (x != null)
+                if (searchUID(x.uid) == null)
+                {
+                    //registrazione degli handler dei subcomponenti
+                    x.subComponents.ComponentAdded += component_added;
+                    x.subComponents.ComponentChanged += component_changed;
+
+                    //registrazione dell'evento di cambiamento del componente
+                    x.Change -= OnComponentChanged;
+                    x.Change += OnComponentChanged;
+
+                    //tutti gli eventi output del componente
+                    foreach (Connector con in x.outputs)
+                    {
+                        con.Change -= OnConnectorChanged;
+                        con.Change += OnConnectorChanged;
+                    }
+
+                    if (x.parameterComponent != null)
+                    {
+                        x.parameterComponent.Change -= OnComponentChanged;
+                        x.parameterComponent.Change += OnComponentChanged;
+
+                        foreach (Connector con in x.outputs)
+                        {
+                            con.Change -= OnConnectorChanged;
+                            con.Change += OnConnectorChanged;
+                        }
+                    }
+
+                    components.Add(x);
+                }
+        }
+
+        public void Clear()
+        {
+
+            //rimozione degli handler degli eventi
+            foreach (Component c in components)
+            {
+                //rimozione dell'evento di cambiamento dalla connessione del componenti e dagli eventuali subcomponenti
+                c.removeEventsHandlers();
+                //tutti gli eventi output del componenti
+                foreach (Connector con in c.outputs)
+                {
+                    con.removeEventsHandlers();
+                }
+            }
+
+            components.Clear();
+
+
+        }
+
+
+
+        //rimuove componenti, tranne quelli nell'array uids[]
+        public void Clear(string[] uids)
+        {
+
+            //rimozione degli handler degli eventi di tutti i componenti
+            foreach (Component c in components)
+            {
+                //non fare se ha questo uid
+                bool foundUid = false;
+                foreach (string idUid in uids)
+                {
+                    string uid = idUid;
+                    if (uid.ToLower() == c.uid.ToLower())
+                    {
+                        foundUid = true;
+                        break;
+                    }
+                }
+                if (foundUid)
+                    continue;
+                //rimozione dell'evento di cambiamento dalla connessione del componenti e dagli eventuali subcomponenti
+                c.removeEventsHandlers();
+                //tutti gli eventi output del componenti
+                foreach (Connector con in c.outputs)
+                {
+                    con.removeEventsHandlers();
+                }
+            }
+
+            //rimozione dei componenti standard
+            for (int i = components.Count - 1; i > -1; i--)
+            {
+
+                Component c = components.ElementAt(i);
+
+                bool foundUid = false;
+                foreach (string idUid in uids)
+                {
+                    string uid = idUid;
+                    if (uid.ToLower() == c.uid.ToLower())
+                    {
+                        foundUid = true;
+                        break;
+                    }
+                }
+                if (foundUid)
+                    continue;
+
+                components.RemoveAt(i);
+
+            }
+        }
+
+        // overriding, for modifying kind of events and payload. 
+        public void OnComponentChanged(object sender, ComponentChangeEventArgs e)
+        {
+            if (ComponentChanged != null)
+            {
+                ComponentChangeEventArgs cca = new ComponentChangeEventArgs("Changed", e.comp);
+                ComponentChanged(this, cca);
+            }
+        }
+
+        public void OnConnectorChanged(object sender, PropertyChangeEventArgs e)
+        {
+        }
+
+        public XmlDocument toXML(string typeOfComponent = "")
+        {
+            XmlDocument doc = new XmlDocument();
+
+            XmlNode root = doc.CreateElement("Logic");
+            doc.AppendChild(root);
+
+
+            foreach (Component m in components)
+            {
+                m.AddToXML(doc, root);
+
+                foreach (Component m1 in m.subComponents.toList())
+                {
+
+                    m1.AddToXML(doc, root);
+
+                }
+            }
+
+            return doc;
+
+        }
+
+        public XmlDocument toXMLSave()
+        {
+            XmlDocument doc = new XmlDocument();
+
+            XmlNode root = doc.CreateElement("Logic");
+            doc.AppendChild(root);
+
+            foreach (Component m in components)
+            {
+                if (m.type != "Parameter")
+                    m.AddToXML(doc, root);
+            }
+
+            return doc;
+
+        }
+
+        public List<Component> toList()
+        {
+            List<Component> objects = (from component in components select component).ToList();
+            return objects;
+
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using ILogicPlugin;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+
+
+namespace Logic
+{
+    class PluginRepository
+    {
+        [ImportMany("ILogicPlugin")]
+        public static IEnumerable<ILogicPlugin.ILogicPlugin> PlugINs { get; set; }
+
+        public static PlugIn getFromName(String s)
+        {
+            foreach (ILogicPlugin.ILogicPlugin f in PlugINs)
+            {
+                var pl = (PlugIn)f;
+                if (pl.name == s)
+                {
+                    return pl;
+                }
+            }
+            return null;
+        }
+
+
+        public static PlugIn getFromUID(String s)
+        {
+            foreach (ILogicPlugin.ILogicPlugin f in PlugINs)
+            {
+                var pl = (PlugIn)f;
+                if (pl.UID == s)
+                {
+                    return pl;
+                }
+            }
+            return null;
+        }
+    }
+}
