@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Text;
-using System.ComponentModel;
 using System.Data;
 using System.Net;
 using System.Security.Cryptography;

@@ -26,6 +26,9 @@ namespace ILogicPlugin
 
         static ClientContext ctx;
 
+        //riceve ogni messaggio arrivato dall'editor
+        public static event Action<string> MessageReceived;
+
         public TcpServer()
         {
         }
@@ -71,6 +74,7 @@ namespace ILogicPlugin
                             Console.WriteLine(m);
 
                             messages.Remove(m);
+                            if (MessageReceived != null) MessageReceived(m);
                         }
 
                         Thread.Sleep(10);

@@ -1,5 +1,4 @@
 using ILogicPlugin;
-using Logic.Core;
 using Logic.Components.EVE;
 using System;
 using System.Collections.Generic;

@@ -84,6 +84,12 @@ namespace Logic
                 }
             }
 
+            foreach (Connector con in c.outputs)
+            {
+                con.Change -= car_Change;
+                con.Change += car_Change;
+            }
+
             c.AddToXML(doc, docNode);
             TcpServer.sendMessage("<<COMPONENT ADDED>>" + doc.OuterXml);
 
@@ -135,7 +141,7 @@ namespace Logic
             XmlNode plugNode;
             XmlAttribute att;
             XmlAttribute att2;
-            foreach (PlugIn plug in Logic.pluginList.pluginList)
+            foreach (PlugIn plug in PluginRepository.PlugINs)
             {
                 plugNode = doc.CreateElement("plugin");
 
@@ -268,6 +274,12 @@ namespace Logic
             }
         }
 
+        //tipo del connettore che il componente aveva in quella posizione prima di essere ricostruito dall'XML
+        static string connectorType(List<Connector> old, int index)
+        {
+            return index < old.Count ? old[index].type : "";
+        }
+
         public static void updateLogic(XmlDocument doc)
         {
             Console.WriteLine("Reading confic file");
@@ -292,7 +304,7 @@ namespace Logic
                     string pluginUID = nodo.GetAttribute("PLUGINUID");
                     string componentUID = nodo.GetAttribute("UID");
 
-                    plug = Logic.pluginList.FindByUID(pluginUID);
+                    plug = PluginRepository.getFromUID(pluginUID);
                     if (plug != null)
                     {
                         comp = plug.newComponent(originalUID, componentUID, "", "");
@@ -332,19 +344,22 @@ namespace Logic
                     {
                         if (nodoAttributi.Name == "INPUTS")
                         {
+                            List<Connector> oldInputs = new List<Connector>(comp.inputs);
                             comp.inputs.Clear();
                             foreach (XmlElement conns in nodoAttributi.ChildNodes)
                             {
-                                comp.addInput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, "", conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value);
+                                comp.addInput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, connectorType(oldInputs, comp.inputs.Count), conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value);
                             }
                         }
 
                         if (nodoAttributi.Name == "OUTPUTS")
                         {
+                            List<Connector> oldOutputs = new List<Connector>(comp.outputs);
                             comp.outputs.Clear();
                             foreach (XmlElement conns in nodoAttributi.ChildNodes)
                             {
-                                comp.addOutput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, "", conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value);
+                                comp.addOutput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, connectorType(oldOutputs, comp.outputs.Count), conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value);
+                                if (comp.outputs.Count <= oldOutputs.Count) comp.outputs[comp.outputs.Count - 1].setValue(oldOutputs[comp.outputs.Count - 1].getValue());
                             }
                         }
 
@@ -366,7 +381,7 @@ namespace Logic
 
                     //inseriamo il componente tra quelli che poi dovremo far partire. Lo inseriamo a questo punto per evitare 
                     //che entrino token mentre stiamo ancora caricando i dati
-                    componentList.Add(comp);
+                    componentListForLogic.Add(comp);
 
                     //if we are reading a security component we have to populate its infos
                     string containedInfo = nodo.GetAttribute("containedInfo");
@@ -582,6 +597,27 @@ namespace Logic
                     }
                 }
 
+
+                //informazioni e dati di una base di plugin, chiesti dall'editor
+                if (funzione == "GET INFO" || funzione == "GET DATA")
+                {
+                    XmlDocument doc = new XmlDocument();
+                    doc.XmlResolver = null;
+                    doc.LoadXml(xml);
+
+                    foreach (XmlElement nodo in doc.ChildNodes)
+                    {
+                        string UID = nodo.GetAttribute("uid");
+                        Component comp = componentListForLogic.searchUID(UID) ?? componentList.searchUID(UID);
+                        if (comp == null)
+                        {
+                            Console.WriteLine("Component not found: UID=" + UID);
+                            continue;
+                        }
+                        string result = funzione == "GET INFO" ? comp.getInfo() : comp.getData(nodo.GetAttribute("parameters"));
+                        TcpServer.sendMessage("<<" + funzione + ">>" + result);
+                    }
+                }
 
                 if (funzione == "CLEAR LOGIC")
                 {

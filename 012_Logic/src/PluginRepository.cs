@@ -8,7 +8,7 @@ namespace Logic
 {
     class PluginRepository
     {
-        [ImportMany("ILogicPlugin")]
+        [ImportMany(typeof(ILogicPlugin.ILogicPlugin))]
         public static IEnumerable<ILogicPlugin.ILogicPlugin> PlugINs { get; set; }
 
         public static PlugIn getFromName(String s)

@@ -10,11 +10,8 @@ using ILogicPlugin;
 
 using Logic.Components.EVE;
 
-using Logic.Components.Dom;
 
-using Logic.Components.Robotics;
 
-using Logic.Components.Sonar;
 
 using System.Collections.Generic;
 

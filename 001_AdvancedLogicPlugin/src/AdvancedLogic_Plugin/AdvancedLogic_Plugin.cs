@@ -6,11 +6,8 @@ using ILogicPlugin;
 
 using Logic.Components.EVE;
 
-using Logic.Components.Dom;
 
-using Logic.Components.Robotics;
 
-using Logic.Components.Sonar;
 
 namespace AdvancedLogic_Plugin
 {

@@ -1,6 +1,5 @@
 using Logic.Components.EVE;
 
-using Logic.Components.Dom;
 
 using ILogicPlugin;
 

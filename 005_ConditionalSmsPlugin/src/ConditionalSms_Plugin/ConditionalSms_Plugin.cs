@@ -1,6 +1,4 @@
 using System;
-using ConditionalSms;
-using EVENotificationsTypes;
 
 namespace ConditionalSms_Plugin
 {

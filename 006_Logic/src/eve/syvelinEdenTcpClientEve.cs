@@ -174,11 +174,11 @@ namespace eve
             }
             else if(strEvetype == "ParameterCamera" || strEvetype == "ParameterInfo")
             {
-               return syvelinEValue.CharString;
+               return syvelinEValue.String;
             }
             else if(strEvetype == "ParameterThermoChronoWeek")
             {
-               return syvelinEValue.BinaryData;
+               return syvelinEValue.BLOB;
             }
             else
                return syvelinEValue.UnKnown;
@@ -789,7 +789,7 @@ namespace eve
                 System.IO.FileStream oFile;
                 switch((syvelinEValue)oFrame.GetTypeValue())
                 {
-                  case syvelinEValue.BinaryData:
+                  case syvelinEValue.BLOB:
                     m_oDownloadConfiguration.ulReceivedBytes += oFrame.GetDataSize();
                     oFile = new System.IO.FileStream(m_oDownloadConfiguration.strClientDbFile, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.None);
                     if(oFile == null)

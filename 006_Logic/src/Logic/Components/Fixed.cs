@@ -1,8 +1,5 @@
 using ILogicPlugin;
 using System;
-using ILogicPlugin.Objects.Save;
-using ILogicPlugin.Objects;
-using ILogicPlugin.Extensions;
 
 namespace Logic.Components
 {

@@ -1,9 +1,6 @@
 using ILogicPlugin;
 using System;
 using System.Linq;
-using ILogicPlugin.Objects.Save;
-using ILogicPlugin.Objects;
-using ILogicPlugin.Extensions;
 
 namespace Logic.Components
 {
@@ -18,10 +15,8 @@ namespace Logic.Components
             public override string execute(string info = null)
             {
                 bool val = false;
-                // The unboxing casts need boxed floats; an int or double input throws
-                // InvalidCastException.
-                float v1 = (float)inputs[0].getValue();
-                float v2 = (float)inputs[1].getValue();
+                float v1 = Convert.ToSingle(inputs[0].getValue());
+                float v2 = Convert.ToSingle(inputs[1].getValue());
 
                 if (this.parameters == ">") { if (v1 > v2) val = true; }
                 if (this.parameters == "<") { if (v1 < v2) val = true; }

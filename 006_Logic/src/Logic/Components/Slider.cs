@@ -2,8 +2,6 @@ using ILogicPlugin;
 using System;
 using System.Linq;
 using System.Threading;
-using ILogicPlugin.Objects;
-using ILogicPlugin.Objects.Save;
 
 
 namespace Logic.Components

@@ -1,9 +1,6 @@
 using ILogicPlugin;
 using System;
 using System.Linq;
-using ILogicPlugin.Objects.Save;
-using ILogicPlugin.Objects;
-using ILogicPlugin.Extensions;
 
 namespace Logic.Components
 {

@@ -2,9 +2,7 @@ using System;
 using System.Timers;
 using System.Xml;
 using ILogicPlugin;
-using ILogicPlugin.Objects;
 using ILogicPlugin.Objects.Messages;
-using ILogicPlugin.Objects.Save;
 using eve;
 
 namespace Logic.Components.EVE

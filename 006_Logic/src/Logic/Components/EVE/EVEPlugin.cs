@@ -47,7 +47,7 @@ namespace Logic.Components.EVE
             value = (bool)inputs[0].getValue();
             eve.syvelinEdenFrame frame = new eve.syvelinEdenFrame();
             frame.SetParameterID((uint)parameterID);
-            frame.SetFrameScope((uint)eve.syvelinEFrameScope.syvelinFrameScope_All);
+            frame.SetFrameScope((byte)eve.syvelinEFrameScope.syvelinFrameScope_All);
             // A bool goes on the bus as a single byte: 1 for true, 0 for false.
             frame.SetAsUChar((bool)value ? ((byte)1) : ((byte)0));
             oEve.SendParameterValue((eve.syvelinIEdenFrame)frame);
@@ -267,7 +267,7 @@ namespace Logic.Components.EVE
             Console.WriteLine("COMPONENT inChanged: " + comp.uid + " " + myCon.name);
             eve.syvelinEdenFrame frame = new eve.syvelinEdenFrame();
             frame.SetParameterID((uint)parameterID);
-            frame.SetFrameScope((uint)eve.syvelinEFrameScope.syvelinFrameScope_All);
+            frame.SetFrameScope((byte)eve.syvelinEFrameScope.syvelinFrameScope_All);
             // value must be a boxed int, because it is cast to int before the float division.
             frame.SetAsFloat((float)(int)value / 1000);
             oEve.SendParameterValue((eve.syvelinIEdenFrame)frame);
@@ -379,7 +379,7 @@ namespace Logic.Components.EVE
             Console.WriteLine("COMPONENT inChanged: " + comp.uid + " " + myCon.name);
             eve.syvelinEdenFrame frame = new eve.syvelinEdenFrame();
             frame.SetParameterID((uint)parameterID);
-            frame.SetFrameScope((uint)eve.syvelinEFrameScope.syvelinFrameScope_All);
+            frame.SetFrameScope((byte)eve.syvelinEFrameScope.syvelinFrameScope_All);
             // Sends the current value as text, not the input's value. updateValue sends the same
             // parameter as a byte.
             frame.SetAsString(value.ToString());
