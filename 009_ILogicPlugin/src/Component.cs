@@ -124,11 +124,21 @@ namespace ILogicPlugin
         StreamWriter log;
 
         public virtual string execute(string info = null) { return ""; }
-        public virtual int init(PlugIn p) { plugin = p; return 0; }
+        public virtual int init(PlugIn p)
+        {
+            plugin = p;
+            setComponentInitVar();
+            return 0;
+        }
         public virtual int start() { return 0; }
         public virtual int stop() { return 0; }
         public virtual void inChanged(object sender, PropertyChangeEventArgs ca) { }
-        public virtual string updateInfo(string info) { return ""; }
+        //configurazione dall'editor: per i componenti semplici sono i parametri (es. l'operatore del Comparator)
+        public virtual string updateInfo(string info)
+        {
+            parameters = info;
+            return "";
+        }
         public virtual void specific(XmlDocument xmlLogic, XmlNode comp) { }
         public virtual void newMessage(string s, Connector con, long msDelay = 0) { }
         public virtual void testFunction() { }
@@ -253,7 +263,7 @@ namespace ILogicPlugin
 
         public void startLog(string file)
         {
-            log = new StreamWriter(file, true) { AutoFlush = true };
+            log = new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
         }
 
         public void logOnFile(string text)

@@ -1,3 +1,4 @@
+using System.Linq;
 using ILogicPlugin;
 using Logic.Components;
 
@@ -10,6 +11,8 @@ namespace Logic
 
         public override Component newComponent(string componentClass, string componentUID = "", string componentName = "", string par = "")
         {
+            //l'editor manda le chiavi in maiuscolo
+            componentClass = classes.FirstOrDefault(k => k.ToUpper() == (componentClass ?? "").ToUpper());
             Component c = null;
             switch (componentClass)
             {

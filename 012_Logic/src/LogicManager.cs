@@ -252,6 +252,7 @@ namespace Logic
 
 
                         comp.updateValue(value);
+                        comp.sendChange("Changed", comp);
                     }
                     else
                     {
@@ -566,14 +567,14 @@ namespace Logic
 
                     if (xml != "")
                     {
-                        doc.LoadXml(String.Format((xml)));
+                        doc.LoadXml(xml);
 
                         foreach (XmlElement nodo in doc.ChildNodes)
                         {
 
                             string UID = nodo.GetAttribute("uid");
 
-                            Component comp = componentListForLogic.searchUID(UID);
+                            Component comp = componentListForLogic.searchUID(UID) ?? componentList.searchUID(UID);
 
                             if (comp != null)
                             {

@@ -30,7 +30,7 @@ namespace Logic
             foreach (ILogicPlugin.ILogicPlugin f in PlugINs)
             {
                 var pl = (PlugIn)f;
-                if (pl.UID == s)
+                if (pl.UID.ToUpper() == s.ToUpper())
                 {
                     return pl;
                 }

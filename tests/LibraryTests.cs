@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.IO;
+using System.Threading;
+using ILogicPlugin;
+using Logic;
+using Xunit;
+
+// Jobs B1–B3: the plug-in API's library classes.
+public class LibraryTests
+{
+    [Fact]
+    public void ColorUtilsConvertsHslAndRgbBothWays()
+    {
+        ColorRGB orange = ColorUtils.HSL2RGB(30.0 / 360, 1.0, 0.5);
+        Assert.Equal(new byte[] { 255, 128, 0 }, new[] { orange.R, orange.G, orange.B });
+        ColorUtils.RGB2HSL(orange, out double h, out double s, out double l);
+        Assert.Equal(30.0 / 360, h, 2);
+        Assert.Equal(1.0, s, 2);
+        Assert.Equal(0.5, l, 2);
+        Color c = orange;
+        Assert.Equal(Color.FromArgb(255, 128, 0), c);
+        Assert.Equal(255, ((ColorRGB)Color.Red).R);
+        ColorRGB gray = ColorUtils.HSL2RGB(0.7, 0.0, 0.5);
+        Assert.Equal(gray.R, gray.B);
+    }
+
+    class LineClient : BasicTcpClient
+    {
+        public readonly List<string> lines = new List<string>();
+        public bool ready;
+        protected override void OnReady() { ready = true; }
+        protected override void OnMessageReceived(ref string msg) { lock (lines) lines.Add(msg); }
+        public void Say(string s) { Send(s); }
+    }
+
+    [Fact]
+    public void BasicTcpClientReadsAndSendsLines()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var client = new LineClient();
+        client.Start("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port);
+        using (TcpClient peer = listener.AcceptTcpClient())
+        {
+            var writer = new StreamWriter(peer.GetStream()) { AutoFlush = true };
+            writer.WriteLine("hello");
+            client.Say("world");
+            Assert.Equal("world", new StreamReader(peer.GetStream()).ReadLine());
+            for (int i = 0; i < 50 && client.lines.Count == 0; i++) Thread.Sleep(100);
+            Assert.True(client.ready);
+            Assert.Equal(new[] { "hello" }, client.lines);
+        }
+        client.Stop();
+        listener.Stop();
+    }
+
+    [Fact]
+    public void ComponentListRaisesEventsSearchesSubComponentsAndClearsButKeeps()
+    {
+        var plugin = new ComponentsPlugin();
+        plugin.Init();
+        var list = new ComponentList();
+        var events = new List<string>();
+        list.ComponentAdded += (o, e) => events.Add("added " + e.comp.uid);
+        list.ComponentChanged += (o, e) => events.Add("changed " + e.comp.uid);
+        list.ComponentRemoved += (o, e) => events.Add("removed " + e.comp.uid);
+        Component lamp = plugin.newComponent("Lamp", "lamp1"), log = plugin.newComponent("MessageLog", "log1"), sub = plugin.newComponent("Switch", "sub1");
+        list.Add(lamp);
+        list.Add(plugin.newComponent("Lamp", "LAMP1"));
+        list.Add(log);
+        lamp.subComponents.Add(sub);
+        Assert.Same(sub, list.searchUID("SUB1"));
+        Assert.Same(sub, list.searchOriginalUID("switch"));
+        sub.sendChange("Changed");
+        lamp.updateClient();
+        list.Remove(log);
+        Assert.Equal(new[] { "added lamp1", "added log1", "added sub1", "changed sub1", "changed lamp1", "removed log1" }, events);
+
+        Assert.Contains("PLUGINUID=\"Logic Components\"", list.toXML().OuterXml);
+        Assert.Contains("UID=\"sub1\"", list.toXML().OuterXml);
+        list.Add(log);
+        list.Clear(new[] { "LAMP1" });
+        Assert.Equal(new[] { lamp }, list.toList());
+    }
+}
