@@ -24,10 +24,14 @@ public class LogicServer : IDisposable
 
     // The EVE bus stand-in (stubs/eden_server.py) when started with eve: true; EdenOut is what it prints.
     public Process Eden;
+    static LogicServer last;
     public readonly StringBuilder EdenOut = new StringBuilder();
 
     public LogicServer(Dictionary<string, string> settings = null, Action<LogicServer> beforeStart = null, bool eve = false, string edenArgs = "", Dictionary<string, string> env = null)
     {
+        // tests run one at a time: a server that a failed test left running goes first
+        if (last != null) last.Dispose();
+        last = this;
         CopyDir(Path.Combine(Root, "run"), Dir);
         if (settings != null) SetSettings(settings);
         if (eve) Eden = StartStub("eden_server.py", "--port 18000 " + edenArgs, EdenOut);

@@ -106,7 +106,7 @@ namespace GraphBuilder_Plugin
                 string lTimeFormat = "yyyy'-'MM'-'dd HH':'mm':'ss";
                 DateTime lActualTime = DateTime.Now;
                 bool lQueryResult;
-                String lLastValue = this.getLastValue(c.uid);
+                String lLastValue = this.getLastValue(c.uid, c.name);
 
                 // don't save the value if is the same that last
                 if (lLastValue.ToLower() == c.value.ToString().ToLower()) 
@@ -219,7 +219,7 @@ namespace GraphBuilder_Plugin
             }
         }
 
-        private String getLastValue(String uid)
+        private String getLastValue(String uid, String name)
         {
             IDbCommand dbcmd;
             IDataReader reader;
@@ -249,7 +249,7 @@ namespace GraphBuilder_Plugin
                 return null;
             }
 
-            if (uid.ToLower().Contains("eveswitch"))
+            if (name.ToLower() == "eveswitch")
             {
                 if (value == "100")
                     value = "true";

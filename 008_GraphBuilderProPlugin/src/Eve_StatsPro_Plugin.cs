@@ -78,7 +78,7 @@ namespace GraphBuilderPro_Plugin {
 				StringBuilder compInsertQuery = new System.Text.StringBuilder("INSERT INTO components_stats (uid, name, parameterName, value, change_time) VALUES (");
 				String dateFormat = "yyyy'-'MM'-'dd HH':'mm':'ss";
 				DateTime today = DateTime.Now;
-				string lastComponentValue = getLastValue(c.uid);		
+				string lastComponentValue = getLastValue(c.uid, c.name);		
 
 				//if we have a ComponentThreshold for this component we can eventually skip the update
 				foreach (ComponentThreshold componentThreshold in pluginConfig.componentThresholds) {
@@ -180,7 +180,7 @@ namespace GraphBuilderPro_Plugin {
 			}		
 		}
 
-		private string getLastValue(string uid) {
+		private string getLastValue(string uid, string name) {
 			string q = "SELECT value FROM components_stats WHERE uid=@uid ORDER BY id DESC LIMIT 1";
 			string val = "";
 			try {
@@ -199,7 +199,7 @@ namespace GraphBuilderPro_Plugin {
 				return null;
 			}
 
-			if (uid.ToLower().Contains("eveswitch")) {
+			if (name.ToLower() == "eveswitch") {
 				if (val == "100") {
 					val = "true";
 				}

@@ -177,6 +177,8 @@ namespace ILogicPlugin
                 t.Start();
                 return;
             }
+            //senza ritardo la richiesta di un altro componente passa dall'updateValue del componente (es. verso il bus)
+            if (comp != null) { updateValue(newValue); return; }
             value = newValue;
             if (outputs.Count > 0) outputs[0].setValue(newValue);
             sendChange("Changed");

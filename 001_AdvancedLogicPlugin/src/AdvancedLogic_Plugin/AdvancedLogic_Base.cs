@@ -136,7 +136,7 @@ namespace AdvancedLogic_Plugin
                     this.pluginConfig.pluginStatus = "disabled";
                 }
 
-                this.updateInfo(JsonConvert.SerializeObject(this.pluginConfig));
+                this.savePluginConfig(JsonConvert.SerializeObject(this.pluginConfig));
             } else {
                 // only executes if not disabled
                 if (this.pluginConfig.pluginStatus == "disabled") {

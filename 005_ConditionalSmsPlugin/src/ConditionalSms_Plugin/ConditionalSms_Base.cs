@@ -308,7 +308,6 @@ namespace ConditionalSms_Plugin
                     sms.m_strPppInterface = pluginConfig.smsAccountSettings.pppInterface;
                     sms.m_strPortName = pluginConfig.smsAccountSettings.portName;
                     sms.m_iChannel = int.Parse(pluginConfig.smsAccountSettings.iChannel);
-                    sms.Init();
                     //create and add a new sms message to the buffer
                     foreach (string number in numbers)
                     {
@@ -339,6 +338,8 @@ namespace ConditionalSms_Plugin
 
 
                     }
+                    // Started once the queue is full; Term waits until the queue is sent.
+                    sms.Init();
                     sms.Term();
                 }
 

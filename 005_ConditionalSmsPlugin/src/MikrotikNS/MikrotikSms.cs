@@ -87,12 +87,13 @@ namespace MikrotikNS
             {
                 Console.WriteLine(this.ToString() + ".Term");
 
-                m_oMK.Close();
-
+                // Stop lets the thread send what is queued before the connection is closed.
                 if (m_oThread != null)
                 {
                     m_oThread.Stop(); m_oThread = null;
                 }
+
+                m_oMK.Close();
 
                 m_queueSms.Clear();
             }

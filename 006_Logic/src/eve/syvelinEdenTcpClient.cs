@@ -449,6 +449,7 @@ namespace eve
                 }
                 // Host rejected the authentication.
                 stop();
+                return 4;
             }
 
 
@@ -562,6 +563,8 @@ namespace eve
                     }
 
                     read = stream.Read(buf, chunks, cnt);
+                    // Nothing read from a readable socket: the host closed the connection.
+                    if (read == 0) { o_error = -2; return; }
                     chunks += read;
                     cnt -= read;
 
@@ -598,6 +601,7 @@ namespace eve
                         }
 
                         read = (int)stream.Read(io_pFrame.GetBufferPtr(), (int)io_pFrame.GetDataPtrIndex() + chunks, cnt);
+                        if (read == 0) { o_error = -2; return; }
 
                         chunks += read;
                         cnt -= read;

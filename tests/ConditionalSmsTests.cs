@@ -1,0 +1,40 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+using static ConditionalEmailTests;
+
+// P5: a rule met on the bus texts every number of its group through the router stand-in (stubs/mikrotik_router.py).
+public class ConditionalSmsTests
+{
+    [Fact]
+    public void ARuleTextsTheGroupThroughTheRouterAndLogsIt()
+    {
+        var router = new StringBuilder();
+        using (var s = new LogicServer(eve: true, edenArgs: Params(), beforeStart: x => x.StartStub("mikrotik_router.py", "--port 18728 --user sms --password pw --modem-port usb3", router)))
+        {
+            s.Send("<<GET PLUGINS>>");
+            Assert.NotNull(s.WaitFor("<<GET PLUGINS>>", "UID=\"ConditionalSms Plugin\""));
+            WaitForBus(s);
+            string b = s.PaletteUid("ConditionalSms_Base");
+            s.Config(b, ("{'error':0,'description':'ConditionalSms_Plugin','pluginStatus':'enabled','smsAccountSettings':{'serverAddress':'127.0.0.1','port':'18728','username':'sms','password':'pw','pppInterface':'ppp-out1','portName':'usb3','iChannel':'2'}," +
+                "'smsGroups':[{'name':'g','numbers':['+391111','+392222']}],'response':[{'uid':'12','name':'Pump','category':'eveswitch','value':'=off','minutes':0,'componentLogicToSms':{'smsGroupName':'g','smsBody':'Pumpe aus, Temp höher'}}]}").Replace('\'', '"'));
+            s.Send("<<GET INFO>><c uid=\"" + b + "\"/>");
+            Assert.Contains("\"portName\":\"usb3\"", s.WaitFor("<<GET INFO>>"));
+
+            s.Clear();
+            s.EdenSays("set 12 1");
+            Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"12\"", "state=\"TRUE\""));
+            Thread.Sleep(500);
+            s.EdenSays("set 12 0");
+            Assert.True(Until(() => router.ToString().Contains("number=+392222"), 30));
+            Thread.Sleep(500);
+            Assert.Equal(new[] { "SMS port=usb3 channel=2 number=+391111 text=Pumpe aus, Temp hher", "SMS port=usb3 channel=2 number=+392222 text=Pumpe aus, Temp hher" },
+                router.ToString().Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("SMS ")));
+            string[] log = File.ReadAllLines(Path.Combine(s.Dir, "plugins", "conditionalsms", "sms.log"));
+            Assert.Equal(2, log.Length);
+            Assert.EndsWith("- Pump is equal to off - sms text: Pumpe aus, Temp hher - sent to number: +391111", log[0]);
+        }
+    }
+}
