@@ -76,7 +76,10 @@ public class LogicServerTests
     {
         using (var s = new LogicServer())
         {
-            s.StartLogic(Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>L.I1"), Comp("L", "Lamp", 1, 1));
+            s.Send("<<UPDATE LOGIC>>" + Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>G.I1") + Comp("F", "Fixed", 0, 1, "F.O1>G.I2")
+                + Comp("G", "Comparator", 2, 1, "G.O1>L.I1") + Comp("L", "Lamp", 1, 1));
+            s.Config("G", "<");
+            s.Send("<<START LOGIC>>");
             s.Send("<<SAVE AS>><f><c name=\"home\"/><c name=\"../escape\"/></f>");
             s.Send("<<LOAD FILES>>");
             Assert.Contains("<Files name=\"home\" />", s.WaitFor("<<LOAD FILES>>"));
@@ -86,8 +89,8 @@ public class LogicServerTests
             s.Send("<<CLEAR LOGIC>>");
             s.Send("<<LOAD>><f><c name=\"home\"/></f>");
             Assert.Contains("COMPONENTSTART=\"S\"", s.WaitFor("<<LOAD COMPLETE>>"));
-            s.Info("S", "<x val=\"loaded\"/>");
-            Assert.Equal("loaded", Attr(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"L\"", "loaded"), "info"));
+            s.Info("S", "<x val=\"-3\"/>");
+            Assert.Equal("True", Attr(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"L\""), "info"));
         }
     }
 

@@ -287,6 +287,8 @@ namespace ILogicPlugin
             node.SetAttribute("Y", y);
             node.SetAttribute("SETUPVIEW", setupView.ToString());
             node.SetAttribute("PARAMETER", parameterComponent != null ? parameterComponent.uid : "");
+            //la configurazione ricevuta, che updateLogic ripassa a updateInfo quando la logica viene caricata
+            if ((lastInfoReceived ?? parameters) != null) node.SetAttribute("containedInfo", lastInfoReceived ?? parameters);
             XmlElement ins = doc.CreateElement("INPUTS"), outs = doc.CreateElement("OUTPUTS"), conns = doc.CreateElement("CONNECTIONS");
             foreach (Connector c in inputs) ins.AppendChild(connectorToXML(doc, c));
             foreach (Connector c in outputs)
