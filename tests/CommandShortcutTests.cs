@@ -18,23 +18,23 @@ public class CommandShortcutTests
             string b = s.PaletteUid("CommandShortcut_Base");
             s.Config(b, Config(Shortcut("12", "true", "img/icons/on.png")));
             SqlitePlugins.Switch(s, "CommandShortcutPluginOnOff", true);
-            Assert.Contains("\"pluginStatus\":\"enabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"enabled\"", s.GetInfo(b));
 
-            string all = SqlitePlugins.GetData(s, b, "all|x|x");
+            string all = s.GetData(b, "all|x|x");
             string link = Regex.Match(all, "\"id\":1,\"uid\":\"12\",\"name\":\"Light 12\",\"parameterName\":\"p12\",\"link\":\"([0-9a-f]{32})\",\"valueToSet\":\"true\",\"icon\":\"img/icons/on.png\"").Groups[1].Value;
             Assert.NotEqual("", link);
-            Assert.Contains(link, SqlitePlugins.GetData(s, b, "single|x|1"));
+            Assert.Contains(link, s.GetData(b, "single|x|1"));
 
-            Assert.Contains("<P>Light 12 has been set to On</P>", SqlitePlugins.GetData(s, b, "lnk|" + link + "|x"));
+            Assert.Contains("<P>Light 12 has been set to On</P>", s.GetData(b, "lnk|" + link + "|x"));
             Assert.True(s.EdenShows("SET 12 Kitchen_light = 1"));
-            string icons = SqlitePlugins.GetData(s, b, "ico|x|x");
+            string icons = s.GetData(b, "ico|x|x");
             Assert.Contains("{\"path\":\"img*icons*on.png\"}", icons);
             Assert.Contains("{\"path\":\"img*icons*off.png\"}", icons);
 
-            Assert.Equal("{\"cmd\":\"ok\"}", SqlitePlugins.GetData(s, b, "del|x|1"));
-            Assert.Equal("{\"componentLogics\":[]}", SqlitePlugins.GetData(s, b, "all|x|x"));
+            Assert.Equal("{\"cmd\":\"ok\"}", s.GetData(b, "del|x|1"));
+            Assert.Equal("{\"componentLogics\":[]}", s.GetData(b, "all|x|x"));
             SqlitePlugins.Switch(s, "CommandShortcutPluginOnOff", false);
-            Assert.Contains("\"pluginStatus\":\"disabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"disabled\"", s.GetInfo(b));
         }
     }
 
@@ -47,17 +47,17 @@ public class CommandShortcutTests
         {
             string b = s.PaletteUid("CommandShortcut_Base");
             s.Config(b, Config(Shortcut("13", "false", "img/icons/on.png"), Shortcut("999", "true", "img/icons/on.png")));
-            string link = Regex.Match(SqlitePlugins.GetData(s, b, "single|x|1"), "\"link\":\"([0-9a-f]{32})\"").Groups[1].Value;
+            string link = Regex.Match(s.GetData(b, "single|x|1"), "\"link\":\"([0-9a-f]{32})\"").Groups[1].Value;
             s.Config(b, Config(Shortcut("13", "false", "img/icons/off.png")));
-            string all = SqlitePlugins.GetData(s, b, "all|x|x");
+            string all = s.GetData(b, "all|x|x");
             Assert.Equal(2, Regex.Matches(all, "\"id\"").Count);
             Assert.Contains("\"link\":\"" + link + "\",\"valueToSet\":\"false\",\"icon\":\"img/icons/off.png\"", all);
 
-            Assert.Contains("<P>Cannot find link</P>", SqlitePlugins.GetData(s, b, "lnk|0123456789abcdef|x"));
+            Assert.Contains("<P>Cannot find link</P>", s.GetData(b, "lnk|0123456789abcdef|x"));
             string other = Regex.Match(all, "\"uid\":\"999\"[^}]*\"link\":\"([0-9a-f]{32})\"").Groups[1].Value;
-            Assert.Contains("Light 999 has NOT been set to On, cannot find the corrisponding component", SqlitePlugins.GetData(s, b, "lnk|" + other + "|x"));
-            Assert.Equal("{\"cmd\":\"record not found\"}", SqlitePlugins.GetData(s, b, "del|x|99"));
-            Assert.Equal("{\"componentLogics\":[]}", SqlitePlugins.GetData(s, b, "single|x|99"));
+            Assert.Contains("Light 999 has NOT been set to On, cannot find the corrisponding component", s.GetData(b, "lnk|" + other + "|x"));
+            Assert.Equal("{\"cmd\":\"record not found\"}", s.GetData(b, "del|x|99"));
+            Assert.Equal("{\"componentLogics\":[]}", s.GetData(b, "single|x|99"));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using netDumbster.smtp;
 using Xunit;
+using static LogicServer;
 
 // P4: rules on EVE components (changed on the bus stand-in) mail the rule's group; netDumbster is the SMTP server.
 public class ConditionalEmailTests
@@ -14,24 +15,6 @@ public class ConditionalEmailTests
         string file = Path.Combine(Path.GetTempPath(), "p6-params.txt");
         File.WriteAllText(file, "12 ParameterSwitch Pump 0\n13 ParameterThermo Boiler 20\n14 ParameterInfo Note ok\n");
         return "--params " + file;
-    }
-
-    // waits until the server has made the EVE component of every bus parameter
-    public static void WaitForBus(LogicServer s)
-    {
-        for (int i = 0; i < 100; i++)
-        {
-            s.Send("<<GET COMPONENTS>>");
-            if (s.WaitFor("<<GET COMPONENTS>>").Contains("UID=\"14\"")) return;
-            Thread.Sleep(200);
-        }
-    }
-
-    public static bool Until(Func<bool> done, int seconds = 20)
-    {
-        DateTime end = DateTime.Now.AddSeconds(seconds);
-        while (!done()) { if (DateTime.Now > end) return false; Thread.Sleep(100); }
-        return true;
     }
 
     static string Config(string rules) =>
@@ -49,7 +32,7 @@ public class ConditionalEmailTests
         using (var smtp = SimpleSmtpServer.Start(2525))
         using (var s = new LogicServer(eve: true, edenArgs: Params()))
         {
-            WaitForBus(s);
+            s.WaitForComponent("14");
             string b = s.PaletteUid("ConditionalEmail_Base");
             s.Config(b, Config(string.Join(",", Rule("12", "eveswitch", "=on", 0, "g1"), Rule("13", "evethermo", ">25000", 1, "g2"),
                 Rule("13", "evethermo", "<10000", 0, "g2"), Rule("14", "eveinfo", "=21.5", 0, "g1"))));
@@ -88,7 +71,7 @@ public class ConditionalEmailTests
         using (var smtp = SimpleSmtpServer.Start(2525))
         using (var s = new LogicServer(eve: true, edenArgs: Params()))
         {
-            WaitForBus(s);
+            s.WaitForComponent("14");
             string b = s.PaletteUid("ConditionalEmail_Base");
             s.Config(b, Config(Rule("12", "eveswitch", "=on", 0, "g2")));
             s.Send("<<UPDATE COMPONENT>><c uid=\"ConditionalEmailPluginOnOff\" value=\"false\"/>");

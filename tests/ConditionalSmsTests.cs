@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using Xunit;
 using static ConditionalEmailTests;
+using static LogicServer;
 
 // P5: a rule met on the bus texts every number of its group through the router stand-in (stubs/mikrotik_router.py).
 public class ConditionalSmsTests
@@ -16,7 +17,7 @@ public class ConditionalSmsTests
         {
             s.Send("<<GET PLUGINS>>");
             Assert.NotNull(s.WaitFor("<<GET PLUGINS>>", "UID=\"ConditionalSms Plugin\""));
-            WaitForBus(s);
+            s.WaitForComponent("14");
             string b = s.PaletteUid("ConditionalSms_Base");
             s.Config(b, ("{'error':0,'description':'ConditionalSms_Plugin','pluginStatus':'enabled','smsAccountSettings':{'serverAddress':'127.0.0.1','port':'18728','username':'sms','password':'pw','pppInterface':'ppp-out1','portName':'usb3','iChannel':'2'}," +
                 "'smsGroups':[{'name':'g','numbers':['+391111','+392222']}],'response':[{'uid':'12','name':'Pump','category':'eveswitch','value':'=off','minutes':0,'componentLogicToSms':{'smsGroupName':'g','smsBody':'Pumpe aus, Temp höher'}}]}").Replace('\'', '"'));

@@ -16,27 +16,8 @@ public static class SqlitePlugins
             foreach (string f in Directory.GetFiles(Path.Combine(x.Dir, "plugins"), "*", SearchOption.AllDirectories))
                 if (f.EndsWith(".sqlite") || f.EndsWith("config.cfg")) File.Delete(f);
         });
-        Until(() => { s.Send("<<GET COMPONENTS>>"); return s.WaitFor("<<GET COMPONENTS>>").Contains("UID=\"61\""); });
+        s.WaitForComponent("61");
         return s;
-    }
-
-    public static bool Until(Func<bool> done)
-    {
-        DateTime end = DateTime.Now.AddSeconds(20);
-        while (!done()) { if (DateTime.Now > end) return false; Thread.Sleep(100); }
-        return true;
-    }
-
-    public static string GetInfo(LogicServer s, string uid)
-    {
-        s.Send("<<GET INFO>><c uid=\"" + uid + "\"/>");
-        return s.WaitFor("<<GET INFO>>").Substring(12);
-    }
-
-    public static string GetData(LogicServer s, string uid, string parameters)
-    {
-        s.Send("<<GET DATA>><c uid=\"" + uid + "\" parameters=\"" + parameters + "\"/>");
-        return s.WaitFor("<<GET DATA>>").Substring(12);
     }
 
     public static void Switch(LogicServer s, string uid, bool on)
@@ -53,7 +34,7 @@ public class GraphBuilderTests
     static readonly string Today = DateTime.Now.ToString("yyyy-MM-dd");
 
     static string Stats(LogicServer s, string b, string uid) =>
-        string.Join(",", Regex.Matches(SqlitePlugins.GetData(s, b, uid + "|" + Today + "|" + Today), "\"value\":\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value.ToLower()));
+        string.Join(",", Regex.Matches(s.GetData(b, uid + "|" + Today + "|" + Today), "\"value\":\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value.ToLower()));
 
     static void Says(LogicServer s, params string[] lines)
     {
@@ -67,16 +48,16 @@ public class GraphBuilderTests
         {
             string b = s.PaletteUid("GraphBuilder_Base");
             s.Config(b, SqlitePlugins.Json("{'error':0,'description':'GraphBuilder','pluginStatus':'enabled'}"));
-            Assert.Contains("\"pluginStatus\":\"enabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"enabled\"", s.GetInfo(b));
             Says(s, "set 13 1", "set 30 0.8", "set 24 7", "set 60 warm");
-            Assert.True(SqlitePlugins.Until(() => Stats(s, b, "60") == "warm"));
+            Assert.True(LogicServer.Until(() => Stats(s, b, "60") == "warm"));
             Assert.Equal("0,100", Stats(s, b, "13"));
             Assert.Equal("0,800", Stats(s, b, "30"));
             Assert.Equal("7", Stats(s, b, "24"));
-            Assert.DoesNotContain("\"uid\"", SqlitePlugins.GetData(s, b, "13|2000-01-01|2000-01-02"));
+            Assert.DoesNotContain("\"uid\"", s.GetData(b, "13|2000-01-01|2000-01-02"));
 
             SqlitePlugins.Switch(s, "GraphBuilderPluginOnOff", false);
-            Assert.Contains("\"pluginStatus\":\"disabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"disabled\"", s.GetInfo(b));
         }
     }
 
@@ -89,12 +70,12 @@ public class GraphBuilderTests
         {
             string b = s.PaletteUid("GraphBuilder_Base");
             s.Config(b, SqlitePlugins.Json("{'error':0,'description':'GraphBuilder','pluginStatus':'enabled'}"));
-            Assert.Contains("\"pluginStatus\":\"enabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"enabled\"", s.GetInfo(b));
             Says(s, "set 13 1", "set 13 1", "set 13 0", "set 60 a", "set 60 a", "set 60 b");
-            Assert.True(SqlitePlugins.Until(() => Stats(s, b, "13") == "0,100,100,0" && Stats(s, b, "60") == "a,b"));
+            Assert.True(LogicServer.Until(() => Stats(s, b, "13") == "0,100,100,0" && Stats(s, b, "60") == "a,b"));
 
             SqlitePlugins.Switch(s, "GraphBuilderPluginOnOff", false);
-            Assert.Contains("\"pluginStatus\":\"disabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"disabled\"", s.GetInfo(b));
             s.Clear();
             s.EdenSays("set 13 1");
             Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"13\"", "state=\"TRUE\""));
@@ -102,9 +83,9 @@ public class GraphBuilderTests
             Assert.Equal("0,100,100,0", Stats(s, b, "13"));
 
             SqlitePlugins.Switch(s, "GraphBuilderPluginOnOff", true);
-            Assert.Contains("\"pluginStatus\":\"enabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"enabled\"", s.GetInfo(b));
             s.EdenSays("set 13 1");
-            Assert.True(SqlitePlugins.Until(() => Stats(s, b, "13") == "0,100,100,0,0,100"));
+            Assert.True(LogicServer.Until(() => Stats(s, b, "13") == "0,100,100,0,0,100"));
         }
     }
 
@@ -117,15 +98,15 @@ public class GraphBuilderTests
         {
             string b = s.PaletteUid("GraphBuilderPro_Base");
             s.Config(b, SqlitePlugins.Json("{'error':0,'description':'GraphBuilderPro','pluginStatus':'enabled','chartNumber':'3','componentThresholds':[{'uid':'24','name':'Fan','category':'evebyte','threshold':'5'}]}"));
-            Assert.Contains("\"pluginStatus\":\"enabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"enabled\"", s.GetInfo(b));
             Says(s, "set 24 10", "set 24 14", "set 24 15", "set 24 11", "set 24 10", "set 13 1", "set 13 0");
-            Assert.True(SqlitePlugins.Until(() => Stats(s, b, "13") == "0,100,100,0"));
+            Assert.True(LogicServer.Until(() => Stats(s, b, "13") == "0,100,100,0"));
             Assert.Equal("10,15,10", Stats(s, b, "24"));
 
-            Assert.Contains("\"saveStatus\":\"ok\"", SqlitePlugins.GetData(s, b, "chartNumber|5|x"));
-            Assert.Contains("\"chartNumber\":\"5\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"saveStatus\":\"ok\"", s.GetData(b, "chartNumber|5|x"));
+            Assert.Contains("\"chartNumber\":\"5\"", s.GetInfo(b));
             SqlitePlugins.Switch(s, "GraphBuilderProPluginOnOff", false);
-            Assert.Contains("\"pluginStatus\":\"disabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"disabled\"", s.GetInfo(b));
         }
     }
 }

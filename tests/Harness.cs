@@ -213,6 +213,33 @@ public class LogicServer : IDisposable
         Send("<<UPDATE PLUGIN CONFIG>><c uid=\"" + uid + "\" originalUID=\"" + originalUID + "\" setupView=\"false\" update=\"" + System.Security.SecurityElement.Escape(update) + "\"/>");
     }
 
+    public static bool Until(Func<bool> done, int seconds = 20)
+    {
+        DateTime end = DateTime.Now.AddSeconds(seconds);
+        while (!done()) { if (DateTime.Now > end) return false; Thread.Sleep(100); }
+        return true;
+    }
+
+    // waits until the server has made the component (e.g. the EVE component of the last bus parameter)
+    public void WaitForComponent(string uid)
+    {
+        // a request that meets the list while the bus adds to it gets no answer: ask again
+        Until(() => { Send("<<GET COMPONENTS>>"); string m = WaitFor(2000, "<<GET COMPONENTS>>"); return m != null && m.Contains("UID=\"" + uid + "\""); });
+    }
+
+    // GET INFO / GET DATA of a plug-in base, without the function's prefix
+    public string GetInfo(string uid)
+    {
+        Send("<<GET INFO>><c uid=\"" + uid + "\"/>");
+        return WaitFor("<<GET INFO>>").Substring("<<GET INFO>>".Length);
+    }
+
+    public string GetData(string uid, string parameters, int timeoutMs = 20000)
+    {
+        Send("<<GET DATA>><c uid=\"" + uid + "\" parameters=\"" + System.Security.SecurityElement.Escape(parameters) + "\"/>");
+        return WaitFor(timeoutMs, "<<GET DATA>>").Substring("<<GET DATA>>".Length);
+    }
+
     // uid of the first component with this ORIGINALUID in a GET COMPONENTS answer.
     public string PaletteUid(string originalUID)
     {

@@ -15,23 +15,12 @@ public class IftttTests
         return "--params " + file;
     }
 
-    // waits until the server has made the EVE component of every bus parameter (61 is the last)
-    public static void WaitForBus(LogicServer s)
-    {
-        for (int i = 0; i < 100; i++)
-        {
-            s.Send("<<GET COMPONENTS>>");
-            if (s.WaitFor("<<GET COMPONENTS>>").Contains("UID=\"61\"")) return;
-            Thread.Sleep(200);
-        }
-    }
-
     // the plug-in is listed; UPDATE PLUGIN CONFIG on its base, read back with GET INFO; returns the base's uid
     public static string Configure(LogicServer s, string plugin, string originalUID, string json)
     {
         s.Send("<<GET PLUGINS>>");
         Assert.Contains("<plugin name=\"" + plugin + "\" UID=\"" + plugin + "\" />", s.WaitFor("<<GET PLUGINS>>"));
-        WaitForBus(s);
+        s.WaitForComponent("61");
         string b = s.PaletteUid(originalUID);
         s.Config(b, json.Replace('\'', '"'));
         s.Send("<<GET INFO>><c uid=\"" + b + "\"/>");

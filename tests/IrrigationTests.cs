@@ -6,12 +6,6 @@ using Xunit;
 // pressometer, flush; disabling stops every zone.
 public class IrrigationTests
 {
-    static string Data(LogicServer s, string b, string parameters)
-    {
-        s.Send("<<GET DATA>><c uid=\"" + b + "\" parameters=\"" + parameters + "\"/>");
-        return s.WaitFor("<<GET DATA>>").Substring("<<GET DATA>>".Length);
-    }
-
     static string Zone(string uid, string startAt, string day) =>
         "{'uid':'" + uid + "','name':'z" + uid + "','startAt':'" + startAt + "','minutes':'5','included':true,'irrigationDays':{'" + day + "':true}}";
 
@@ -28,37 +22,37 @@ public class IrrigationTests
             string b = s.PaletteUid("Irrigation_Base");
             s.Config(b, ("{'error':0,'description':'Irrigation_Plugin','pluginStatus':'enabled','autoMode':true,'pressometerUid':'','rainSensorUid':'','zoneSettings':[" +
                 Zone("15", "00:00", "none") + "," + Zone("16", at.ToString("HH:mm"), at.DayOfWeek.ToString().ToLower()) + "]}").Replace('\'', '"'));
-            Assert.True(PlugBus.Until(() => PlugBus.Saved(s, "irrigation").Contains("\"autoMode\":true")));
+            Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "irrigation").Contains("\"autoMode\":true")));
             s.Send("<<GET INFO>><c uid=\"" + b + "\"/>");
             Assert.Contains("\"startAt\":\"" + at.ToString("HH:mm") + "\"", s.WaitFor("<<GET INFO>>"));
 
-            Assert.Contains("main pump saved", Data(s, b, "17|pressometer"));
-            Assert.Contains("rain sensor saved", Data(s, b, "18|rainsensor"));
+            Assert.Contains("main pump saved", s.GetData(b, "17|pressometer"));
+            Assert.Contains("rain sensor saved", s.GetData(b, "18|rainsensor"));
             Assert.Contains("\"pressometerUid\":\"17\",\"rainSensorUid\":\"18\"", PlugBus.Saved(s, "irrigation"));
 
-            Assert.Equal("{\"running\":[{\"uid\":\"15\"}]}", Data(s, b, "15|start|5"));
+            Assert.Equal("{\"running\":[{\"uid\":\"15\"}]}", s.GetData(b, "15|start|5"));
             Assert.True(s.EdenShows("SET 17 Main_pump = 1"));
             Assert.True(s.EdenShows("SET 15 Zone_1 = 1"));
-            Assert.Equal("{\"running\":[{\"uid\":\"15\"}]}", Data(s, b, "x|running"));
-            Assert.Equal("{\"running\":[]}", Data(s, b, "15|stop"));
+            Assert.Equal("{\"running\":[{\"uid\":\"15\"}]}", s.GetData(b, "x|running"));
+            Assert.Equal("{\"running\":[]}", s.GetData(b, "15|stop"));
             Assert.True(s.EdenShows("SET 15 Zone_1 = 0"));
             Assert.True(s.EdenShows("SET 17 Main_pump = 0"));
 
             int mark = PlugBus.Mark(s);
-            Assert.Contains("flushing started", Data(s, b, "15|flush|5"));
+            Assert.Contains("flushing started", s.GetData(b, "15|flush|5"));
             Assert.True(PlugBus.ShowsAfter(s, mark, "SET 15 Zone_1 = 1"));
             Assert.False(PlugBus.ShowsAfter(s, mark, "SET 17 Main_pump = 1", 1));
 
             // the scheduled zone, with the main pump
             Assert.True(PlugBus.ShowsAfter(s, mark, "SET 17 Main_pump = 1", 80));
             Assert.True(PlugBus.ShowsAfter(s, mark, "SET 16 Zone_2 = 1"));
-            Assert.Contains("{\"uid\":\"16\"}", Data(s, b, "x|running"));
+            Assert.Contains("{\"uid\":\"16\"}", s.GetData(b, "x|running"));
 
             mark = PlugBus.Mark(s);
             s.Send("<<UPDATE COMPONENT>><c uid=\"IrrigationPluginOnOff\" value=\"false\"/>");
             foreach (string off in new[] { "SET 15 Zone_1 = 0", "SET 16 Zone_2 = 0", "SET 17 Main_pump = 0" })
                 Assert.True(PlugBus.ShowsAfter(s, mark, off));
-            Assert.Equal("{\"running\":[]}", Data(s, b, "x|running"));
+            Assert.Equal("{\"running\":[]}", s.GetData(b, "x|running"));
             PlugBus.Switch(s, "IrrigationPluginOnOff", "irrigation");
         }
     }
@@ -70,10 +64,10 @@ public class IrrigationTests
         {
             string b = s.PaletteUid("Irrigation_Base");
             foreach (string p in new[] { "99|start|5", "99|stop", "99|flush|5", "99|rainsensor", "99|pressometer" })
-                Assert.Contains("\"uid\":\"99\",\"status\":\"not found\"", Data(s, b, p));
+                Assert.Contains("\"uid\":\"99\",\"status\":\"not found\"", s.GetData(b, p));
             foreach (string p in new[] { "15|start|abc", "15|start|-1", "15|flush|" })
-                Assert.Contains("\"status\":\"invalid minutes\"", Data(s, b, p));
-            Assert.Equal("{\"running\":[]}", Data(s, b, "x|running"));
+                Assert.Contains("\"status\":\"invalid minutes\"", s.GetData(b, p));
+            Assert.Equal("{\"running\":[]}", s.GetData(b, "x|running"));
             Assert.DoesNotContain("SET 15", s.EdenOut.ToString());
         }
     }

@@ -18,15 +18,8 @@ public static class PlugBus
     public static LogicServer Start()
     {
         var s = new LogicServer(eve: true, edenArgs: Params());
-        Until(() => { s.Send("<<GET COMPONENTS>>"); return s.WaitFor("<<GET COMPONENTS>>").Contains("UID=\"30\""); });
+        s.WaitForComponent("30");
         return s;
-    }
-
-    public static bool Until(Func<bool> done, int seconds = 20)
-    {
-        DateTime end = DateTime.Now.AddSeconds(seconds);
-        while (!done()) { if (DateTime.Now > end) return false; Thread.Sleep(200); }
-        return true;
     }
 
     public static int Mark(LogicServer s) { lock (s.EdenOut) return s.EdenOut.Length; }
@@ -34,7 +27,7 @@ public static class PlugBus
     // the bus stand-in printed text after the mark
     public static bool ShowsAfter(LogicServer s, int mark, string text, int seconds = 20)
     {
-        return Until(() => { lock (s.EdenOut) return s.EdenOut.ToString(mark, s.EdenOut.Length - mark).Contains(text); }, seconds);
+        return LogicServer.Until(() => { lock (s.EdenOut) return s.EdenOut.ToString(mark, s.EdenOut.Length - mark).Contains(text); }, seconds);
     }
 
     public static string Saved(LogicServer s, string folder)
@@ -49,7 +42,7 @@ public static class PlugBus
         foreach (string v in new[] { "false", "true" })
         {
             s.Send("<<UPDATE COMPONENT>><c uid=\"" + onOff + "\" value=\"" + v + "\"/>");
-            Assert.True(Until(() => Saved(s, folder).Contains("\"pluginStatus\":\"" + (v == "true" ? "enabled" : "disabled") + "\"")));
+            Assert.True(LogicServer.Until(() => Saved(s, folder).Contains("\"pluginStatus\":\"" + (v == "true" ? "enabled" : "disabled") + "\"")));
         }
     }
 }
@@ -71,7 +64,7 @@ public class LightSaverTests
             Assert.Contains("UID=\"LightSaver Plugin\"", s.WaitFor("<<GET PLUGINS>>"));
             string b = s.PaletteUid("LightSaver_Base");
             s.Config(b, Config("enabled", Item("12", 0, 1), Item("30", 20, 1)));
-            Assert.True(PlugBus.Until(() => PlugBus.Saved(s, "lightsaver").Contains("\"percentuale\":20")));
+            Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "lightsaver").Contains("\"percentuale\":20")));
             s.Send("<<GET INFO>><c uid=\"" + b + "\"/>");
             Assert.Contains("\"id\":\"30\"", s.WaitFor("<<GET INFO>>"));
 
@@ -90,7 +83,7 @@ public class LightSaverTests
         {
             string b = s.PaletteUid("LightSaver_Base");
             s.Config(b, Config("disabled", Item("12", 0, 1)));
-            Assert.True(PlugBus.Until(() => PlugBus.Saved(s, "lightsaver").Contains("disabled")));
+            Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "lightsaver").Contains("disabled")));
             s.EdenSays("set 12 1");
             Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"12\"", "state=\"TRUE\""));
             Thread.Sleep(1000);
@@ -98,7 +91,7 @@ public class LightSaverTests
 
             // zero minutes: the switch is sent off on the bus at once
             s.Config(b, Config("enabled", Item("99", 0, 1), Item("12", 0, 0)));
-            Assert.True(PlugBus.Until(() => PlugBus.Saved(s, "lightsaver").Contains("enabled")));
+            Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "lightsaver").Contains("enabled")));
             s.EdenSays("set 12 0");
             s.EdenSays("set 12 1");
             Assert.True(s.EdenShows("SET 12 Light = 0"));

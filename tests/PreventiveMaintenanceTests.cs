@@ -18,7 +18,7 @@ public class PreventiveMaintenanceTests
 
     static string Counters(LogicServer s, string b, string uid)
     {
-        string row = SqlitePlugins.GetData(s, b, "uid|" + uid + "|x");
+        string row = s.GetData(b, "uid|" + uid + "|x");
         int at = row.IndexOf("\"currentCycles\"");
         return at < 0 ? row : row.Substring(at, row.IndexOf(",\"lastOn\"") - at);
     }
@@ -31,27 +31,27 @@ public class PreventiveMaintenanceTests
         {
             string b = s.PaletteUid("PreventiveMaintenance_Base");
             s.Config(b, Config(Row("14", 2, 1)));
-            Assert.Contains("\"emailGroups\":[{\"name\":\"maint\"", SqlitePlugins.GetInfo(s, b));
-            Assert.Contains("\"uid\":\"14\",\"name\":\"Pump 14\"", SqlitePlugins.GetData(s, b, "alluids|x|x"));
+            Assert.Contains("\"emailGroups\":[{\"name\":\"maint\"", s.GetInfo(b));
+            Assert.Contains("\"uid\":\"14\",\"name\":\"Pump 14\"", s.GetData(b, "alluids|x|x"));
 
             s.EdenSays("set 14 1");
             Thread.Sleep(200);
             s.EdenSays("set 14 0");
             s.EdenSays("set 14 1");
-            Assert.True(SqlitePlugins.Until(() => smtp.ReceivedEmailCount == 2));
+            Assert.True(LogicServer.Until(() => smtp.ReceivedEmailCount == 2));
             Assert.Equal(new[] { "a@home.test Service 14", "b@home.test Service 14" }, Mails(smtp));
             string counters = Counters(s, b, "14");
             Assert.StartsWith("\"currentCycles\":2,\"totalHours\":1,\"currentHoursMs\":", counters);
             Assert.NotEqual("\"currentCycles\":2,\"totalHours\":1,\"currentHoursMs\":0", counters);
 
-            Assert.Contains("test email sent", SqlitePlugins.GetData(s, b, "testmail|x|c@home.test,d@home.test"));
-            Assert.True(SqlitePlugins.Until(() => smtp.ReceivedEmailCount == 4));
+            Assert.Contains("test email sent", s.GetData(b, "testmail|x|c@home.test,d@home.test"));
+            Assert.True(LogicServer.Until(() => smtp.ReceivedEmailCount == 4));
             Assert.Contains("d@home.test EVE Preventive Maintenance Plugin - Mail Test", Mails(smtp));
 
-            Assert.Equal("{\"cmd\":\"ok\"}", SqlitePlugins.GetData(s, b, "del|x|14"));
-            Assert.Equal("{\"componentLogics\":[]}", SqlitePlugins.GetData(s, b, "alluids|x|x"));
+            Assert.Equal("{\"cmd\":\"ok\"}", s.GetData(b, "del|x|14"));
+            Assert.Equal("{\"componentLogics\":[]}", s.GetData(b, "alluids|x|x"));
             SqlitePlugins.Switch(s, "PreventiveMaintenancePluginOnOff", false);
-            Assert.Contains("\"pluginStatus\":\"disabled\"", SqlitePlugins.GetInfo(s, b));
+            Assert.Contains("\"pluginStatus\":\"disabled\"", s.GetInfo(b));
         }
     }
 
@@ -72,17 +72,17 @@ public class PreventiveMaintenanceTests
             s.EdenSays("set 15 1");
             Thread.Sleep(200);
             s.EdenSays("set 15 0");
-            Assert.True(SqlitePlugins.Until(() => smtp.ReceivedEmailCount == 2));
+            Assert.True(LogicServer.Until(() => smtp.ReceivedEmailCount == 2));
             Assert.Equal(new[] { "a@home.test Service 15", "b@home.test Service 15" }, Mails(smtp));
 
-            Assert.Equal("{\"cmd\":\"ok\"}", SqlitePlugins.GetData(s, b, "res|cycles|15"));
-            Assert.Equal("{\"cmd\":\"ok\"}", SqlitePlugins.GetData(s, b, "res|hours|15"));
+            Assert.Equal("{\"cmd\":\"ok\"}", s.GetData(b, "res|cycles|15"));
+            Assert.Equal("{\"cmd\":\"ok\"}", s.GetData(b, "res|hours|15"));
             s.EdenSays("set 15 1");
-            Assert.True(SqlitePlugins.Until(() => Counters(s, b, "15") == "\"currentCycles\":1,\"totalHours\":1,\"currentHoursMs\":0"));
+            Assert.True(LogicServer.Until(() => Counters(s, b, "15") == "\"currentCycles\":1,\"totalHours\":1,\"currentHoursMs\":0"));
 
-            Assert.Equal("{\"cmd\":\"record not found\"}", SqlitePlugins.GetData(s, b, "res|cycles|16"));
-            Assert.Equal("{\"cmd\":\"record not found\"}", SqlitePlugins.GetData(s, b, "del|x|16"));
-            Assert.Equal("{\"componentLogics\":[]}", SqlitePlugins.GetData(s, b, "uid|16|x"));
+            Assert.Equal("{\"cmd\":\"record not found\"}", s.GetData(b, "res|cycles|16"));
+            Assert.Equal("{\"cmd\":\"record not found\"}", s.GetData(b, "del|x|16"));
+            Assert.Equal("{\"componentLogics\":[]}", s.GetData(b, "uid|16|x"));
             Thread.Sleep(500);
             Assert.Equal(2, smtp.ReceivedEmailCount);
         }

@@ -20,7 +20,7 @@ public class PumpRedundancyTests
             string b = s.PaletteUid("PumpRedundancy_Base");
             // one hour each, overlapping by all but 3 seconds: the second pump comes on 3 s after the first
             s.Config(b, Config("enabled", Rule("13", "14", "3597")));
-            Assert.True(PlugBus.Until(() => PlugBus.Saved(s, "pumpsredundancy").Contains("\"bothTimer\":\"3597\"")));
+            Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "pumpsredundancy").Contains("\"bothTimer\":\"3597\"")));
             s.Send("<<GET INFO>><c uid=\"" + b + "\"/>");
             Assert.Contains("\"bothTimer\":\"3597\"", s.WaitFor("<<GET INFO>>"));
 
@@ -50,7 +50,7 @@ public class PumpRedundancyTests
             Assert.DoesNotContain("timer started", s.EdenOut.ToString());
 
             s.Config(b, Config("enabled", Rule("13", "99", "10"), Rule("19", "14", "10")));
-            Assert.True(PlugBus.Until(() => PlugBus.Saved(s, "pumpsredundancy").Contains("enabled")));
+            Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "pumpsredundancy").Contains("enabled")));
             s.EdenSays("set 13 0");
             s.EdenSays("set 13 1");
             s.EdenSays("set 19 1");
