@@ -84,9 +84,10 @@ public class EveTests
             foreach (string[] k in kinds.Select(k => k.Split(' ')))
                 Assert.Equal(k[1], byUid(k[0]).GetAttribute("NAME"));
             Assert.Equal(19 + 1, doc.SelectNodes("//Component[@PLUGINUID='EVE Plugin']").Count);
-            // the value answers went to the components: 0.5 in thousandths, 21.5 degrees
+            // the value answers went to the components: 0.5 in thousandths, 21.5 degrees, the week program's byte
             Assert.Equal("500", byUid("30").GetAttribute("value"));
             Assert.Equal("21500", byUid("40").GetAttribute("value"));
+            Assert.Equal("2", byUid("41").GetAttribute("value"));
         }
     }
 
@@ -102,6 +103,31 @@ public class EveTests
             Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"30\"", "value=\"750\""));
             s.EdenSays("set 60 21.5 C");
             Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"60\"", "info=\"21.5 C\""));
+        }
+    }
+
+    [Fact]
+    public void BusDevicesInALogicTakeBusChangesAndSendTheLogicsValues()
+    {
+        using (var s = Discovered())
+        {
+            s.Send("<<GET COMPONENTS>>");
+            var doc = new XmlDocument();
+            doc.LoadXml(s.WaitFor("<<GET COMPONENTS>>").Substring("<<GET COMPONENTS>>".Length));
+            Func<string, string, string> connector = (uid, kind) => ((XmlElement)doc.SelectSingleNode("//Component[@UID='" + uid + "']/" + kind + "/CONNECTOR")).GetAttribute("UID");
+            // the editor takes switches 12 and 13 from the palette into a logic: 12 lights a Lamp, a Comparator sets 13
+            XmlNode kitchen = doc.SelectSingleNode("//Component[@UID='12']");
+            kitchen.SelectSingleNode("CONNECTIONS").InnerXml = "<C COMPONENTSTART=\"12\" CONNECTORSTART=\"" + connector("12", "OUTPUTS") + "\" COMPONENTSTOP=\"L\" CONNECTORSTOP=\"L.I1\"/>";
+            string comparator = Comp("G", "Comparator", 2, 1).Replace("</CONNECTIONS>", "<C COMPONENTSTART=\"G\" CONNECTORSTART=\"G.O1\" COMPONENTSTOP=\"13\" CONNECTORSTOP=\"" + connector("13", "INPUTS") + "\"/></CONNECTIONS>");
+            s.Send("<<UPDATE LOGIC>>" + kitchen.OuterXml + doc.SelectSingleNode("//Component[@UID='13']").OuterXml + Comp("L", "Lamp", 1, 1)
+                + Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>G.I1") + Comp("F", "Fixed", 0, 1, "F.O1>G.I2") + comparator);
+            s.Config("G", ">");
+            s.Send("<<START LOGIC>>");
+
+            s.EdenSays("set 12 1");
+            Assert.Equal("TRUE", Attr(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"L\""), "info"));
+            s.Info("S", "<x val=\"5\"/>");
+            Assert.True(s.EdenShows("SET 13 Garden_light = 1"));
         }
     }
 

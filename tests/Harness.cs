@@ -223,8 +223,7 @@ public class LogicServer : IDisposable
     // waits until the server has made the component (e.g. the EVE component of the last bus parameter)
     public void WaitForComponent(string uid)
     {
-        // a request that meets the list while the bus adds to it gets no answer: ask again
-        Until(() => { Send("<<GET COMPONENTS>>"); string m = WaitFor(2000, "<<GET COMPONENTS>>"); return m != null && m.Contains("UID=\"" + uid + "\""); });
+        Until(() => { Send("<<GET COMPONENTS>>"); return WaitFor("<<GET COMPONENTS>>").Contains("UID=\"" + uid + "\""); });
     }
 
     // GET INFO / GET DATA of a plug-in base, without the function's prefix

@@ -72,6 +72,20 @@ public class LogicServerTests
     }
 
     [Fact]
+    public void ALogicSentAgainStillPushesConnectorChanges()
+    {
+        using (var s = new LogicServer())
+        {
+            string slider = Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>L.I1");
+            s.StartLogic(slider, Comp("L", "Lamp", 1, 1));
+            // the editor sends the logic again with the Lamp moved
+            s.StartLogic(slider, Comp("L", "Lamp", 1, 1).Replace("X=\"0\" Y=\"0\" SETUPVIEW", "X=\"40\" Y=\"90\" SETUPVIEW"));
+            s.Info("S", "<x val=\"7\"/>");
+            Assert.Equal("7", Attr(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"L\""), "info"));
+        }
+    }
+
+    [Fact]
     public void SaveListLoadAndRefuseNamesLeavingTheFolder()
     {
         using (var s = new LogicServer())

@@ -308,6 +308,8 @@ namespace ILogicPlugin
             node.AppendChild(outs);
             node.AppendChild(conns);
             specific(doc, node);
+            //il "type" scritto da specific (es. i componenti EVE) prende il posto di TYPE: UPDATE LOGIC porta i nomi in maiuscolo
+            if (node.HasAttribute("type")) node.RemoveAttribute("TYPE");
             root.AppendChild(node);
         }
 

@@ -24,6 +24,9 @@ namespace ILogicPlugin
 
         public string listName = "";
 
+        //il thread del bus aggiunge componenti mentre l'editor legge le liste
+        static readonly object sync = new object();
+
         public ComponentList()
         {
             //inizializzazione componentList
@@ -181,7 +184,7 @@ namespace ILogicPlugin
                         }
                     }
 
-                    components.Add(x);
+                    lock (sync) components.Add(x);
                 }
         }
 
@@ -282,6 +285,7 @@ namespace ILogicPlugin
             doc.AppendChild(root);
 
 
+            lock (sync)
             foreach (Component m in components)
             {
                 m.AddToXML(doc, root);
@@ -317,7 +321,8 @@ namespace ILogicPlugin
 
         public List<Component> toList()
         {
-            List<Component> objects = (from component in components select component).ToList();
+            List<Component> objects;
+            lock (sync) objects = (from component in components select component).ToList();
             return objects;
 
         }

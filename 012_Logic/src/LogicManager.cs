@@ -359,7 +359,8 @@ namespace Logic
                             comp.outputs.Clear();
                             foreach (XmlElement conns in nodoAttributi.ChildNodes)
                             {
-                                comp.addOutput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, connectorType(oldOutputs, comp.outputs.Count), conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value);
+                                //le uscite ricostruite di un componente gia' nella logica restano ascoltate dall'editor
+                                comp.addOutput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, connectorType(oldOutputs, comp.outputs.Count), conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value).Change += car_Change;
                                 if (comp.outputs.Count <= oldOutputs.Count) comp.outputs[comp.outputs.Count - 1].setValue(oldOutputs[comp.outputs.Count - 1].getValue());
                             }
                         }

@@ -64,6 +64,24 @@ namespace Logic.Components.EVE
                 Console.WriteLine("EVE is not ready for debugging: " + s);
         }
 
+        //a logic component of this bus parameter (the editor keeps its uid; a saved logic names it in PARAMETER)
+        //sends through this one's connection, and this one's output reaches it
+        public override void addedComponentFromLogic(Component c)
+        {
+            EVEBase copy = c as EVEBase;
+            if (copy == null || copy == this || copy.oEve != null || parameterID < 0 || (c.uid != uid && c.parameterComponent != this)) return;
+            copy.oEve = oEve;
+            copy.parameterID = parameterID;
+            copy.parameterComponent = this;
+            if (!isParameterOf.Contains(c)) isParameterOf.Add(c);
+            outputs[0].Change += (s, e) =>
+            {
+                copy.value = value;
+                copy.content = content;
+                copy.outputs[0].setValue(e.value);
+            };
+        }
+
         void eveReady()
         {
             oEve.QueryParametersUID();

@@ -9,20 +9,22 @@ namespace EVEPlugin
         public override Component newComponent(string componentClass, string componentUID = "", string componentName = "", string par = "")
         {
             Component c = null;
-            switch (componentClass)
+            //la classe, o l'original uid (".EVE Plugin.EVESwitch") che l'editor rimanda in maiuscolo
+            switch (componentClass.Substring(componentClass.LastIndexOf('.') + 1).ToUpper())
             {
-                case "EVESwitch": c = new EVESwitch(); break;
-                case "EVEShutter": c = new EVEShutter(); break;
-                case "EVETuner": c = new EVETuner(); break;
-                case "EVEHDScene": c = new EVEHDScene(); break;
-                case "EVEAlert": c = new EVEAlert(); break;
-                case "EVEInfo": c = new EVEInfo(); break;
-                case "EVEByte": c = new EVEByte(); break;
-                case "EVEColor": c = new EVEColor(); break;
-                case "EVESlider": c = new EVESlider(); break;
-                case "EVEThermo": c = new EVEThermo(); break;
-                case "EVEThermoChronoWeek": c = new EVEThermoChronoWeek(); break;
-                case "EVEVRScene": c = new EVEVRScene(); break;
+                case "EVESWITCH": c = new EVESwitch(); break;
+                case "EVESHUTTER": c = new EVEShutter(); break;
+                case "EVETUNER": c = new EVETuner(); break;
+                case "EVEHDSCENE": c = new EVEHDScene(); break;
+                case "EVEALERT": c = new EVEAlert(); break;
+                case "EVEINFO": c = new EVEInfo(); break;
+                case "EVEBYTE": c = new EVEByte(); break;
+                case "EVECOLOR": c = new EVEColor(); break;
+                case "EVESLIDER": c = new EVESlider(); break;
+                case "EVETHERMO": c = new EVEThermo(); break;
+                case "EVETHERMOCHRONOWEEK":
+                case "EVETHERMOCRONOWEEK": c = new EVEThermoChronoWeek(); break;
+                case "EVEVRSCENE": c = new EVEVRScene(); break;
             }
             if (c == null) return null;
 
