@@ -26,11 +26,11 @@ TYPE_NAMES = ["UnKnown", "Bool", "Char", "UChar", "Short", "UShort", "Int", "UIn
 CONSULT, SET, SET_CONTROL, RESPONSE = 0, 1, 2, 3
 AUTH_MONITOR, AUTH_COMMAND, RELATE = 1000001, 1000002, 1000003
 LIST, CONFIG, DOWNLOAD, MD5, BROADCAST = 1010001, 1010002, 1010006, 1010007, 1010022
-# the bus type of each parameter kind (syvelinEdenTcpClientEve.EveValueTypeToEdenValueType)
+# the bus type of each parameter kind, as its component reads and writes it (the week program is one byte)
 KINDS = {"ParameterHDScene": UCHAR, "ParameterVRScene": UCHAR, "ParameterAlert": UCHAR, "ParameterByte": UCHAR,
          "ParameterSwitch": UCHAR, "ParameterSwitchRelease": UCHAR, "ParameterShutter": UCHAR,
          "ParameterTuner": FLOAT, "ParameterThermo": FLOAT, "ParameterSlider": FLOAT, "ParameterColor": UINT,
-         "ParameterCamera": STRING, "ParameterInfo": STRING, "ParameterThermoChronoWeek": BLOB}
+         "ParameterCamera": STRING, "ParameterInfo": STRING, "ParameterThermoChronoWeek": UCHAR}
 PACK = {BOOL: "<?", CHAR: "<B", UCHAR: "<B", SHORT: "<h", USHORT: "<H", INT: "<i", UINT: "<I", LONG: "<i",
         ULONG: "<I", FLOAT: "<f", DOUBLE: "<d"}
 

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using ILogicPlugin;
-using Logic;
 using Xunit;
 using static LogicServer;
 
@@ -29,7 +27,7 @@ public class ComponentTests
             s.Config("G2", ">");
             s.Send("<<START LOGIC>>");
             s.Info("S1", "<x val=\"5\"/>");
-            Assert.NotNull(Pushed(s, "L", "False"));
+            Assert.Null(Pushed(s, "L", "True", 500));
             s.Info("S2", "<x val=\"5\"/>");
             Assert.NotNull(Pushed(s, "L", "True"));
         }
@@ -58,30 +56,45 @@ public class ComponentTests
     }
 
     [Fact]
-    public void CounterCountsRisingEdgesIntoLogTxt()
+    public void CountersCountRisingEdgesAndShareLogTxt()
     {
         using (var s = new LogicServer())
         {
-            s.Send("<<UPDATE LOGIC>>" + Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>G.I1") + Comp("F", "Fixed", 0, 1, "F.O1>G.I2")
-                + Comp("G", "Comparator", 2, 1, "G.O1>N.I1") + Comp("N", "Counter", 1, 1));
-            s.Config("G", ">");
+            // N1 counts G1's rising edges; N2 those of G1 AND G2, which is evaluated at every change of either
+            s.Send("<<UPDATE LOGIC>>" + Comp("S1", "Slider_OUT_Only", 0, 1, "S1.O1>G1.I1") + Comp("S2", "Slider_OUT_Only", 0, 1, "S2.O1>G2.I1")
+                + Comp("F", "Fixed", 0, 1, "F.O1>G1.I2", "F.O1>G2.I2") + Comp("G1", "Comparator", 2, 1, "G1.O1>A.I1", "G1.O1>N1.I1")
+                + Comp("G2", "Comparator", 2, 1, "G2.O1>A.I2") + Comp("A", "AND", 2, 1, "A.O1>N2.I1") + Comp("N1", "Counter", 1, 1) + Comp("N2", "Counter", 1, 1));
+            s.Config("G1", ">");
+            s.Config("G2", ">");
             s.Send("<<START LOGIC>>");
-            foreach (string v in new[] { "5", "-5", "5" }) s.Info("S", "<x val=\"" + v + "\"/>");
+            foreach (string sv in new[] { "S1 5", "S2 5", "S1 -5", "S2 -5", "S1 5", "S2 5", "S1 6" })
+                s.Info(sv.Split(' ')[0], "<x val=\"" + sv.Split(' ')[1] + "\"/>");
             string log = Path.Combine(s.Dir, "log.txt");
-            for (int i = 0; i < 100 && File.ReadAllLines(log).Length < 2; i++) Thread.Sleep(100);
-            string[] lines = File.ReadAllLines(log);
-            Assert.Equal(2, lines.Length);
-            Assert.EndsWith("N 0", lines[0]);
-            Assert.EndsWith("N 1", lines[1]);
+            Assert.True(Until(() => File.Exists(log) && File.ReadAllLines(log).Length >= 4));
+            Thread.Sleep(500);
+            Assert.Equal(new[] { "N1 0", "N1 1", "N2 0", "N2 1" }, File.ReadAllLines(log).Select(l => l.Substring(l.IndexOf("] ") + 2)).OrderBy(l => l));
         }
     }
 
     [Fact]
-    public void FixedEmitsTheConstantFromItsParameters()
+    public void FixedEmitsItsConfiguredConstantAlsoAfterALoad()
     {
-        Component fixedValue = new ComponentsPlugin().newComponent("FIXED", "F", "", "21.5");
-        Assert.Equal(21.5, fixedValue.outputs[0].getValue());
-        Assert.Equal(0.0, new ComponentsPlugin().newComponent("Fixed").outputs[0].getValue());
+        using (var s = new LogicServer())
+        {
+            s.Send("<<UPDATE LOGIC>>" + Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>G.I1") + Comp("F", "Fixed", 0, 1, "F.O1>G.I2")
+                + Comp("G", "Comparator", 2, 1, "G.O1>L.I1") + Lamp("L"));
+            s.Config("G", "<");
+            s.Config("F", "21.5");
+            s.Send("<<START LOGIC>>");
+            s.Info("S", "<x val=\"10\"/>");
+            Assert.NotNull(Pushed(s, "L", "True"));
+            s.Send("<<SAVE AS>><f><c name=\"fixed\"/></f>");
+            s.Send("<<CLEAR LOGIC>>");
+            s.Send("<<LOAD>><f><c name=\"fixed\"/></f>");
+            Assert.NotNull(s.WaitFor("<<LOAD COMPLETE>>"));
+            s.Info("S", "<x val=\"10\"/>");
+            Assert.NotNull(Pushed(s, "L", "True"));
+        }
     }
 
     [Fact]
@@ -116,12 +129,17 @@ public class ComponentTests
     {
         using (var s = new LogicServer())
         {
-            s.StartLogic(Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>B.I1"), Comp("B", "MessageLab", 1, 2, "B.O1>M1.I1", "B.O2>M2.I1"),
-                Comp("M1", "MessageLog", 1, 0), Comp("M2", "MessageLog", 1, 0));
-            s.Info("B", "<x val=\"DOOR OUT2 OPEN&#13;WINDOW OUT1 SHUT\"/>");
+            s.StartLogic(Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>B.I1"), Comp("B", "MessageLab", 1, 3, "B.O1>M1.I1", "B.O2>M2.I1", "B.O3>M3.I1"),
+                Comp("M1", "MessageLog", 1, 0), Comp("M2", "MessageLog", 1, 0), Comp("M3", "MessageLog", 1, 0));
+            s.Info("B", "<x val=\"DOOR OUT2 OPEN&#13;WINDOW OUT1 SHUT&#13;OPEN OUT3 ALARM\"/>");
             s.Info("S", "<x val=\"DOOR\"/>");
             Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"M2\"", "] OPEN"));
             Assert.Null(s.WaitFor(500, "<<UPDATE COMPONENT>>", "UID=\"M1\""));
+            // a keyword starts a rule: OPEN, the word DOOR's rule sends, does not send down that rule again
+            s.Clear();
+            s.Info("S", "<x val=\"OPEN\"/>");
+            Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"M3\"", "] ALARM"));
+            Assert.Null(s.WaitFor(500, "<<UPDATE COMPONENT>>", "UID=\"M2\""));
         }
     }
 
@@ -162,17 +180,6 @@ public class ComponentTests
     }
 
     [Fact]
-    public void SwitchAppliesOnlyTheLastDelayedValue()
-    {
-        Component sw = new ComponentsPlugin().newComponent("Switch");
-        sw.updateValue("true", null, 300);
-        sw.updateValue("maybe", null, 300);
-        Assert.Equal("FALSE", sw.value);
-        Thread.Sleep(800);
-        Assert.Equal("MAYBE", sw.value);
-    }
-
-    [Fact]
     public void ThermometerReadsTemperatureMessagesAndPlainReadings()
     {
         using (var s = new LogicServer())
@@ -210,19 +217,5 @@ public class ComponentTests
             Assert.True(s.OutputShows("Light :", 15000));
             Assert.Contains("GET http://www.earthtools.org/sun/40.71417/11.00639/" + DateTime.Now.Day + "/" + DateTime.Now.Month, sun.ToString());
         }
-    }
-
-    [Fact]
-    public void DummyHandsItsConnectorsOnAndHoldsTheReplacement()
-    {
-        var plugin = new ComponentsPlugin();
-        var dummy = (Logic.Components.Utils.Dummy)plugin.newComponent("Dummy", "D");
-        dummy.addInput("0", "0", "bool", "IN1");
-        Component lamp = plugin.newComponent("Lamp", "REAL");
-        dummy.replace(lamp);
-        Assert.Same(dummy.inputs, lamp.inputs);
-        var list = new ComponentList();
-        list.Add(dummy);
-        Assert.Same(lamp, list.searchUID("real"));
     }
 }

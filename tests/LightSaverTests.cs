@@ -10,7 +10,7 @@ public static class PlugBus
     {
         string file = Path.Combine(Path.GetTempPath(), "p9-params.txt");
         File.WriteAllText(file, "12 ParameterSwitch Light 0\n13 ParameterSwitch Pump_1 0\n14 ParameterSwitch Pump_2 0\n15 ParameterSwitch Zone_1 0\n" +
-            "16 ParameterSwitch Zone_2 0\n17 ParameterSwitch Main_pump 0\n18 ParameterSwitch Rain 0\n19 ParameterSwitch Pump_3 0\n30 ParameterSlider Dimmer 0\n");
+            "16 ParameterSwitch Zone_2 0\n17 ParameterSwitch Main_pump 0\n18 ParameterSwitch Rain 0\n19 ParameterSwitch Pump_3 0\n24 ParameterByte Fan 0\n30 ParameterSlider Dimmer 0\n");
         return "--params " + file;
     }
 

@@ -7,8 +7,8 @@ public class PumpRedundancyTests
     static string Config(string status, params string[] rules) =>
         ("{'error':0,'description':'PumpRedundancy_Plugin','pluginStatus':'" + status + "','rules':[" + string.Join(",", rules) + "]}").Replace('\'', '"');
 
-    static string Rule(string first, string second, string overlap) =>
-        "{'firstComponent':{'uid':'" + first + "','timer':'1'},'secondComponent':{'uid':'" + second + "','timer':'1'},'bothTimer':'" + overlap + "'}";
+    static string Rule(string first, string second, string overlap, string firstHours = "1") =>
+        "{'firstComponent':{'uid':'" + first + "','timer':'" + firstHours + "'},'secondComponent':{'uid':'" + second + "','timer':'1'},'bothTimer':'" + overlap + "'}";
 
     [Fact]
     public void FirstPumpOnStartsTheTimersAndDisablingTurnsEveryPumpOff()
@@ -27,6 +27,13 @@ public class PumpRedundancyTests
             s.EdenSays("set 13 1");
             Assert.True(s.EdenShows("Pump_1 timer started, component value will be set at FALSE in 1 hours"));
             Assert.True(s.EdenShows("SET 14 Pump_2 = 1"));
+
+            // a byte pump of no hours goes to 0 at once; the second pump follows a second later
+            s.Config(b, Config("enabled", Rule("13", "14", "3597"), Rule("24", "15", "-1", "0")));
+            Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "pumpsredundancy").Contains("\"uid\":\"24\"")));
+            s.EdenSays("set 24 3");
+            Assert.True(s.EdenShows("SET 24 Fan = 0"));
+            Assert.True(s.EdenShows("SET 15 Zone_1 = 1"));
 
             int mark = PlugBus.Mark(s);
             s.Send("<<UPDATE COMPONENT>><c uid=\"PumpRedundancyPluginOnOff\" value=\"false\"/>");

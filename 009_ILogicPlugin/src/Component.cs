@@ -65,6 +65,8 @@ namespace ILogicPlugin
 
         public void setValue(object newValue)
         {
+            //un ingresso collegato viene avvisato solo dei cambiamenti
+            if (Equals(value, newValue)) return;
             value = newValue;
             PropertyChangeEventArgs args = new PropertyChangeEventArgs(newValue);
             if (Change != null) Change(this, args);
@@ -121,7 +123,8 @@ namespace ILogicPlugin
 
         //timer ritardati, indicizzati per (componente, richiedente)
         static readonly Dictionary<Tuple<Component, Component>, System.Timers.Timer> timers = new Dictionary<Tuple<Component, Component>, System.Timers.Timer>();
-        StreamWriter log;
+        string logFile;
+        static readonly object logLock = new object();
 
         public virtual string execute(string info = null) { return ""; }
         public virtual int init(PlugIn p)
@@ -265,13 +268,14 @@ namespace ILogicPlugin
 
         public void startLog(string file)
         {
-            log = new StreamWriter(new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
+            logFile = file;
         }
 
+        //ogni riga viene aggiunta in fondo al file, che piu' componenti possono condividere
         public void logOnFile(string text)
         {
-            if (log != null)
-                lock (log) log.WriteLine("[" + DateTime.Now + "] " + uid + " " + text);
+            if (logFile != null)
+                lock (logLock) File.AppendAllText(logFile, "[" + DateTime.Now + "] " + uid + " " + text + Environment.NewLine);
         }
 
         public void AddToXML(XmlDocument doc, XmlNode root)

@@ -152,7 +152,7 @@ namespace PumpRedundancy_Plugin
                     long bothTimerMilSec = int.Parse(r.bothTimer) * 1000;
                     long secondTimerMilSec = int.Parse(r.secondComponent.timer) * 3600000; // give the hours in miliseconds
 
-                    c.updateValue("false", this, firstTimerMilSec);
+                    c.updateValue(c.name.ToLower() == "evebyte" ? "0" : "false", this, firstTimerMilSec);
                     EVEdebug(c.parameterName + " timer started, component value will be set at FALSE in " + r.firstComponent.timer + " hours", this);
                     MyTimer tm = new MyTimer(firstTimerMilSec - bothTimerMilSec);
                     tm.nextComponent = secondComponent;
@@ -213,7 +213,7 @@ namespace PumpRedundancy_Plugin
                     long bothTimerMilSec = int.Parse(r.bothTimer) * 1000;
                     long secondTimerMilSec = int.Parse(r.secondComponent.timer) * 3600000; // give the hours in miliseconds
 
-                    c.updateValue("false", this, secondTimerMilSec);
+                    c.updateValue(c.name.ToLower() == "evebyte" ? "0" : "false", this, secondTimerMilSec);
                     EVEdebug(c.parameterName + " timer started, component value will be set at FALSE in " + r.secondComponent.timer + " hours", this);
                     MyTimer tm = new MyTimer(secondTimerMilSec - bothTimerMilSec);
                     tm.nextComponent = firstComponent;

@@ -27,6 +27,8 @@ namespace Logic.Components
 
             public override int start()
             {
+                //la costante configurata dall'editor (o da una logica caricata) arriva in parameters dopo init
+                outputs[0].setValue(value = Convert.ToDouble(this.parameters));
                 Console.WriteLine("Fixed value started with value: " + value);
                 return 0;
             }

@@ -86,7 +86,7 @@ namespace Logic.Components
             foreach (string i in a)
             {
                 int j = i.IndexOf(s);
-                if (j < 0)
+                if (j != 0)
                     continue;
                 // The text after the keyword must start with an output name such as "OUT2",
                 // followed by the message word. Unlike updateValue, every matching rule sends.
