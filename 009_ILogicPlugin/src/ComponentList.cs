@@ -285,8 +285,7 @@ namespace ILogicPlugin
             doc.AppendChild(root);
 
 
-            lock (sync)
-            foreach (Component m in components)
+            foreach (Component m in toList())
             {
                 m.AddToXML(doc, root);
 
