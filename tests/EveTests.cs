@@ -115,11 +115,13 @@ public class EveTests
             var doc = new XmlDocument();
             doc.LoadXml(s.WaitFor("<<GET COMPONENTS>>").Substring("<<GET COMPONENTS>>".Length));
             Func<string, string, string> connector = (uid, kind) => ((XmlElement)doc.SelectSingleNode("//Component[@UID='" + uid + "']/" + kind + "/CONNECTOR")).GetAttribute("UID");
-            // the editor takes switches 12 and 13 from the palette into a logic: 12 lights a Lamp, a Comparator sets 13
+            // the editor takes switches 12 and 13 and the fan's byte 24 (at 3) from the palette into a logic:
+            // 12 lights a Lamp, a Comparator sets 13 and triggers 24, which re-sends its own value
             XmlNode kitchen = doc.SelectSingleNode("//Component[@UID='12']");
             kitchen.SelectSingleNode("CONNECTIONS").InnerXml = "<C COMPONENTSTART=\"12\" CONNECTORSTART=\"" + connector("12", "OUTPUTS") + "\" COMPONENTSTOP=\"L\" CONNECTORSTOP=\"L.I1\"/>";
-            string comparator = Comp("G", "Comparator", 2, 1).Replace("</CONNECTIONS>", "<C COMPONENTSTART=\"G\" CONNECTORSTART=\"G.O1\" COMPONENTSTOP=\"13\" CONNECTORSTOP=\"" + connector("13", "INPUTS") + "\"/></CONNECTIONS>");
-            s.Send("<<UPDATE LOGIC>>" + kitchen.OuterXml + doc.SelectSingleNode("//Component[@UID='13']").OuterXml + Comp("L", "Lamp", 1, 1)
+            string comparator = Comp("G", "Comparator", 2, 1).Replace("</CONNECTIONS>", "<C COMPONENTSTART=\"G\" CONNECTORSTART=\"G.O1\" COMPONENTSTOP=\"13\" CONNECTORSTOP=\"" + connector("13", "INPUTS") + "\"/>"
+                + "<C COMPONENTSTART=\"G\" CONNECTORSTART=\"G.O1\" COMPONENTSTOP=\"24\" CONNECTORSTOP=\"" + connector("24", "INPUTS") + "\"/></CONNECTIONS>");
+            s.Send("<<UPDATE LOGIC>>" + kitchen.OuterXml + doc.SelectSingleNode("//Component[@UID='13']").OuterXml + doc.SelectSingleNode("//Component[@UID='24']").OuterXml + Comp("L", "Lamp", 1, 1)
                 + Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>G.I1") + Comp("F", "Fixed", 0, 1, "F.O1>G.I2") + comparator);
             s.Config("G", ">");
             s.Send("<<START LOGIC>>");
@@ -128,6 +130,7 @@ public class EveTests
             Assert.Equal("TRUE", Attr(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"L\""), "info"));
             s.Info("S", "<x val=\"5\"/>");
             Assert.True(s.EdenShows("SET 13 Garden_light = 1"));
+            Assert.True(s.EdenShows("scope=1 type=String id=24 value='3'"));
         }
     }
 

@@ -65,7 +65,7 @@ namespace Logic.Components.EVE
         }
 
         //a logic component of this bus parameter (the editor keeps its uid; a saved logic names it in PARAMETER)
-        //sends through this one's connection, and this one's output reaches it
+        //sends through this one's connection, and takes this one's value and output, now and at each change
         public override void addedComponentFromLogic(Component c)
         {
             EVEBase copy = c as EVEBase;
@@ -74,12 +74,14 @@ namespace Logic.Components.EVE
             copy.parameterID = parameterID;
             copy.parameterComponent = this;
             if (!isParameterOf.Contains(c)) isParameterOf.Add(c);
-            outputs[0].Change += (s, e) =>
+            Action take = () =>
             {
                 copy.value = value;
                 copy.content = content;
-                copy.outputs[0].setValue(e.value);
+                copy.outputs[0].setValue(outputs[0].getValue());
             };
+            take();
+            outputs[0].Change += (s, e) => take();
         }
 
         void eveReady()
