@@ -24,6 +24,15 @@ public class EveTests
         return s;
     }
 
+    // the components that GET COMPONENTS lists
+    static XmlDocument Palette(LogicServer s)
+    {
+        s.Send("<<GET COMPONENTS>>");
+        var doc = new XmlDocument();
+        doc.LoadXml(s.WaitFor("<<GET COMPONENTS>>").Substring("<<GET COMPONENTS>>".Length));
+        return doc;
+    }
+
     static int Count(string text, string part)
     {
         return text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
@@ -75,9 +84,7 @@ public class EveTests
     {
         using (var s = Discovered())
         {
-            s.Send("<<GET COMPONENTS>>");
-            var doc = new XmlDocument();
-            doc.LoadXml(s.WaitFor("<<GET COMPONENTS>>").Substring("<<GET COMPONENTS>>".Length));
+            XmlDocument doc = Palette(s);
             Func<string, XmlElement> byUid = uid => (XmlElement)doc.SelectSingleNode("//Component[@UID='" + uid + "']");
             string[] kinds = { "12 EVESwitch", "20 EVEShutter", "21 EVETuner", "22 EVEHDScene", "23 EVEAlert", "24 EVEByte", "25 EVEColor",
                 "30 EVESlider", "40 EVEThermo", "41 EVEThermoCronoWeek", "50 EVEVRScene", "60 EVEInfo" };
@@ -111,9 +118,7 @@ public class EveTests
     {
         using (var s = Discovered())
         {
-            s.Send("<<GET COMPONENTS>>");
-            var doc = new XmlDocument();
-            doc.LoadXml(s.WaitFor("<<GET COMPONENTS>>").Substring("<<GET COMPONENTS>>".Length));
+            XmlDocument doc = Palette(s);
             Func<string, string, string> connector = (uid, kind) => ((XmlElement)doc.SelectSingleNode("//Component[@UID='" + uid + "']/" + kind + "/CONNECTOR")).GetAttribute("UID");
             // the editor takes switches 12 and 13 and the fan's byte 24 (at 3) from the palette into a logic:
             // 12 lights a Lamp, a Comparator sets 13 and triggers 24, which re-sends its own value
