@@ -57,10 +57,10 @@ public class EveTests
         {
             Assert.True(s.EdenShows("AUTH REFUSED id=1000001"));
             Thread.Sleep(2500);
-            Assert.True(Count(s.EdenOut.ToString(), "AUTH REFUSED id=1000001") >= 2);
+            Assert.True(Count(s.EdenText, "AUTH REFUSED id=1000001") >= 2);
             s.Send("<<GET PLUGINS>>");
             Assert.NotNull(s.WaitFor("<<GET PLUGINS>>", "EVE Plugin"));
-            Assert.DoesNotContain("AUTH OK", s.EdenOut.ToString());
+            Assert.DoesNotContain("AUTH OK", s.EdenText);
         }
     }
 

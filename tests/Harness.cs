@@ -102,11 +102,14 @@ public class LogicServer : IDisposable
     public bool EdenShows(string text, int timeoutMs = 20000)
     {
         DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
-        while (!EdenOut.ToString().Contains(text)) { if (DateTime.Now > end) return false; Thread.Sleep(50); }
+        while (!EdenText.Contains(text)) { if (DateTime.Now > end) return false; Thread.Sleep(50); }
         return true;
     }
 
     public string Output { get { lock (output) return output.ToString(); } }
+
+    // what the bus stand-in has printed so far (its reader threads keep appending)
+    public string EdenText { get { lock (EdenOut) return EdenOut.ToString(); } }
 
     void ReadFrames()
     {

@@ -30,7 +30,7 @@ public class IftttTests
 
     public static int Count(LogicServer s, string text)
     {
-        lock (s.EdenOut) return Regex.Matches(s.EdenOut.ToString(), Regex.Escape(text)).Count;
+        return Regex.Matches(s.EdenText, Regex.Escape(text)).Count;
     }
 
     // a bus change typed into the stand-in, awaited until the editor is told of it and the plug-ins had their turn

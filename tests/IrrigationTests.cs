@@ -68,7 +68,7 @@ public class IrrigationTests
             foreach (string p in new[] { "15|start|abc", "15|start|-1", "15|flush|" })
                 Assert.Contains("\"status\":\"invalid minutes\"", s.GetData(b, p));
             Assert.Equal("{\"running\":[]}", s.GetData(b, "x|running"));
-            Assert.DoesNotContain("SET 15", s.EdenOut.ToString());
+            Assert.DoesNotContain("SET 15", s.EdenText);
         }
     }
 }

@@ -87,7 +87,7 @@ public class LightSaverTests
             s.EdenSays("set 12 1");
             Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"12\"", "state=\"TRUE\""));
             Thread.Sleep(1000);
-            Assert.DoesNotContain("Timer Started", s.EdenOut.ToString());
+            Assert.DoesNotContain("Timer Started", s.EdenText);
 
             // zero minutes: the switch is sent off on the bus at once
             s.Config(b, Config("enabled", Item("99", 0, 1), Item("12", 0, 0)));

@@ -54,7 +54,7 @@ public class PumpRedundancyTests
             s.EdenSays("set 13 1");
             Assert.NotNull(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"13\"", "state=\"TRUE\""));
             Thread.Sleep(1000);
-            Assert.DoesNotContain("timer started", s.EdenOut.ToString());
+            Assert.DoesNotContain("timer started", s.EdenText);
 
             s.Config(b, Config("enabled", Rule("13", "99", "10"), Rule("19", "14", "10")));
             Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "pumpsredundancy").Contains("enabled")));
@@ -63,7 +63,7 @@ public class PumpRedundancyTests
             s.EdenSays("set 19 1");
             // bus changes reach the plug-ins in order: once Pump_3's rule has run, Pump_1's has been skipped
             Assert.True(s.EdenShows("Pump_3 timer started"));
-            Assert.DoesNotContain("Pump_1 timer started", s.EdenOut.ToString());
+            Assert.DoesNotContain("Pump_1 timer started", s.EdenText);
         }
     }
 }
