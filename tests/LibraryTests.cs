@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Net;
@@ -55,6 +56,29 @@ public class LibraryTests
         }
         client.Stop();
         listener.Stop();
+    }
+
+    // The editor server keeps each connection to itself: a request from an earlier editor leaves the newest one
+    // connected, and one that leaves takes the newest one's answers with it no more.
+    [Fact]
+    public void TcpServerAnswersTheNewestEditorWhileOthersComeAndGo()
+    {
+        using (var s = new LogicServer())
+        using (var b = new TcpClient("127.0.0.1", 10000))
+        using (var c = new TcpClient("127.0.0.1", 10000))
+        {
+            Thread.Sleep(300);
+            s.Send("<<GET PLUGINS>>");
+            b.Close();
+            Thread.Sleep(300);
+            byte[] body = System.Text.Encoding.UTF8.GetBytes("<<GET PLUGINS>>\n");
+            c.GetStream().Write(BitConverter.GetBytes(body.Length), 0, 4);
+            c.GetStream().Write(body, 0, body.Length);
+            var reader = new BinaryReader(c.GetStream());
+            c.GetStream().ReadTimeout = 10000;
+            for (int answers = 0; answers < 2;)
+                if (System.Text.Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32())).StartsWith("<<GET PLUGINS>>")) answers++;
+        }
     }
 
     [Fact]

@@ -11,12 +11,12 @@ namespace ILogicPlugin
 {
     class ClientContext
     {
-        public static TcpClient Client;
-        public static Stream Stream;
-        public static byte[] BufferRead = new byte[4];
-        public static MemoryStream MessageRead = new MemoryStream();
-        public static byte[] BufferWrite = new byte[4];
-        public static MemoryStream MessageWrite = new MemoryStream();
+        public TcpClient Client;
+        public Stream Stream;
+        public byte[] BufferRead = new byte[4];
+        public MemoryStream MessageRead = new MemoryStream();
+        public byte[] BufferWrite = new byte[4];
+        public MemoryStream MessageWrite = new MemoryStream();
     }
 
     public class TcpServer
@@ -69,11 +69,12 @@ namespace ILogicPlugin
 
                         if (messages.Count > 0)
                         {
-                            String m = messages[0];
+                            String m;
+                            lock (messages) m = messages[0];
 
                             Console.WriteLine(m);
 
-                            messages.Remove(m);
+                            lock (messages) messages.Remove(m);
                             if (MessageReceived != null) MessageReceived(m);
                         }
 
@@ -104,17 +105,22 @@ namespace ILogicPlugin
                 while (running)
                 {
 
+                    ClientContext ClientContext = ctx;
                     if (messageOutList.Count > 0)
                     {
-                        if (ClientContext.Client!=null)
+                        if (ClientContext!=null)
                             if (ClientContext.Client.Connected) {
 
                                 try
                                 {
 
-                                    string message = messageOutList[0];
+                                    string message;
 
-                                    messageOutList.RemoveAt(0);
+                                    lock (messageOutList)
+                                    {
+                                        message = messageOutList[0];
+                                        messageOutList.RemoveAt(0);
+                                    }
 
                                     byte[] messageBuffer = Encoding.UTF8.GetBytes(message);
                                     ClientContext.MessageWrite.SetLength(0);
@@ -157,7 +163,7 @@ namespace ILogicPlugin
             message = message.Substring(0, message.Length - 1);
 
             Console.WriteLine(message);
-            messages.Add(message);
+            lock (messages) messages.Add(message);
 
         }
 
@@ -165,7 +171,7 @@ namespace ILogicPlugin
         {
             if (ctx != null)
             {
-                messageOutList.Add(s);
+                lock (messageOutList) messageOutList.Add(s);
 
             }
         }
@@ -183,8 +189,9 @@ namespace ILogicPlugin
 
                 if (bytesRead == 0)
                 {
+                    if (ctx == ClientContext)
+                        ctx = null;
                     ClientContext = null;
-                    ctx = null;
                     Console.WriteLine("Disconnected");
                     running = false;
                     return;
@@ -237,9 +244,9 @@ namespace ILogicPlugin
             {
                 //remote connected
                 ClientContext newClientContext = new ClientContext();
-                ClientContext.Client = listener.EndAcceptTcpClient(ar);
-                ClientContext.Stream = ClientContext.Client.GetStream();
-                ClientContext.Stream.BeginRead(ClientContext.BufferRead, 0, ClientContext.BufferRead.Length, OnClientRead, newClientContext);
+                newClientContext.Client = listener.EndAcceptTcpClient(ar);
+                newClientContext.Stream = newClientContext.Client.GetStream();
+                newClientContext.Stream.BeginRead(newClientContext.BufferRead, 0, newClientContext.BufferRead.Length, OnClientRead, newClientContext);
                 ctx = newClientContext;
             }
             finally
