@@ -37,25 +37,39 @@ public class LibraryTests
         public void Say(string s) { Send(s); }
     }
 
+    // A line queued before the connection goes once it is made; when the host closes, the client closes its socket;
+    // a line queued for a host that refuses the connection stays unsent.
     [Fact]
     public void BasicTcpClientReadsAndSendsLines()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
         var client = new LineClient();
-        client.Start("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port);
+        client.Say("early");
+        client.Start("127.0.0.1", port);
         using (TcpClient peer = listener.AcceptTcpClient())
         {
             var writer = new StreamWriter(peer.GetStream()) { AutoFlush = true };
+            var reader = new StreamReader(peer.GetStream());
             writer.WriteLine("hello");
             client.Say("world");
-            Assert.Equal("world", new StreamReader(peer.GetStream()).ReadLine());
+            Assert.Equal("early", reader.ReadLine());
+            Assert.Equal("world", reader.ReadLine());
             for (int i = 0; i < 50 && client.lines.Count == 0; i++) Thread.Sleep(100);
             Assert.True(client.ready);
             Assert.Equal(new[] { "hello" }, client.lines);
+            peer.Client.Shutdown(SocketShutdown.Send);
+            peer.GetStream().ReadTimeout = 5000;
+            Assert.Null(reader.ReadLine());
         }
         client.Stop();
         listener.Stop();
+        var refused = new LineClient();
+        refused.Say("lost");
+        refused.Start("127.0.0.1", port);
+        Thread.Sleep(500);
+        refused.Stop();
     }
 
     // The editor server keeps each connection to itself: a request from an earlier editor leaves the newest one

@@ -118,6 +118,10 @@ namespace ILogicPlugin
                 Console.WriteLine(e.Message);
 
             }
+            finally
+            {
+                tcpClient.Close();
+            }
         }
 
         public void tcpClientSend()
@@ -125,11 +129,20 @@ namespace ILogicPlugin
 
            while(!stopThreads)
             {
-                if (sendingQueue.Count > 0)
+                if (sendingQueue.Count > 0 && clientStreamWriter != null)
                 {
-                    Console.WriteLine("Sending -> " + sendingQueue[0]);
-                    clientStreamWriter.WriteLine(sendingQueue[0]);
-                    sendingQueue.RemoveAt(0);
+                    string msg;
+                    lock (sendingQueue) msg = sendingQueue[0];
+                    Console.WriteLine("Sending -> " + msg);
+                    try
+                    {
+                        clientStreamWriter.WriteLine(msg);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e.Message);
+                    }
+                    lock (sendingQueue) sendingQueue.RemoveAt(0);
                 }
 
                 Thread.Sleep(150);
@@ -168,7 +181,7 @@ namespace ILogicPlugin
         protected virtual void Send(string msg)
         {
             if (msg != null)
-                sendingQueue.Add(msg);
+                lock (sendingQueue) sendingQueue.Add(msg);
         }
     }
 }
