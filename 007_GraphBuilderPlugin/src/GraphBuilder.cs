@@ -108,8 +108,8 @@ namespace GraphBuilder_Plugin
                 bool lQueryResult;
                 String lLastValue = this.getLastValue(c.uid, c.name);
 
-                // don't save the value if is the same that last
-                if (lLastValue.ToLower() == c.value.ToString().ToLower()) 
+                // don't save the value if is the same that last, or if the last can't be read
+                if (lLastValue == null || lLastValue.ToLower() == c.value.ToString().ToLower()) 
                 {
                     return;
                 }
@@ -420,7 +420,7 @@ namespace GraphBuilder_Plugin
                     else
                         lBuilder.Append(",");
 
-                    lBuilder.Append("{\"uid\":\"" + reader["uid"] + "\",\"name\":\"" + reader["name"] + "\",\"parameterName\":\"" + reader["parameterName"] + "\",\"value\":\"" + reader["value"] + "\",\"change_time\":\"" + reader["change_time"] + "\"}");
+                    lBuilder.Append("{\"uid\":" + JsonConvert.ToString(reader["uid"].ToString()) + ",\"name\":" + JsonConvert.ToString(reader["name"].ToString()) + ",\"parameterName\":" + JsonConvert.ToString(reader["parameterName"].ToString()) + ",\"value\":" + JsonConvert.ToString(reader["value"].ToString()) + ",\"change_time\":" + JsonConvert.ToString(reader["change_time"].ToString()) + "}");
                 }
                 reader.Close();
 

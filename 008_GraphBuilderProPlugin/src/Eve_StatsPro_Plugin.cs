@@ -79,6 +79,9 @@ namespace GraphBuilderPro_Plugin {
 				String dateFormat = "yyyy'-'MM'-'dd HH':'mm':'ss";
 				DateTime today = DateTime.Now;
 				string lastComponentValue = getLastValue(c.uid, c.name);		
+				if (lastComponentValue == null) {
+					return;
+				}
 
 				//if we have a ComponentThreshold for this component we can eventually skip the update
 				foreach (ComponentThreshold componentThreshold in pluginConfig.componentThresholds) {
@@ -327,7 +330,7 @@ namespace GraphBuilderPro_Plugin {
 					while (r.Read()) {
 						if (first) first = false;
 						else sb.Append(",");
-						sb.Append("{\"uid\":\"" + r["uid"] + "\",\"name\":\"" + r["name"] + "\",\"parameterName\":\"" + r["parameterName"] + "\",\"value\":\"" + r["value"] + "\",\"change_time\":\"" + r["change_time"] + "\"}");				
+						sb.Append("{\"uid\":" + Newtonsoft.Json.JsonConvert.ToString(r["uid"].ToString()) + ",\"name\":" + Newtonsoft.Json.JsonConvert.ToString(r["name"].ToString()) + ",\"parameterName\":" + Newtonsoft.Json.JsonConvert.ToString(r["parameterName"].ToString()) + ",\"value\":" + Newtonsoft.Json.JsonConvert.ToString(r["value"].ToString()) + ",\"change_time\":" + Newtonsoft.Json.JsonConvert.ToString(r["change_time"].ToString()) + "}");				
 					}
 					r.Close();
 					sb.Append("]}");
