@@ -122,5 +122,8 @@ public class LibraryTests
         list.Add(log);
         list.Clear(new[] { "LAMP1" });
         Assert.Equal(new[] { lamp }, list.toList());
+        events.Clear();
+        list.Clear();
+        Assert.Equal(new[] { "removed lamp1" }, events);
     }
 }

@@ -203,7 +203,9 @@ namespace ILogicPlugin
                 }
             }
 
-            components.Clear();
+            //uno alla volta, perché ogni rimozione arrivi a ComponentRemoved
+            for (int i = components.Count - 1; i > -1; i--)
+                components.RemoveAt(i);
 
 
         }
