@@ -26,6 +26,8 @@ public class LibraryTests
         Assert.Equal(255, ((ColorRGB)Color.Red).R);
         ColorRGB gray = ColorUtils.HSL2RGB(0.7, 0.0, 0.5);
         Assert.Equal(gray.R, gray.B);
+        ColorRGB red = ColorUtils.HSL2RGB(1.0, 1.0, 0.5);
+        Assert.Equal(new byte[] { 255, 0, 0 }, new[] { red.R, red.G, red.B });
     }
 
     class LineClient : BasicTcpClient

@@ -74,6 +74,7 @@ namespace ILogicPlugin
                 switch (sextant)
                 {
                     case 0:
+                    case 6:
                         r = v;
                         g = mid1;
                         b = m;
