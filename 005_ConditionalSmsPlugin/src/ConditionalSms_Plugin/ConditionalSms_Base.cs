@@ -154,7 +154,7 @@ namespace ConditionalSms_Plugin
                     switch (comparisonOperator)
                     {
                         case "=":
-                            if (c.name.ToLower() == "eveswitch")
+                            if (c.name.ToLower() == "eveswitch" || componentLogic.category.ToLower() == "eveswitch")
                             {
                                 // continue moves on to the next rule, not the next update.
                                 if (c.value.ToString().ToLower() != value) continue;
@@ -164,14 +164,14 @@ namespace ConditionalSms_Plugin
                                 // Everything except digits, minus and dot is stripped from the
                                 // value first, so "21.5 °C" is read as 21.5 with a dot as the
                                 // decimal separator.
-                                if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) != float.Parse(value)) continue;
+                                if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) != float.Parse(value, System.Globalization.CultureInfo.InvariantCulture)) continue;
                             }
                             break;
                         case ">":
-                            if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) <= float.Parse(value)) continue;
+                            if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) <= float.Parse(value, System.Globalization.CultureInfo.InvariantCulture)) continue;
                             break;
                         case "<":
-                            if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) >= float.Parse(value)) continue;
+                            if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) >= float.Parse(value, System.Globalization.CultureInfo.InvariantCulture)) continue;
                             break;
                     }
 
@@ -300,14 +300,14 @@ namespace ConditionalSms_Plugin
                 {                   
                     MikrotikNS.MikrotikSms sms = new MikrotikNS.MikrotikSms();
                     sms.m_strAddress = pluginConfig.smsAccountSettings.serverAddress;
-                    // port and iChannel must both hold integer text, because int.Parse throws on
-                    // null or non-numeric input.
+                    // port must hold integer text, because int.Parse throws on null or non-numeric
+                    // input. Without an iChannel the channel stays 0.
                     sms.m_iAddressPort = int.Parse(pluginConfig.smsAccountSettings.port);
                     sms.m_strUser = pluginConfig.smsAccountSettings.username;
                     sms.m_strPassword = pluginConfig.smsAccountSettings.password;
                     sms.m_strPppInterface = pluginConfig.smsAccountSettings.pppInterface;
                     sms.m_strPortName = pluginConfig.smsAccountSettings.portName;
-                    sms.m_iChannel = int.Parse(pluginConfig.smsAccountSettings.iChannel);
+                    if (!String.IsNullOrEmpty(pluginConfig.smsAccountSettings.iChannel)) sms.m_iChannel = int.Parse(pluginConfig.smsAccountSettings.iChannel);
                     //create and add a new sms message to the buffer
                     foreach (string number in numbers)
                     {
@@ -369,9 +369,9 @@ namespace ConditionalSms_Plugin
         public override String updateInfo(string json)
         {
             EVEdebug("Save new configuration", this);
-            // Every \" becomes a plain quote before parsing, and this unescaped text is what gets
-            // saved.
-            json = json.Replace("\\\"", "\"");
+            // A config sent with its quotes escaped ({\"error\":...}) has every \" turned into a
+            // plain quote before parsing, and this unescaped text is what gets saved.
+            if (json.StartsWith("{\\\"")) json = json.Replace("\\\"", "\"");
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
             // Keeps the on/off switch component in line with the saved status. A change is sent
             // only when the switch differs. Any status other than "disabled" counts as enabled
