@@ -197,7 +197,7 @@ namespace ConditionalSms_Plugin
 
                             myTimer.Elapsed += new ElapsedEventHandler(timerEnded);
                             myTimer.Start();
-                            runningTimers.Add(myTimer);
+                            lock (runningTimers) runningTimers.Add(myTimer);
 
                             EVEdebug(c.parameterName + " " + componentLogic.value + ", timer started: " + componentLogic.minutes, this);
                         }
@@ -222,6 +222,7 @@ namespace ConditionalSms_Plugin
         private bool checkTimer(Component comp, ComponentLogic componentLogic)
         {
             bool result = false;
+            lock (runningTimers)
             for (int i = 0; i < runningTimers.Count; i++)
             {
                 if (runningTimers[i].component.uid == comp.uid && runningTimers[i].condition == componentLogic.value)
@@ -276,7 +277,7 @@ namespace ConditionalSms_Plugin
             EVEdebug(ti.component.parameterName + " " + ti.condition + ", timer ended", this);
             ti.Enabled = false;
             ti.Dispose();
-            runningTimers.RemoveAt(runningTimers.IndexOf(ti));
+            lock (runningTimers) runningTimers.RemoveAt(runningTimers.IndexOf(ti));
         }
 
         /// <summary>
