@@ -87,4 +87,47 @@ public class MikrotikTests
         Assert.False(t.WaitContinue(10000));
         Assert.True((DateTime.Now - started).TotalSeconds < 5);
     }
+
+    static string[] Sentence(Stream s)
+    {
+        var words = new List<string>();
+        for (int n; (n = s.ReadByte()) > 0;)
+        {
+            var b = new byte[n];
+            for (int r = 0; r < n;) r += s.Read(b, r, n - r);
+            words.Add(Encoding.UTF8.GetString(b));
+        }
+        return words.ToArray();
+    }
+
+    // The SMS gateway's thread: a connection lost while logging in is opened again, and the queue goes out on it.
+    [Fact]
+    public void SmsGateway_OpensAgainWhenTheLoginFails()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var sms = new MikrotikSms { m_strAddress = "127.0.0.1", m_iAddressPort = ((IPEndPoint)listener.LocalEndpoint).Port, m_strUser = "u", m_strPassword = "p", m_strPortName = "usb1" };
+        sms.AddMessage(new MikrotikSms.sms("+391111", "hello"));
+        sms.Init();
+        try
+        {
+            listener.AcceptTcpClient().Close();
+            var second = listener.AcceptTcpClientAsync();
+            Assert.True(second.Wait(8000));
+            using (var peer = second.Result)
+            {
+                var s = peer.GetStream();
+                var done = Word("!done").Concat(new byte[] { 0 }).ToArray();
+                Assert.Equal(new[] { "/login", "=name=u", "=password=p" }, Sentence(s));
+                s.Write(done, 0, done.Length);
+                Assert.Equal(new[] { "/tool/sms/send", "=port=usb1", "=channel=0", "=phone-number=+391111", "=message=hello" }, Sentence(s));
+                s.Write(done, 0, done.Length);
+            }
+        }
+        finally
+        {
+            sms.Term();
+            listener.Stop();
+        }
+    }
 }

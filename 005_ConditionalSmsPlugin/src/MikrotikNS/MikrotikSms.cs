@@ -409,7 +409,7 @@ namespace MikrotikNS
                     }
                     Console.WriteLine(this.ToString() + " Authenticated");
                 } 
-                catch (Exception e) { Console.WriteLine(e); }
+                catch (Exception e) { Console.WriteLine(e); if (oThread.WaitContinue(1000) == false) return; continue; }
                 break;
             } 
             while(true);
