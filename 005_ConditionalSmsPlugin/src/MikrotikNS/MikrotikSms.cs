@@ -415,6 +415,7 @@ namespace MikrotikNS
             while(true);
 
             int iSendCounter = 0;
+            DateTime oCounterDay = DateTime.Now.Date;
 
             do {
                 try
@@ -457,7 +458,7 @@ namespace MikrotikNS
                 catch (Exception e) { Console.WriteLine(e); }
 
                 DateTime oCurrTime = DateTime.Now;
-                if (oCurrTime.Hour == 0  && oCurrTime.Minute == 0) {iSendCounter = 0;}
+                if (oCurrTime.Date != oCounterDay) {iSendCounter = 0; oCounterDay = oCurrTime.Date;}
             }
             while (oThread.WaitContinue(10*1000) == true);
 
