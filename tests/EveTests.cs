@@ -286,6 +286,19 @@ public class EveTests
     }
 
     [Fact]
+    public void ComponentsWithABoolInputPublishItsTextWhenExecuted()
+    {
+        var plugin = new EVEPlugin.EVEPlugin();
+        plugin.Init();
+        foreach (string cls in new[] { "EVEHDScene", "EVEThermo", "EVEThermoCronoWeek", "EVEInfo", "EVEByte", "EVEVRScene", "EVEAlert" })
+        {
+            var c = plugin.newComponent(cls, "x");
+            c.execute();
+            Assert.Equal("False", c.outputs[0].getValue());
+        }
+    }
+
+    [Fact]
     public void SliderAndTunerIgnoreMovesWithinFortyEitherWay()
     {
         var plugin = new EVEPlugin.EVEPlugin();

@@ -354,7 +354,7 @@ namespace Logic.Components.EVE
 
         public override string execute(string info = null)
         {
-            value = (string)inputs[0].getValue();
+            value = inputs[0].getValue().ToString();
             outputs[0].setValue(value);
             return "";
         }

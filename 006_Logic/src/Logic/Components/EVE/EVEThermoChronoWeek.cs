@@ -17,8 +17,8 @@ namespace Logic.Components.EVE
         public override string execute(string info = null)
         {
 
-            // The cast throws InvalidCastException if IN1 holds anything but a string.
-            value = (string)inputs[0].getValue();
+            // IN1 holds a bool: value takes its text.
+            value = inputs[0].getValue().ToString();
             outputs[0].setValue(value);
 
             return "";

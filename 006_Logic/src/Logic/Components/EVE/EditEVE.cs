@@ -32,7 +32,7 @@ namespace Logic.Components.EVE
   {
     public override string execute(string info = null)
     {
-		value = (string)this.inputs[0].getValue();
+		value = this.inputs[0].getValue().ToString();
         outputs[0].setValue(value);
       
 			return "";
