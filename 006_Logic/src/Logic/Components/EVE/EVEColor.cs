@@ -51,9 +51,9 @@ namespace Logic.Components.EVE
             try
             {
 
-                doc.LoadXml(string.Format(info));
+                doc.LoadXml(info);
 
-                foreach (System.Xml.XmlElement el in doc.ChildNodes)
+                foreach (System.Xml.XmlElement el in doc.SelectNodes("*"))
                 {
                     string strval = el.GetAttribute("val");
 

@@ -61,9 +61,9 @@ namespace Logic.Components.EVE
             xmlLogic.XmlResolver = null;
             try
             {
-                xmlLogic.LoadXml(String.Format(info));
+                xmlLogic.LoadXml(info);
 
-                foreach (XmlElement xnn in xmlLogic.ChildNodes)
+                foreach (XmlElement xnn in xmlLogic.SelectNodes("*"))
                 {
                     String val = xnn.GetAttribute("val");
                     updateValue(val);

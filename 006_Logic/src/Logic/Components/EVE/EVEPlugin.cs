@@ -157,8 +157,8 @@ namespace Logic.Components.EVE
             XmlDocument xmlLogic = new XmlDocument();
             try
             {
-                xmlLogic.LoadXml(String.Format(info));
-                foreach (XmlElement comp1 in xmlLogic.ChildNodes)
+                xmlLogic.LoadXml(info);
+                foreach (XmlElement comp1 in xmlLogic.SelectNodes("*"))
                 {
                     string compName = comp1.GetAttribute("val");
                     updateValue(compName);
