@@ -280,6 +280,11 @@ public class EveTests
             Assert.Equal(c.Item2, Received(f).GetAsObject());
         }
 
+        // a value of a related type goes in converted
+        f.SetAsFloat(0f);
+        Assert.Equal(0, f.SetValueWithCast(2.5));
+        Assert.Equal(2.5f, Received(f).GetAsObject());
+
         byte[] bad = f.GetBufferPtr().Take(9).ToArray();
         bad[8] ^= 1;
         Assert.Equal(2, new syvelinEdenFrame().SetFromHeader(bad));

@@ -242,37 +242,37 @@ namespace eve {
                     SetAsString(val.ToString());
                     break;
                 case (byte)syvelinEValue.Bool:
-                    SetAsBool((bool)val);
+                    SetAsBool(Convert.ToBoolean(val));
                     break;
                 case (byte)syvelinEValue.Char:
-                    SetAsChar((char)val);
+                    SetAsChar(Convert.ToChar(val));
                     break;
                 case (byte)syvelinEValue.Double:
-                    SetAsDouble((double)val);
+                    SetAsDouble(Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture));
                     break;
                 case (byte)syvelinEValue.Float:
-                    SetAsFloat((float)val);
+                    SetAsFloat(Convert.ToSingle(val, System.Globalization.CultureInfo.InvariantCulture));
                     break;
                 case (byte)syvelinEValue.Int:
-                    SetAsInt((int)val);
+                    SetAsInt(Convert.ToInt32(val));
                     break;
                 case (byte)syvelinEValue.Long:
-                    SetAsLong((long)val);
+                    SetAsLong(Convert.ToInt64(val));
                     break;
                 case (byte)syvelinEValue.Short:
-                    SetAsShort((short)val);
+                    SetAsShort(Convert.ToInt16(val));
                     break;
                 case (byte)syvelinEValue.UChar:
-                    SetAsUChar((byte)val);
+                    SetAsUChar(Convert.ToByte(val));
                     break;
                 case (byte)syvelinEValue.UInt:
-                    SetAsUInt((uint)val);
+                    SetAsUInt(Convert.ToUInt32(val));
                     break;
                 case (byte)syvelinEValue.ULong:
-                    SetAsULong((ulong)val);
+                    SetAsULong(Convert.ToUInt64(val));
                     break;
                 case (byte)syvelinEValue.UShort:
-                    SetAsUShort((ushort)val);
+                    SetAsUShort(Convert.ToUInt16(val));
                     break;
                 case (byte)syvelinEValue.BLOB:
                     if (val is byte[])
