@@ -909,6 +909,10 @@ namespace eve
                 {
                     if (m_networkIsChangedCallBack == null)
                     {
+                        // A loopback connection (eg: 127.0.0.1) is in no list of the host's addresses.
+                        if (IPAddress.IsLoopback((m_pSocket.Client.LocalEndPoint as IPEndPoint).Address))
+                            return true;
+
                         // To be sure that the network if connected, verify that the IP is not change.
                         int iSame = 0;
                         IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
