@@ -228,6 +228,11 @@ public class EveTests
             Assert.Equal(1, d.GetError());
             Assert.Equal("Md5 do not match, you must download database again", d.GetInfo());
             Assert.Contains("scope=0 type=UChar id=1010007", bus.ToString());
+
+            // a block of a file that another reader holds open
+            using (File.OpenRead(file))
+                client.QueryFileAppendData("conf.db", file, 0, 4);
+            Assert.True(Until(() => { lock (bus) return bus.ToString().Contains("type=BLOB id=1010014"); }, 5));
         }
         finally
         {

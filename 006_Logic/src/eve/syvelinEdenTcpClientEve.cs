@@ -415,7 +415,7 @@ namespace eve
             data[0] = (byte)dest_file_ameu.Length;
             System.Buffer.BlockCopy(dest_file_ameu, 0, data, 1, dest_file_ameu.Length);
             
-            System.IO.FileStream oFile = System.IO.File.Open(strSourceFile, System.IO.FileMode.Open);
+            System.IO.FileStream oFile = System.IO.File.Open(strSourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
             oFile.Seek(offset, System.IO.SeekOrigin.Begin);
             System.IO.BinaryReader oReader = new System.IO.BinaryReader(oFile);
             byte[] chunk = new byte[blockSize];
