@@ -228,6 +228,11 @@ public class EveTests
             Assert.Equal(1, d.GetError());
             Assert.Equal("Md5 do not match, you must download database again", d.GetInfo());
             Assert.Contains("scope=0 type=UChar id=1010007", bus.ToString());
+
+            // a block of a file that another reader holds open
+            using (File.OpenRead(file))
+                client.QueryFileAppendData("conf.db", file, 0, 4);
+            Assert.True(Until(() => { lock (bus) return bus.ToString().Contains("type=BLOB id=1010014"); }, 5));
         }
         finally
         {
@@ -280,9 +285,27 @@ public class EveTests
             Assert.Equal(c.Item2, Received(f).GetAsObject());
         }
 
+        // a value of a related type goes in converted
+        f.SetAsFloat(0f);
+        Assert.Equal(0, f.SetValueWithCast(2.5));
+        Assert.Equal(2.5f, Received(f).GetAsObject());
+
         byte[] bad = f.GetBufferPtr().Take(9).ToArray();
         bad[8] ^= 1;
         Assert.Equal(2, new syvelinEdenFrame().SetFromHeader(bad));
+    }
+
+    [Fact]
+    public void ComponentsWithABoolInputPublishItsTextWhenExecuted()
+    {
+        var plugin = new EVEPlugin.EVEPlugin();
+        plugin.Init();
+        foreach (string cls in new[] { "EVEHDScene", "EVEThermo", "EVEThermoCronoWeek", "EVEInfo", "EVEByte", "EVEVRScene", "EVEAlert" })
+        {
+            var c = plugin.newComponent(cls, "x");
+            c.execute();
+            Assert.Equal("False", c.outputs[0].getValue());
+        }
     }
 
     [Fact]

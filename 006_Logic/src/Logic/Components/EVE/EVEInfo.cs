@@ -17,7 +17,7 @@ namespace Logic.Components.EVE
 
         public override string execute(string info = null)
         {
-            value = (string)inputs[0].getValue();
+            value = inputs[0].getValue().ToString();
             outputs[0].setValue(value);
             return "";
         }
@@ -61,9 +61,9 @@ namespace Logic.Components.EVE
             xmlLogic.XmlResolver = null;
             try
             {
-                xmlLogic.LoadXml(String.Format(info));
+                xmlLogic.LoadXml(info);
 
-                foreach (XmlElement xnn in xmlLogic.ChildNodes)
+                foreach (XmlElement xnn in xmlLogic.SelectNodes("*"))
                 {
                     String val = xnn.GetAttribute("val");
                     updateValue(val);
