@@ -469,12 +469,12 @@ namespace Logic.Components.EVE
         }
 
         /// <summary>
-        /// Broadcasts on the bus only when it is ready. Otherwise the text goes to the console
-        /// only.
+        /// Broadcasts on the bus only when it is ready. Otherwise (also before
+        /// initAfterConfgiLoad has found the EVE Base) the text goes to the console only.
         /// </summary>
         public void EVEdebug(string s, ILogicPlugin.Component c)
         {
-            if (eveBase.oEve.IsReady())
+            if (eveBase != null && eveBase.oEve.IsReady())
             {
                 Console.WriteLine("Debug: [" + c.getPlugin().name + "] - " + s);
                 eveBase.oEve.SendBroadcastMessage(" - [" + c.getPlugin().name + "] - " + s, eve.syvelinEPriorityLevel.syvelinPriorityLevel_1);
