@@ -12,7 +12,7 @@ public class IrrigationTests
     [Fact]
     public void GetDataActsAndAScheduledZoneStartsWithTheMainPump()
     {
-        // the plug-in looks at its schedule from its start and then once a minute: zone 16 is set for the second look
+        // the plug-in looks at its schedule from its start and then as each minute starts: zone 16 is set for the second look
         if (DateTime.Now.Second > 45) Thread.Sleep((61 - DateTime.Now.Second) * 1000);
         DateTime at = DateTime.Now.AddMinutes(1);
         using (var s = PlugBus.Start())
@@ -21,7 +21,7 @@ public class IrrigationTests
             Assert.Contains("UID=\"Irrigation Plugin\"", s.WaitFor("<<GET PLUGINS>>"));
             string b = s.PaletteUid("Irrigation_Base");
             s.Config(b, ("{'error':0,'description':'Irrigation_Plugin','pluginStatus':'enabled','autoMode':true,'pressometerUid':'','rainSensorUid':'','zoneSettings':[" +
-                Zone("15", "00:00", "none") + "," + Zone("16", at.ToString("HH:mm"), at.DayOfWeek.ToString().ToLower()) + "]}").Replace('\'', '"'));
+                Zone("15", "00:00", "none") + ",{'uid':'19','included':true}," + Zone("20", "7:00", at.DayOfWeek.ToString().ToLower()) + "," + Zone("16", at.ToString("HH:mm"), at.DayOfWeek.ToString().ToLower()) + "]}").Replace('\'', '"'));
             Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "irrigation").Contains("\"autoMode\":true")));
             s.Send("<<GET INFO>><c uid=\"" + b + "\"/>");
             Assert.Contains("\"startAt\":\"" + at.ToString("HH:mm") + "\"", s.WaitFor("<<GET INFO>>"));
@@ -63,6 +63,9 @@ public class IrrigationTests
         using (var s = PlugBus.Start())
         {
             string b = s.PaletteUid("Irrigation_Base");
+            // a configuration without zones is saved
+            s.Config(b, "{'pluginStatus':'enabled','autoMode':true}".Replace('\'', '"'));
+            Assert.True(LogicServer.Until(() => PlugBus.Saved(s, "irrigation").Contains("\"autoMode\":true")));
             foreach (string p in new[] { "99|start|5", "99|stop", "99|flush|5", "99|rainsensor", "99|pressometer" })
                 Assert.Contains("\"uid\":\"99\",\"status\":\"not found\"", s.GetData(b, p));
             foreach (string p in new[] { "15|start|abc", "15|start|-1", "15|flush|" })

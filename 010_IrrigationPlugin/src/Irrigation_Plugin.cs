@@ -105,7 +105,7 @@ namespace Irrigation_Plugin
 
 
 
-            new Thread(automaticIrrigation).Start();
+            new Thread(automaticIrrigation) { IsBackground = true }.Start();
 
 
             return 0;
@@ -188,7 +188,7 @@ namespace Irrigation_Plugin
                 List<ZoneSettings> zoneSettings = pluginConfig.zoneSettings;
 
 
-                if (pluginConfig.pluginStatus == "enabled" && pluginConfig.autoMode == true)
+                if (pluginConfig.pluginStatus == "enabled" && pluginConfig.autoMode == true && zoneSettings != null)
                 {
 
                     /*irrigation test */
@@ -199,6 +199,8 @@ namespace Irrigation_Plugin
                     foreach (ZoneSettings zone in zoneSettings)
                     {
                         IrrigationDays _ir = zone.irrigationDays;
+                        if (_ir == null || zone.startAt == null || zone.startAt.Length < 5)
+                            continue;
                         Type myType = _ir.GetType();
 
                         PropertyInfo prop = myType.GetProperty(nowDayOfWeek);
@@ -240,7 +242,8 @@ namespace Irrigation_Plugin
                         primaryPressometerZone.updateValue("false");
                 }
 
-                Thread.Sleep(60000);
+                /*sleep until the next minute starts, so that no minute is skipped*/
+                Thread.Sleep(60000 - (int)(DateTime.Now.TimeOfDay.TotalMilliseconds % 60000));
             }
         }
 
@@ -258,8 +261,9 @@ namespace Irrigation_Plugin
             /*returned string*/
             string retStr = "";
 
-            /*replace quotes*/
-            json = json.Replace("\\\"", "\"");
+            /*replace quotes, when the whole configuration arrives with escaped quotes*/
+            if (json.StartsWith("{\\\""))
+                json = json.Replace("\\\"", "\"");
 
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
@@ -268,7 +272,7 @@ namespace Irrigation_Plugin
             subComponents.Clear(new string[] { "IrrigationPluginOnOff" });
 
             /*add zones*/
-            foreach (ZoneSettings zoneSettings in pluginConfig.zoneSettings)
+            foreach (ZoneSettings zoneSettings in pluginConfig.zoneSettings ?? new List<ZoneSettings>())
             {
                 Component cZone = PlugIn.globalComponentList.searchUID(zoneSettings.uid);
                 if (cZone == null)
