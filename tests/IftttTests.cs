@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -73,15 +74,17 @@ public class IftttTests
     [Fact]
     public void RulesFollowOperatorsAndSkipUnknownUidsNdValuesAndADisabledPlugin()
     {
-        using (var s = new LogicServer(eve: true, edenArgs: Params()))
+        // a host whose decimal separator is a comma reads the thresholds as written
+        using (var s = new LogicServer(eve: true, edenArgs: Params(), env: new Dictionary<string, string> { { "LC_ALL", "it_IT.UTF-8" } }))
         {
             Configure(s, "Ifttt Plugin", "Ifttt_Base", "{'pluginStatus':'enabled','response':[" + string.Join(",", Rule("60", ">20", "999", "on"),
-                Rule("60", ">20", "15", "on"), Rule("60", "<10", "15", "off"), Rule("61", "=3", "13", "on")) + "]}");
+                Rule("60", ">20.5", "15", "on"), Rule("60", "<10", "15", "off"), Rule("61", "=3", "13", "on")) + "]}");
 
             Change(s, "60", "25.5 C");
             Assert.True(s.EdenShows("SET 15 Pump_2 = 1"));
             Change(s, "60", "15");
             Change(s, "60", "n.d.");
+            Change(s, "60", "open");
             Change(s, "60", "5");
             Assert.True(s.EdenShows("SET 15 Pump_2 = 0"));
             Change(s, "61", "3.0 bar");

@@ -65,7 +65,7 @@ namespace Ifttt_Plugin {
 			}
 
 
-			if (!(pluginConfig != null && pluginConfig.pluginStatus.ToLower() != "disabled"))
+			if (!(pluginConfig != null && (pluginConfig.pluginStatus ?? "").ToLower() != "disabled" && pluginConfig.response != null))
 				return;
 
 			if (c.value.ToString().ToLower().Contains("n.d."))
@@ -94,23 +94,24 @@ namespace Ifttt_Plugin {
 						stringValue = "false";
 
 
+					float read;
 					switch (op) {
 						case "=":
 							if (c.name.ToLower() == "eveswitch") {
 								if (c.value.ToString().ToLower() != value)
 									continue;
 							} else {
-								if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) != float.Parse(value))
+								if (!float.TryParse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out read) || read != float.Parse(value, System.Globalization.CultureInfo.InvariantCulture))
 									continue;
 							}
 
 							break;
 						case ">":
-							if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) <= float.Parse(value))
+							if (!float.TryParse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out read) || read <= float.Parse(value, System.Globalization.CultureInfo.InvariantCulture))
 								continue;
 							break;
 						case "<":
-							if (float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.CultureInfo.InvariantCulture) >= float.Parse(value))
+							if (!float.TryParse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out read) || read >= float.Parse(value, System.Globalization.CultureInfo.InvariantCulture))
 								continue;
 							break;
 						default:
@@ -137,7 +138,8 @@ namespace Ifttt_Plugin {
 
 		public override string updateInfo(string json) {
 			EVEdebug("Save new configuration", this);
-			json = json.Replace("\\\"","\"");
+			if (json.StartsWith("{\\\""))
+				json = json.Replace("\\\"","\"");
 			pluginConfig = Newtonsoft.Json.JsonConvert.DeserializeObject<Ifttt_Base.PluginConfig>(json);
 
 			if (pluginConfig.pluginStatus == "disabled") {
