@@ -12,7 +12,7 @@ public class PreventiveMaintenanceTests
             "'emailGroups':[{'name':'maint','emails':['a@home.test','b@home.test']}],'response':[" + string.Join(",", rows) + "]}");
 
     static string Row(string uid, int cycles, int hours, string extra = "") =>
-        "{'uid':'" + uid + "','name':'Pump " + uid + "','parameterName':'p" + uid + "','totalCycles':" + cycles + ",'totalHours':" + hours + extra + ",'mailTo':'maint','mailObject':'Service " + uid + "','mailBody':'limit reached'}";
+        "{'uid':'" + uid + "','name':'Pump " + uid + "','parameterName':'p" + uid + "','totalCycles':" + cycles + ",'totalHours':" + hours + extra + ",'mailTo':'maint','mailObject':'Service " + uid + "','mailBody':'limit \\\"reached\\\"'}";
 
     static string[] Mails(SimpleSmtpServer smtp) => smtp.ReceivedEmail.Select(m => m.ToAddresses[0].Address + " " + m.Headers["Subject"]).OrderBy(m => m).ToArray();
 
@@ -33,6 +33,7 @@ public class PreventiveMaintenanceTests
             s.Config(b, Config(Row("14", 2, 1)));
             Assert.Contains("\"emailGroups\":[{\"name\":\"maint\"", s.GetInfo(b));
             Assert.Contains("\"uid\":\"14\",\"name\":\"Pump 14\"", s.GetData(b, "alluids|x|x"));
+            Assert.Contains("\"mailBody\":\"limit \\\"reached\\\"\"", s.GetData(b, "uid|14|x"));
 
             s.EdenSays("set 14 1");
             Thread.Sleep(200);

@@ -37,8 +37,8 @@ namespace PreventiveMaintenance_Plugin
 
         public static void SendPendingEmails()
         {
-            // Sends in queue order with a new client per message, removing each message only after
-            // it succeeds. The first failure is printed and ends the loop.
+            // Sends in queue order with a new client per message, disposed after its send, removing
+            // each message only after it succeeds. The first failure is printed and ends the loop.
             while (messggiPendenti.Count > 0)
             {
 
@@ -75,6 +75,10 @@ namespace PreventiveMaintenance_Plugin
                 {
                     Console.WriteLine(t.ToString());
                     break;
+                }
+                finally
+                {
+                    client.Dispose();
                 }
             }
         }

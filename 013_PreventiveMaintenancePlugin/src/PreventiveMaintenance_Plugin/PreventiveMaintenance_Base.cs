@@ -153,7 +153,8 @@ namespace PreventiveMaintenance_Plugin
                 updateInfo(JsonConvert.SerializeObject(pluginConfig));
             }
 
-            if (pluginConfig == null || pluginConfig.pluginStatus.ToLower() != "enabled")
+            // A missing status counts as enabled, as in updateInfo.
+            if (pluginConfig == null || (pluginConfig.pluginStatus ?? "enabled").ToLower() != "enabled")
                 return;
 
             if (component.name.ToLower() != "eveswitch")
@@ -242,8 +243,10 @@ namespace PreventiveMaintenance_Plugin
         {
             EVEdebug("Save new configuration", this);
 
-            // Every backslash is removed before parsing, so no saved field can keep one.
-            json = json.Replace("\\","");
+            // Backslashes are removed only from a configuration whose quotes arrive escaped; a plain
+            // JSON text keeps its escapes.
+            if (json.StartsWith("{\\\""))
+                json = json.Replace("\\","");
 
             //update json configuration file
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
@@ -274,7 +277,7 @@ namespace PreventiveMaintenance_Plugin
 
 
             //update components
-            foreach (ComponentLogic componentLogic in pluginConfig.response)
+            foreach (ComponentLogic componentLogic in pluginConfig.response ?? new List<ComponentLogic>())
             {
                 ComponentLogic cl = getComponentLogic(componentLogic.uid);
 
@@ -571,7 +574,7 @@ namespace PreventiveMaintenance_Plugin
                 string dest_mail = parameterSplit[1];
                 string emails = par2;
 
-                string[] mails = emails.Split(',');
+                string[] mails = emails.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (mails.Length > 0)
                 {
                     bool ssl = false;
