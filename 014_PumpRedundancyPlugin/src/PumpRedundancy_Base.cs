@@ -97,7 +97,7 @@ namespace PumpRedundancy_Plugin
             }
 			
             //if the plugin is not configured or it is not enabled get out
-            if (pluginConfig == null || pluginConfig.pluginStatus.ToLower() == "disabled" || c.value.ToString().ToLower().Contains("n.d."))
+            if (pluginConfig == null || (pluginConfig.pluginStatus ?? "").ToLower() == "disabled" || c.value.ToString().ToLower().Contains("n.d.") || pluginConfig.rules == null)
                 return;
 
             foreach (PrRule r in pluginConfig.rules)
@@ -148,9 +148,9 @@ namespace PumpRedundancy_Plugin
                     }
 
                     //starts the timer for the first component
-                    long firstTimerMilSec = int.Parse(r.firstComponent.timer) * 3600000; // give the hours in miliseconds
-                    long bothTimerMilSec = int.Parse(r.bothTimer) * 1000;
-                    long secondTimerMilSec = int.Parse(r.secondComponent.timer) * 3600000; // give the hours in miliseconds
+                    long firstTimerMilSec = long.Parse(r.firstComponent.timer) * 3600000; // give the hours in miliseconds
+                    long bothTimerMilSec = long.Parse(r.bothTimer) * 1000;
+                    long secondTimerMilSec = long.Parse(r.secondComponent.timer) * 3600000; // give the hours in miliseconds
 
                     c.updateValue(c.name.ToLower() == "evebyte" ? "0" : "false", this, firstTimerMilSec);
                     EVEdebug(c.parameterName + " timer started, component value will be set at FALSE in " + r.firstComponent.timer + " hours", this);
@@ -159,7 +159,7 @@ namespace PumpRedundancy_Plugin
                     tm.nextValueToSet = valueToSetOn;
                     tm.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
                     tm.Start();
-                    runningTimers.Add(tm);
+                    lock (runningTimers) runningTimers.Add(tm);
                     EVEdebug(tm.nextComponent.parameterName + " timer started, component value will be set at TRUE in " + ((firstTimerMilSec - bothTimerMilSec) / 3600000) + " hours", this);
                 }
 
@@ -209,9 +209,9 @@ namespace PumpRedundancy_Plugin
                     }
 
                     //starts the timer for the second component
-                    long firstTimerMilSec = int.Parse(r.firstComponent.timer) * 3600000; // give the hours in miliseconds
-                    long bothTimerMilSec = int.Parse(r.bothTimer) * 1000;
-                    long secondTimerMilSec = int.Parse(r.secondComponent.timer) * 3600000; // give the hours in miliseconds
+                    long firstTimerMilSec = long.Parse(r.firstComponent.timer) * 3600000; // give the hours in miliseconds
+                    long bothTimerMilSec = long.Parse(r.bothTimer) * 1000;
+                    long secondTimerMilSec = long.Parse(r.secondComponent.timer) * 3600000; // give the hours in miliseconds
 
                     c.updateValue(c.name.ToLower() == "evebyte" ? "0" : "false", this, secondTimerMilSec);
                     EVEdebug(c.parameterName + " timer started, component value will be set at FALSE in " + r.secondComponent.timer + " hours", this);
@@ -220,7 +220,7 @@ namespace PumpRedundancy_Plugin
                     tm.nextValueToSet = valueToSetOn;
                     tm.Elapsed += new System.Timers.ElapsedEventHandler(OnTimedEvent);
                     tm.Start();
-                    runningTimers.Add(tm);
+                    lock (runningTimers) runningTimers.Add(tm);
                     EVEdebug(tm.nextComponent.parameterName + " timer started, component value will be set at TRUE in " + ((secondTimerMilSec - bothTimerMilSec) / 3600000) + " hours", this);
                 }
             }
@@ -237,13 +237,14 @@ namespace PumpRedundancy_Plugin
         {
             t.Enabled = false;
             t.Dispose();
-            runningTimers.RemoveAt(runningTimers.IndexOf(t));
+            lock (runningTimers) runningTimers.Remove(t);
             eveBase.debug("Removed timer for " + t.nextComponent.parameterName, this);
         }
 
         private void removeTimer(Component comp)
         {
             int i = 0;
+            lock (runningTimers)
             while (i < runningTimers.Count)
             {
                 MyTimer t = runningTimers[i];
@@ -260,7 +261,7 @@ namespace PumpRedundancy_Plugin
 
         private void turnOffAllPumps()
         {
-            foreach (PrRule r in pluginConfig.rules)
+            foreach (PrRule r in pluginConfig.rules ?? new List<PrRule>())
             {
                 Component firstComponent = PlugIn.globalComponentList.searchUID(r.firstComponent.uid);
                 if (firstComponent != null)
@@ -295,6 +296,7 @@ namespace PumpRedundancy_Plugin
                 }
             }
 
+            lock (runningTimers)
             for (int i = runningTimers.Count - 1; i >= 0; i--)
             {
                 removeTimer(runningTimers[i]);
@@ -304,7 +306,8 @@ namespace PumpRedundancy_Plugin
         public override string updateInfo(string json)
         {
             EVEdebug("Save new configuration", this);
-            json = json.Replace("\\\"", "\"");
+            if (json.StartsWith("{\\\""))
+                json = json.Replace("\\\"", "\"");
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             //if the plugin is disabled make sure every pump is stopped
