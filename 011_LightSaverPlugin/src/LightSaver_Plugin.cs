@@ -67,7 +67,7 @@ namespace LightSaver_Plugin
         public override void updateComponentFromLogic(Component c)
         {
 
-            if (c.uid == "LightSaverPluginOnOff")
+            if (c.uid == "LightSaverPluginOnOff" && this.pageResponse != null)
             {
                 if (c.value.ToString().ToLower() == "true")
                 {
@@ -83,7 +83,7 @@ namespace LightSaver_Plugin
             if (this.pageResponse == null)
                 return;
  
-            if (pageResponse.pluginStatus != null && pageResponse.pluginStatus.ToLower().Equals("enabled"))
+            if (pageResponse.pluginStatus != null && pageResponse.pluginStatus.ToLower().Equals("enabled") && pageResponse.response != null)
             {
                 foreach (ComponentsToModify item in this.pageResponse.response)
                 {
@@ -125,7 +125,8 @@ namespace LightSaver_Plugin
 
             this.EVEdebug("Save new configuration", this);
 
-            json = json.Replace("\\\"", "\"");
+            if (json.StartsWith("{\\\""))
+                json = json.Replace("\\\"", "\"");
 
             pageResponse = JsonConvert.DeserializeObject<LightSaver_Base.PageResponse>(json);
 
