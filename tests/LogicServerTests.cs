@@ -54,6 +54,11 @@ public class LogicServerTests
             string added = s.WaitFor("<<COMPONENT ADDED>>", "UID=\"MT\"");
             Assert.Contains("NAME=\"OUT2\" UID=\"MT.O2\"", added);
             Assert.True(s.OutputShows("Missing:NOSUCHCLASS"));
+
+            // the configuration a component carries in the editor's XML is handed to it
+            s.StartLogic(Comp("S", "Slider_OUT_Only", 0, 1, "S.O1>G.I1"), Comp("G", "Comparator", 2, 1, "G.O1>L.I1").Replace("PARAMETER=\"\"", "PARAMETER=\"\" containedInfo=\">\""), Comp("L", "Lamp", 1, 1));
+            s.Info("S", "<x val=\"5\"/>");
+            Assert.Equal("True", Attr(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"L\""), "info"));
         }
     }
 
@@ -197,10 +202,12 @@ public class LogicServerTests
         {
             s.Send("<<REMOVE COMPONENT>><c uid=");
             s.Send("<<UPDATE LOGIC>><Component UID=");
+            s.Send("<<UPDATE LOGIC>>");
             s.Send("<<GET INFO>><c uid=\"nobody\"/>");
             s.Send("<<GET PLUGINS>>");
             Assert.NotNull(s.WaitFor("<<GET PLUGINS>>"));
             Assert.True(s.OutputShows("Component not found: UID=nobody"));
+            Assert.DoesNotContain("Object reference not set", s.Output);
         }
     }
 }

@@ -228,7 +228,7 @@ namespace Logic
             doc.XmlResolver = null;
             try
             {
-                doc.LoadXml(String.Format(info));
+                doc.LoadXml(info);
             }
             catch (Exception e)
             {
@@ -385,8 +385,8 @@ namespace Logic
                     //che entrino token mentre stiamo ancora caricando i dati
                     componentListForLogic.Add(comp);
 
-                    //if we are reading a security component we have to populate its infos
-                    string containedInfo = nodo.GetAttribute("containedInfo");
+                    //if we are reading a security component we have to populate its infos (UPDATE LOGIC brings the names in upper case)
+                    string containedInfo = nodo.HasAttribute("containedInfo") ? nodo.GetAttribute("containedInfo") : nodo.GetAttribute("CONTAINEDINFO");
                     if (containedInfo != null && containedInfo != "") comp.updateInfo(containedInfo);
 
                 }
@@ -425,7 +425,7 @@ namespace Logic
                         try
                         {
                             xml = "<Logic>" + xml + "</Logic>";
-                            doc.LoadXml(String.Format(xml.ToUpper()));
+                            doc.LoadXml(xml.ToUpper());
                         }
                         catch (Exception exc)
                         {
@@ -434,7 +434,7 @@ namespace Logic
                         }
                     }
 
-                    updateLogic(doc);
+                    if (doc.DocumentElement != null) updateLogic(doc);
                 }
 
                 //restituisce la lista dei plugin registrati
@@ -454,7 +454,7 @@ namespace Logic
                     doc.XmlResolver = null;
                     if (xml != "")
                     {
-                        doc.LoadXml(String.Format(xml));
+                        doc.LoadXml(xml);
 
                         XmlNode node = (XmlNode)doc.ChildNodes[0];
 
@@ -479,7 +479,7 @@ namespace Logic
 
                     if (xml != "")
                     {
-                        doc.LoadXml(String.Format(xml));
+                        doc.LoadXml(xml);
 
                         XmlNode node = (XmlNode)doc.ChildNodes[0];
 
@@ -546,7 +546,7 @@ namespace Logic
                     doc.XmlResolver = null;
                     Console.WriteLine(funzione);
 
-                    doc.LoadXml(String.Format(xml));
+                    doc.LoadXml(xml);
 
                     foreach (XmlElement nodo in doc.ChildNodes)
                     {
