@@ -265,9 +265,10 @@ namespace ConditionalEmail_Plugin
                 foreach (string email in emailList)
                     Email.sendMail(email, componentLogic.componentLogicToEmail.emailObject, componentLogic.componentLogicToEmail.emailBody);
 
-                Email.SendPendingEmails();
-
-                EVEdebug(componentLogic.name + " " + componentLogic.value + ", email sent to: " + componentLogic.componentLogicToEmail.emailGroupName, this);
+                if (Email.SendPendingEmails())
+                    EVEdebug(componentLogic.name + " " + componentLogic.value + ", email sent to: " + componentLogic.componentLogicToEmail.emailGroupName, this);
+                else
+                    EVEdebug(componentLogic.name + " " + componentLogic.value + ", email was not sent to: " + componentLogic.componentLogicToEmail.emailGroupName, this);
             }
             else
             {
@@ -378,9 +379,13 @@ namespace ConditionalEmail_Plugin
                         foreach (String email in destinatari)
                             Email.sendMail(email, "EVE ConditionalEmail Plugin - Mail Test", "This email has been sent as a test. Your plugin's email account settings are correct.");
 
-                        Email.SendPendingEmails();
-                        EVEdebug("Mail test, an email sent to: " + emailDestinatario, this);
-                        response = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""message"":""test email sent""}";
+                        if (Email.SendPendingEmails())
+                        {
+                            EVEdebug("Mail test, an email sent to: " + emailDestinatario, this);
+                            response = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""message"":""test email sent""}";
+                        }
+                        else
+                            response = @"{""error"":1,""description"":""ConditionalEmail_Plugin"",""message"":""test email not sent""}";
                     }
                     else
                         response = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""message"":""no mail addresses found""}";

@@ -31,8 +31,10 @@ namespace ConditionalEmail_Plugin
 
         }
 
-        public static void SendPendingEmails()
+        public static bool SendPendingEmails()
         {
+            bool inviate = true;
+
             while (messggiPendenti.Count > 0)
             {
                 //effettua invio email
@@ -66,9 +68,17 @@ namespace ConditionalEmail_Plugin
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.ToString());
-                    break;
+                    //il messaggio non spedito lascia la coda, il chiamante sa che non e' partito
+                    messggiPendenti.RemoveAt(0);
+                    inviate = false;
+                }
+                finally
+                {
+                    smtp.Dispose();
                 }
             }
+
+            return inviate;
         }
 
         public static bool sendMail(string emailDestinatario, string oggetto, string messaggio)
