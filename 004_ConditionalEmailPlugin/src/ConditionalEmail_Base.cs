@@ -144,7 +144,7 @@ namespace ConditionalEmail_Plugin
                     switch (operatore)
                     {
                         case "=":
-                            if (c.name.ToLower() == "eveswitch")
+                            if (componentLogic.category.ToLower() == "eveswitch")
                             {
                                 if (c.value.ToString().ToLower() != valore)
                                 {
@@ -280,8 +280,8 @@ namespace ConditionalEmail_Plugin
         {
             EVEdebug("Save new configuration", this);
 
-            //modifica \\" in "
-            json = json.Replace("\\\"", "\"");
+            //modifica \\" in " quando l'intero JSON arriva con le virgolette escaped
+            if (json.TrimStart().StartsWith("{\\\"")) json = json.Replace("\\\"", "\"");
 
             //aggiorno plugin
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
