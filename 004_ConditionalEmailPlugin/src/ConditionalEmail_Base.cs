@@ -153,20 +153,20 @@ namespace ConditionalEmail_Plugin
                             }
                             else
                             {
-                                if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) == float.Parse(valore)))
+                                if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) == float.Parse(valore, CultureInfo.InvariantCulture)))
                                 {
                                     continue;
                                 }
                             }
                             break;
                         case ">":
-                            if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) > float.Parse(valore)))
+                            if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) > float.Parse(valore, CultureInfo.InvariantCulture)))
                             {
                                 continue;
                             }
                             break;
                         case "<":
-                            if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) < float.Parse(valore)))
+                            if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) < float.Parse(valore, CultureInfo.InvariantCulture)))
                             {
                                 continue;
                             }
@@ -363,8 +363,8 @@ namespace ConditionalEmail_Plugin
             switch (richiesta)
             {
                 case "testmail":
-                    string emailDestinatario = parametri[1];
-                    string[] destinatari = payload.Split(',');
+                    string emailDestinatario = payload;
+                    string[] destinatari = payload.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     if (destinatari.Length > 0)
                     {
