@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -29,13 +30,15 @@ public class ConditionalEmailTests
     [Fact]
     public void RulesMailEveryAddressOfTheGroup()
     {
+        // a host whose locale writes decimals with a comma reads the rules' thresholds all the same
         using (var smtp = SimpleSmtpServer.Start(2525))
-        using (var s = new LogicServer(eve: true, edenArgs: Params()))
+        using (var s = new LogicServer(eve: true, edenArgs: Params(), env: new Dictionary<string, string> { { "LANG", "it_IT.UTF-8" } }))
         {
             s.WaitForComponent("14");
             string b = s.PaletteUid("ConditionalEmail_Base");
+            // SW is a switch of the logic (not a bus one) under a switch rule; its mail body holds quotes
             s.Config(b, Config(string.Join(",", Rule("12", "eveswitch", "=on", 0, "g1"), Rule("13", "evethermo", ">25000", 1, "g2"),
-                Rule("13", "evethermo", "<10000", 0, "g2"), Rule("14", "eveinfo", "=21.5", 0, "g1"))));
+                Rule("13", "evethermo", "<10000", 0, "g2"), Rule("14", "eveinfo", "=21.5", 0, "g1"), Rule("SW", "eveswitch", "=on", 0, "g2").Replace("body", "the \\'sw\\' is on"))));
             s.Send("<<GET INFO>><c uid=\"" + b + "\"/>");
             Assert.Contains("\"serverAddress\":\"127.0.0.1\"", s.WaitFor("<<GET INFO>>"));
 
@@ -59,9 +62,19 @@ public class ConditionalEmailTests
             s.Send("<<GET DATA>><c uid=\"" + b + "\" parameters=\"testmail|x|d@home.test,e@home.test\"/>");
             Assert.Contains("test email sent", s.WaitFor("<<GET DATA>>"));
             Assert.True(Until(() => smtp.ReceivedEmailCount == 8));
+            Assert.True(s.OutputShows("Mail test, an email sent to: d@home.test,e@home.test"));
+            s.StartLogic(Comp("SW", "Switch", 1, 1));
+            s.Info("SW", "<x event=\"click\"/>");
+            Assert.True(Until(() => smtp.ReceivedEmailCount == 9));
             Thread.Sleep(1000);
             Assert.Equal(new[] { "a@home.test alarm =21.5", "a@home.test alarm =on", "b@home.test alarm =21.5", "b@home.test alarm =on", "c@home.test alarm <10000",
-                "c@home.test alarm >25000", "d@home.test EVE ConditionalEmail Plugin - Mail Test", "e@home.test EVE ConditionalEmail Plugin - Mail Test" }, To(smtp));
+                "c@home.test alarm =on", "c@home.test alarm >25000", "d@home.test EVE ConditionalEmail Plugin - Mail Test", "e@home.test EVE ConditionalEmail Plugin - Mail Test" }, To(smtp));
+            Assert.Contains(smtp.ReceivedEmail, m => m.MessageParts[0].BodyData.Contains("the \"sw\" is on"));
+
+            // no address given, or no server to take the mail: the answer says so
+            Assert.Contains("no mail addresses found", s.GetData(b, "testmail|x|"));
+            smtp.Stop();
+            Assert.Contains("test email not sent", s.GetData(b, "testmail|x|d@home.test"));
         }
     }
 
