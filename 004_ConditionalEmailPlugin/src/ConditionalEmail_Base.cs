@@ -144,7 +144,7 @@ namespace ConditionalEmail_Plugin
                     switch (operatore)
                     {
                         case "=":
-                            if (c.name.ToLower() == "eveswitch")
+                            if (componentLogic.category.ToLower() == "eveswitch")
                             {
                                 if (c.value.ToString().ToLower() != valore)
                                 {
@@ -153,20 +153,20 @@ namespace ConditionalEmail_Plugin
                             }
                             else
                             {
-                                if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) == float.Parse(valore)))
+                                if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) == float.Parse(valore, CultureInfo.InvariantCulture)))
                                 {
                                     continue;
                                 }
                             }
                             break;
                         case ">":
-                            if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) > float.Parse(valore)))
+                            if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) > float.Parse(valore, CultureInfo.InvariantCulture)))
                             {
                                 continue;
                             }
                             break;
                         case "<":
-                            if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) < float.Parse(valore)))
+                            if (!(float.Parse(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim(), CultureInfo.InvariantCulture) < float.Parse(valore, CultureInfo.InvariantCulture)))
                             {
                                 continue;
                             }
@@ -265,9 +265,10 @@ namespace ConditionalEmail_Plugin
                 foreach (string email in emailList)
                     Email.sendMail(email, componentLogic.componentLogicToEmail.emailObject, componentLogic.componentLogicToEmail.emailBody);
 
-                Email.SendPendingEmails();
-
-                EVEdebug(componentLogic.name + " " + componentLogic.value + ", email sent to: " + componentLogic.componentLogicToEmail.emailGroupName, this);
+                if (Email.SendPendingEmails())
+                    EVEdebug(componentLogic.name + " " + componentLogic.value + ", email sent to: " + componentLogic.componentLogicToEmail.emailGroupName, this);
+                else
+                    EVEdebug(componentLogic.name + " " + componentLogic.value + ", email was not sent to: " + componentLogic.componentLogicToEmail.emailGroupName, this);
             }
             else
             {
@@ -279,8 +280,8 @@ namespace ConditionalEmail_Plugin
         {
             EVEdebug("Save new configuration", this);
 
-            //modifica \\" in "
-            json = json.Replace("\\\"", "\"");
+            //modifica \\" in " quando l'intero JSON arriva con le virgolette escaped
+            if (json.TrimStart().StartsWith("{\\\"")) json = json.Replace("\\\"", "\"");
 
             //aggiorno plugin
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
@@ -362,8 +363,8 @@ namespace ConditionalEmail_Plugin
             switch (richiesta)
             {
                 case "testmail":
-                    string emailDestinatario = parametri[1];
-                    string[] destinatari = payload.Split(',');
+                    string emailDestinatario = payload;
+                    string[] destinatari = payload.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     if (destinatari.Length > 0)
                     {
@@ -378,9 +379,13 @@ namespace ConditionalEmail_Plugin
                         foreach (String email in destinatari)
                             Email.sendMail(email, "EVE ConditionalEmail Plugin - Mail Test", "This email has been sent as a test. Your plugin's email account settings are correct.");
 
-                        Email.SendPendingEmails();
-                        EVEdebug("Mail test, an email sent to: " + emailDestinatario, this);
-                        response = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""message"":""test email sent""}";
+                        if (Email.SendPendingEmails())
+                        {
+                            EVEdebug("Mail test, an email sent to: " + emailDestinatario, this);
+                            response = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""message"":""test email sent""}";
+                        }
+                        else
+                            response = @"{""error"":1,""description"":""ConditionalEmail_Plugin"",""message"":""test email not sent""}";
                     }
                     else
                         response = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""message"":""no mail addresses found""}";
