@@ -155,8 +155,6 @@ namespace AdvancedLogic_Plugin
         {
             EVEdebug("Save new configuration", this);
 
-            json = json.Replace("\\\"","\"");
-
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             // keep the on/off switch in sync with the configuration
@@ -214,7 +212,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
             // SERVER FUNCTIONS
-            String[] arrPar = par.Split('|');
+            String[] arrPar = par.Split(new char[] { '|' }, 3);
 
             String commandType = arrPar[0];
             String scriptName  = arrPar[1];
@@ -230,7 +228,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "compile") {
-                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
+                String s = functionDefinitionHeader + scriptCode + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
@@ -245,7 +243,8 @@ namespace AdvancedLogic_Plugin
 	            runCode.AddReferencedAssembly(Path.Combine(this.basePath, "plugins", "ILogicPlugin.dll"));
 	            string ret = runCode.CompileSource(s);
 
-                ret = ret.Replace("\n","\\n")
+                ret = ret.Replace("\\","\\\\")
+                    .Replace("\n","\\n")
                     .Replace("\r","\\r")
                     .Replace("\t","\\t")
                     .Replace("\"","\\\"");
@@ -255,7 +254,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "save") {
-                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
+                String s = functionDefinitionHeader + scriptCode + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
@@ -270,7 +269,8 @@ namespace AdvancedLogic_Plugin
 	            runCode.AddReferencedAssembly(Path.Combine(this.basePath, "plugins", "ILogicPlugin.dll"));
 	            string ret = runCode.CompileSource(s);
 
-                ret = ret.Replace("\n","\\n")
+                ret = ret.Replace("\\","\\\\")
+                    .Replace("\n","\\n")
                     .Replace("\r","\\r")
                     .Replace("\t","\\t")
                     .Replace("\"","\\\"");
@@ -288,7 +288,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "run") {
-                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
+                String s = functionDefinitionHeader + scriptCode + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
@@ -303,7 +303,8 @@ namespace AdvancedLogic_Plugin
 	            runCode.AddReferencedAssembly(Path.Combine(this.basePath, "plugins", "ILogicPlugin.dll"));
 
 	            string ret = runCode.CompileSource(s);
-                ret = ret.Replace("\n","\\n")
+                ret = ret.Replace("\\","\\\\")
+                    .Replace("\n","\\n")
                     .Replace("\r","\\r")
                     .Replace("\t","\\t")
                     .Replace("\"","\\\"");
