@@ -145,6 +145,7 @@ namespace Bridge_Plugin
                                             if (!float.TryParse(stringValue, NumberStyles.Float, DecimalSeparatorFormat, out floatValue))
                                             {
                                                 this.EVEdebug(c.parameterName + " number format error " + stringValue, this);
+                                                break;
                                             }
                                             c2.updateValue(Convert.ToInt32(floatValue));
                                             break;
@@ -155,6 +156,7 @@ namespace Bridge_Plugin
                                             if (!float.TryParse(stringValue, NumberStyles.Float, DecimalSeparatorFormat, out floatValue))
                                             {
                                                 this.EVEdebug(c.parameterName + " number format error " + stringValue, this);  
+                                                break;
                                             }
                                             c2.updateValue(Convert.ToInt32(floatValue*1000));
                                             break;
@@ -163,6 +165,7 @@ namespace Bridge_Plugin
                                             if (!float.TryParse(stringValue, NumberStyles.Float, DecimalSeparatorFormat, out floatValue))
                                             {
                                                 this.EVEdebug(c.parameterName + " number format error " + stringValue, this);
+                                                break;
                                             }
                                             c2.updateValue(Convert.ToInt32(floatValue));
                                             break;
@@ -171,10 +174,15 @@ namespace Bridge_Plugin
                                 }
                                 if (c2.name.ToLower()=="eveslider") {
                                     int currentBrightness = Convert.ToInt32(c2.value.ToString());
-                                    int demandedBrightness = Convert.ToInt32(c.value.ToString());
+                                    int demandedBrightness;
+                                    if (!sliderValue(c.value, out demandedBrightness))
+                                    {
+                                        this.EVEdebug(c.parameterName + " number format error " + c.value, this);
+                                        continue;
+                                    }
                                     if (currentBrightness < demandedBrightness - 40 || currentBrightness > demandedBrightness + 40)
                                     {
-                                        c2.updateValue(c.value, this, 100);
+                                        c2.updateValue(demandedBrightness, this, 100);
                                     }
                                     continue;
                                 }
@@ -204,10 +212,15 @@ namespace Bridge_Plugin
                                 if (c2.name.ToLower() == "eveslider")
                                 {
                                     int currentBrightness = Convert.ToInt32(c2.value.ToString());
-                                    int demandedBrightness = Convert.ToInt32(c.value.ToString());
+                                    int demandedBrightness;
+                                    if (!sliderValue(c.value, out demandedBrightness))
+                                    {
+                                        this.EVEdebug(c.parameterName + " number format error " + c.value, this);
+                                        continue;
+                                    }
                                     if (currentBrightness < demandedBrightness - 40 || currentBrightness > demandedBrightness + 40)
                                     {
-                                        c2.updateValue(c.value, this, 100);
+                                        c2.updateValue(demandedBrightness, this, 100);
                                     }
                                 }
                                 else if (c2.name.ToLower() == "eveinfo")
@@ -228,11 +241,24 @@ namespace Bridge_Plugin
                 }
             }
         }
+        // a slider holds thousandths: a switch's TRUE is full and FALSE is off, other values are read as numbers
+        private static bool sliderValue(object value, out int brightness)
+        {
+            bool on;
+            float floatValue;
+            brightness = 0;
+            if (bool.TryParse(value.ToString(), out on))
+                floatValue = on ? 1000 : 0;
+            else if (!float.TryParse(value.ToString(), NumberStyles.Float, DecimalSeparatorFormat, out floatValue))
+                return false;
+            brightness = Convert.ToInt32(floatValue);
+            return true;
+        }
+
         public override string updateInfo(string json)
         {
 
             this.EVEdebug("Save new configuration", this);
-            json = json.Replace("\\\"", "\"");
             this.pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             if (this.pluginConfig.pluginStatus == "disabled") {
