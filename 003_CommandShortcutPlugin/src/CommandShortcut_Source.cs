@@ -103,7 +103,6 @@ namespace CommandShortcut_Plugin
         {
             this.EVEdebug("Save new configuration", this);
 
-            json = json.Replace("\\", "");
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             foreach (ComponentLogic componentLogic in pluginConfig.response)
@@ -477,7 +476,7 @@ namespace CommandShortcut_Plugin
                     else
                         query.Append(",");
 
-                    query.Append("{\"id\":" + reader["id"] + ",\"uid\":\"" + reader["uid"] + "\",\"name\":\"" + reader["name"] + "\",\"parameterName\":\"" + reader["parameterName"] + "\",\"link\":\"" + reader["link"] + "\",\"valueToSet\":\"" + reader["value_to_set"] + "\",\"icon\":\"" + reader["icon"] + "\"}");
+                    query.Append("{\"id\":" + reader["id"] + ",\"uid\":" + JsonConvert.ToString(reader["uid"]) + ",\"name\":" + JsonConvert.ToString(reader["name"]) + ",\"parameterName\":" + JsonConvert.ToString(reader["parameterName"]) + ",\"link\":" + JsonConvert.ToString(reader["link"]) + ",\"valueToSet\":" + JsonConvert.ToString(reader["value_to_set"]) + ",\"icon\":" + JsonConvert.ToString(reader["icon"]) + "}");
                 }
                 reader.Close();
                 query.Append("]}");
