@@ -63,7 +63,7 @@ namespace Logic.Components
                 XmlDocument doc = new XmlDocument();
                 try
                 {
-                    doc.LoadXml(string.Format(newInfo));
+                    doc.LoadXml(newInfo);
                     foreach (XmlElement nodeList in doc.ChildNodes)
                     {
                         // The rules come from the root element's val attribute. A failed load

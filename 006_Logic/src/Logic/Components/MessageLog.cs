@@ -62,7 +62,7 @@ namespace Logic.Components
             System.Xml.XmlDocument xmlLogic = new System.Xml.XmlDocument();
             try
             {
-                xmlLogic.LoadXml(String.Format(info));
+                xmlLogic.LoadXml(info);
                 foreach (System.Xml.XmlElement comp1 in xmlLogic.ChildNodes)
                 {
                     string compName = comp1.GetAttribute("val");

@@ -142,9 +142,7 @@ namespace Logic.Components
                 try
                 {
 
-                    // The text passes through string.Format, so a lone brace makes it throw and
-                    // the script is not loaded.
-                    xd.LoadXml(string.Format(newInfo));
+                    xd.LoadXml(newInfo);
                     sequenceOfTime st = new sequenceOfTime();
                     st.started = true;
                     foreach (XmlElement xn in xd.ChildNodes)

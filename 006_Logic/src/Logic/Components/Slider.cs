@@ -73,9 +73,7 @@ namespace Logic.Components
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             try
             {
-                // info goes through string.Format, so a stray brace in it throws FormatException,
-                // which the catch below absorbs.
-                doc.LoadXml(string.Format(info));
+                doc.LoadXml(info);
                 foreach (System.Xml.XmlElement el in doc.ChildNodes)
                 {
                    
@@ -223,15 +221,15 @@ namespace Logic.Components
         }
 
         /// <summary>
-        /// event="click" toggles the state; any other element applies its "val" attribute. Errors,
-        /// including a stray brace in info, are logged and swallowed.
+        /// event="click" toggles the state; any other element applies its "val" attribute. Errors
+        /// are logged and swallowed.
         /// </summary>
         public override string updateInfo(string info)
         {
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             try
             {
-                doc.LoadXml(string.Format(info));
+                doc.LoadXml(info);
                 Console.WriteLine("--------\n" + info + "\n-------");
                 foreach (System.Xml.XmlElement el in doc.ChildNodes)
                 {

@@ -88,7 +88,7 @@ namespace Logic.Components
                 // passed on as a raw reading. An empty string fails here and is caught below.
                 if (info.Substring(0, 1) == "<")
                 {
-                    xmlLogic.LoadXml(String.Format(info));
+                    xmlLogic.LoadXml(info);
                     foreach (System.Xml.XmlElement comp1 in xmlLogic.ChildNodes)
                     {
                         string compName = comp1.GetAttribute("val");
