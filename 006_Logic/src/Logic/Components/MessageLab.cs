@@ -42,13 +42,16 @@ namespace Logic.Components
                 string[] x = Regex.Split(i.ToString(), " ");
                 if (x[0].ToString().ToUpper() == c[0].ToString().ToUpper())
                 {
-                    int out1 = Convert.ToInt16(x[2]);
+                    short out1, out2;
                     // The incoming value's third field is parsed as a number, so text such as "01"
-                    // is forwarded as "1".
-                    int out2 = Convert.ToInt16(c[2]);
-                    Connector con = searchOutputByName("OUT" + out1);
-                    if (con != null)
-                        con.sendMessage(out2.ToString());
+                    // is forwarded as "1". A rule or value without a numeric third field sends
+                    // nothing.
+                    if (x.Length > 2 && c.Length > 2 && Int16.TryParse(x[2], out out1) && Int16.TryParse(c[2], out out2))
+                    {
+                        Connector con = searchOutputByName("OUT" + out1);
+                        if (con != null)
+                            con.sendMessage(out2.ToString());
+                    }
                     // Only the first matching rule fires.
                     break;
                 }
@@ -86,16 +89,16 @@ namespace Logic.Components
             foreach (string i in a)
             {
                 int j = i.IndexOf(s);
-                if (j != 0)
+                if (j != 0 || i.Length <= s.Length)
                     continue;
                 // The text after the keyword must start with an output name such as "OUT2",
                 // followed by the message word. Unlike updateValue, every matching rule sends.
                 string k = i.Substring(s.Length + 1, i.Length - s.Length - 1);
-                if (k.Substring(0, 3) != "OUT")
+                if (k.Length < 3 || k.Substring(0, 3) != "OUT")
                     continue;
                 string[] z = Regex.Split(k, " ");
                 Connector con2 = searchOutputByName(z[0]);
-                if (con2 != null)
+                if (con2 != null && z.Length > 1)
                     con2.sendMessage(z[1]);
             }
         }
