@@ -108,6 +108,16 @@ public class ComponentTests
             Assert.NotNull(Pushed(s, "L", "FALSE", 5000));
             string log = Attr(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"M\"", "OFF"), "info");
             Assert.True(log.IndexOf("] OFF") < log.IndexOf("] ON"));
+            // started again while a delay runs, the lamp keeps one timer: off once, then a TRUE stays on
+            s.Info("S", "<x val=\"true 1\"/>");
+            Assert.NotNull(Pushed(s, "S", "true 1"));
+            s.Clear();
+            s.Send("<<START LOGIC>>");
+            Assert.NotNull(Pushed(s, "L", "FALSE", 5000));
+            s.Info("S", "<x val=\"TRUE\"/>");
+            Assert.NotNull(Pushed(s, "S", "TRUE"));
+            s.Clear();
+            Assert.Null(Pushed(s, "L", "FALSE", 1500));
         }
     }
 

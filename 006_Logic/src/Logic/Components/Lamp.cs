@@ -42,10 +42,12 @@ namespace Logic.Components
 
         /// <summary>
         /// newMessage uses lamp_timer for delays, so start must run before any delayed message.
+        /// A later start keeps the same timer, so a pending delay still runs only once.
         /// </summary>
         public override int start()
         {
-            lamp_timer = new System.Timers.Timer();
+            if (lamp_timer == null)
+                lamp_timer = new System.Timers.Timer();
             lamp_timer.Elapsed -= OnTimedEvent;
             lamp_timer.Elapsed += OnTimedEvent;
             return 0;
@@ -106,8 +108,8 @@ namespace Logic.Components
 
         public void invertState()
         {
-            // Only an exact "TRUE" counts as on here. Any other value switches the lamp to TRUE.
-            if (value.ToString() == "TRUE")
+            // "TRUE" in any case counts as on here. Any other value switches the lamp to TRUE.
+            if (value.ToString().ToUpper() == "TRUE")
             {
                 updateValue("FALSE");
             }
