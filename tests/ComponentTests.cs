@@ -214,6 +214,14 @@ public class ComponentTests
             Assert.NotNull(Pushed(s, "L", "TRUE", 5000));
             s.Info("S", "<x val=\"GO\"/>");
             Assert.NotNull(Pushed(s, "L", "FALSE", 5000));
+            // an empty row and no M row: the rows run at once; a timed row missing a field is passed over
+            s.Clear();
+            s.Info("T", "<x val=\"&#13;O 0 0 1 OUT1 TRUE\"/>");
+            Assert.NotNull(Pushed(s, "L", "TRUE", 5000));
+            s.Clear();
+            s.Info("T", "<x val=\"M STOP&#13;O 0 0 OUT1 TRUE&#13;O 0 0 1 OUT1 FALSE\"/>");
+            s.Info("S", "<x val=\"STOP\"/>");
+            Assert.NotNull(Pushed(s, "L", "FALSE", 5000));
         }
     }
 

@@ -10,6 +10,8 @@ namespace Logic.Components
     {
         System.Timers.Timer everySecond = new System.Timers.Timer();
         List<sequenceOfTime> sequences = new List<sequenceOfTime>();
+        // The previous tick's whole second; at first, when the timer was made.
+        DateTime lastTick = DateTime.Now;
 
         ~MultiTimer()
         {
@@ -62,6 +64,14 @@ namespace Logic.Components
             return new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second);
         }
 
+        // A FIXED or OFFSET row has six fields and its time in whole numbers. Other rows are
+        // passed over.
+        private static bool isTimedRow(string[] cmd)
+        {
+            short n;
+            return cmd.Length >= 6 && Int16.TryParse(cmd[1], out n) && Int16.TryParse(cmd[2], out n) && Int16.TryParse(cmd[3], out n);
+        }
+
         private void OnTimedEvent(object source, System.Timers.ElapsedEventArgs e)
         { 
             DateTime now = new DateTime();
@@ -70,6 +80,8 @@ namespace Logic.Components
             // Milliseconds are dropped so that now is a whole second before the difference is
             // rounded.
             now = now.AddMilliseconds(-now.Millisecond);
+            DateTime last = lastTick;
+            lastTick = now;
 
             int counter = 0;
             foreach (sequenceOfTime st in sequences)
@@ -81,16 +93,19 @@ namespace Logic.Components
                         DateTime check = si.timeValue;
 
                         // Convert.ToInt32 rounds to the nearest second, so an entry fires on the
-                        // tick that lands within half a second of it. With now at 12:00:05 and an
-                        // entry at 12:00:04.6, the difference 0.4 rounds to 0 and the message is
-                        // sent. Entries more than half a second in the past are not sent on later
-                        // ticks.
+                        // first tick that lands within half a second of it or later. With now at
+                        // 12:00:05 and an entry at 12:00:04.6, the difference 0.4 rounds to 0 and
+                        // the message is sent. A late tick that skips a second sends the entries
+                        // of that second too. Entries already past on the previous tick are not
+                        // sent.
                         int secDiff = Convert.ToInt32((now - check).TotalSeconds);
+                        int lastDiff = Convert.ToInt32((last - check).TotalSeconds);
 
-                        if (secDiff == 0)
+                        if (secDiff >= 0 && lastDiff < 0)
                         {
                             Connector con = searchOutputByName(si.dest);
-                            con.sendMessage(si.msg);
+                            if (con != null)
+                                con.sendMessage(si.msg);
                         }
                     counter++;
                     }
@@ -154,10 +169,9 @@ namespace Logic.Components
 
                         string[] rows = Regex.Split(valueString, "\r");
                         int index = 0;                      
-                        // Rows before the first row starting with M form a sequence that runs at
-                        // once. The script must contain such a row and no empty row before it, or
-                        // the exception ends the parse.
-                        while (rows[index].ToUpper().Substring(0,1) != "M")
+                        // Rows before the first row starting with M, or all rows when there is
+                        // none, form a sequence that runs at once.
+                        while (index < rows.Length && !rows[index].ToUpper().StartsWith("M"))
                         {
                             string row = rows[index];
                             string[] cmd = Regex.Split(row, " ");
@@ -167,7 +181,7 @@ namespace Logic.Components
                             // keyword, hours, minutes, seconds, output name and message.
                             if (cmd.Length >= 2)
                             {
-                                if (cmd[0] == "F" || cmd[0] == "FIXED")   // tempo 
+                                if ((cmd[0] == "F" || cmd[0] == "FIXED") && isTimedRow(cmd))   // tempo 
                                 {
                                     DateTime dt = new DateTime(DateTime.Today.Ticks);
                                     int h = (System.Convert.ToInt16(cmd[1]));
@@ -185,7 +199,7 @@ namespace Logic.Components
 
 
                                 }
-                                if (cmd[0] == "O" || cmd[0] == "OFFSET")   // tempo 
+                                if ((cmd[0] == "O" || cmd[0] == "OFFSET") && isTimedRow(cmd))   // tempo 
                                 {
                                     DateTime dt;
                                     if (st.items.Count == 0)
@@ -311,7 +325,7 @@ namespace Logic.Components
                             // skipped by this check.
                             if (cmd.Length >= 2)
                             {
-                                if (cmd[0] == "F" || cmd[0] == "FIXED")   
+                                if ((cmd[0] == "F" || cmd[0] == "FIXED") && isTimedRow(cmd))   
                                 {
                                     // A FIXED row is a time of day today, so "F 8 30 0 lamp ON"
                                     // gives 08:30:00.
@@ -330,7 +344,7 @@ namespace Logic.Components
 
 
                                 }
-                                if (cmd[0] == "O" || cmd[0] == "OFFSET")   
+                                if ((cmd[0] == "O" || cmd[0] == "OFFSET") && isTimedRow(cmd))   
                                 {
                                     DateTime dt;
                                     // An OFFSET row counts from the previous item's time, or from
