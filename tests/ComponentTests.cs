@@ -234,6 +234,10 @@ public class ComponentTests
         {
             Assert.True(s.OutputShows("Light :", 15000));
             Assert.Contains("GET http://www.earthtools.org/sun/40.71417/11.00639/" + DateTime.Now.Day + "/" + DateTime.Now.Month, sun.ToString());
+            // in the server's own time zone, as the times are compared with its clock
+            TimeZoneInfo zone = TimeZoneInfo.Local;
+            Assert.Contains("/" + DateTime.Now.Month + "/" + zone.BaseUtcOffset.TotalHours.ToString("+0.##;-0.##", System.Globalization.CultureInfo.InvariantCulture)
+                + "/" + (zone.IsDaylightSavingTime(DateTime.Now) ? 1 : 0) + " HTTP", sun.ToString());
         }
     }
 }

@@ -9,14 +9,18 @@ namespace Logic.Components
     class SunriseSunset : ILogicPlugin.Component
     {
         System.Timers.Timer aTimer = new System.Timers.Timer();
-        public String longitude = "";
-        public String lat = "";
+        public String longitude = "11.00639";
+        public String lat = "40.71417";
 
         public override string execute(string info = null)
         {
             using (var client = new WebClient())
             {
-                var htmlCode = client.DownloadString("http://www.earthtools.org/sun/40.71417/11.00639/" + DateTime.Now.Day.ToString() + "/" + DateTime.Now.Month.ToString() + "/+1/0");
+                // The times come in this server's time zone, as they are compared with its clock.
+                TimeZoneInfo zone = TimeZoneInfo.Local;
+                String timeZone = zone.BaseUtcOffset.TotalHours.ToString("+0.##;-0.##", System.Globalization.CultureInfo.InvariantCulture);
+                String dst = zone.IsDaylightSavingTime(DateTime.Now) ? "1" : "0";
+                var htmlCode = client.DownloadString("http://www.earthtools.org/sun/" + lat + "/" + longitude + "/" + DateTime.Now.Day.ToString() + "/" + DateTime.Now.Month.ToString() + "/" + timeZone + "/" + dst);
 
                 XmlDocument sunriseSunset = new XmlDocument();
                 sunriseSunset.XmlResolver = null;
