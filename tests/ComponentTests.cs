@@ -108,6 +108,16 @@ public class ComponentTests
             Assert.NotNull(Pushed(s, "L", "FALSE", 5000));
             string log = Attr(s.WaitFor("<<UPDATE COMPONENT>>", "UID=\"M\"", "OFF"), "info");
             Assert.True(log.IndexOf("] OFF") < log.IndexOf("] ON"));
+            // started again while a delay runs, the lamp keeps one timer: off once, then a TRUE stays on
+            s.Info("S", "<x val=\"true 1\"/>");
+            Assert.NotNull(Pushed(s, "S", "true 1"));
+            s.Clear();
+            s.Send("<<START LOGIC>>");
+            Assert.NotNull(Pushed(s, "L", "FALSE", 5000));
+            s.Info("S", "<x val=\"TRUE\"/>");
+            Assert.NotNull(Pushed(s, "S", "TRUE"));
+            s.Clear();
+            Assert.Null(Pushed(s, "L", "FALSE", 1500));
         }
     }
 
@@ -204,6 +214,14 @@ public class ComponentTests
             Assert.NotNull(Pushed(s, "L", "TRUE", 5000));
             s.Info("S", "<x val=\"GO\"/>");
             Assert.NotNull(Pushed(s, "L", "FALSE", 5000));
+            // an empty row and no M row: the rows run at once; a timed row missing a field is passed over
+            s.Clear();
+            s.Info("T", "<x val=\"&#13;O 0 0 1 OUT1 TRUE\"/>");
+            Assert.NotNull(Pushed(s, "L", "TRUE", 5000));
+            s.Clear();
+            s.Info("T", "<x val=\"M STOP&#13;O 0 0 OUT1 TRUE&#13;O 0 0 1 OUT1 FALSE\"/>");
+            s.Info("S", "<x val=\"STOP\"/>");
+            Assert.NotNull(Pushed(s, "L", "FALSE", 5000));
         }
     }
 
@@ -216,6 +234,10 @@ public class ComponentTests
         {
             Assert.True(s.OutputShows("Light :", 15000));
             Assert.Contains("GET http://www.earthtools.org/sun/40.71417/11.00639/" + DateTime.Now.Day + "/" + DateTime.Now.Month, sun.ToString());
+            // in the server's own time zone, as the times are compared with its clock
+            TimeZoneInfo zone = TimeZoneInfo.Local;
+            Assert.Contains("/" + DateTime.Now.Month + "/" + zone.BaseUtcOffset.TotalHours.ToString("+0.##;-0.##", System.Globalization.CultureInfo.InvariantCulture)
+                + "/" + (zone.IsDaylightSavingTime(DateTime.Now) ? 1 : 0) + " HTTP", sun.ToString());
         }
     }
 }

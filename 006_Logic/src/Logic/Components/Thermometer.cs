@@ -50,7 +50,7 @@ namespace Logic.Components
             // TEMPERATURE message needs at least three words.
             if (words.Length > 1)
             {
-                if (words[0].ToString().ToUpper() == "TEMPERATURE")
+                if (words[0].ToString().ToUpper() == "TEMPERATURE" && words.Length > 2)
                 {
                     value = Convert.ToInt16(words[2]);
                     outputs[0].setValue(value);
@@ -88,7 +88,7 @@ namespace Logic.Components
                 // passed on as a raw reading. An empty string fails here and is caught below.
                 if (info.Substring(0, 1) == "<")
                 {
-                    xmlLogic.LoadXml(String.Format(info));
+                    xmlLogic.LoadXml(info);
                     foreach (System.Xml.XmlElement comp1 in xmlLogic.ChildNodes)
                     {
                         string compName = comp1.GetAttribute("val");
