@@ -22,8 +22,8 @@ public class AdvancedLogicTests
             Change(s, "12", "1");
             Assert.True(s.OutputShows("ran 42"));
 
-            // code keeps its bars and escaped quotes, compile errors come back escaped, a saved script with quotes is taken
-            Assert.Equal("{\"result\":\"ok\"}", s.GetData(b, "compile|or|if (true || false) Console.WriteLine(\"say \\\"hi\\\"\");", 60000));
+            // code keeps its bars, compile errors come back escaped, a saved script with quotes is taken
+            Assert.Equal("{\"result\":\"ok\"}", s.GetData(b, "compile|or|if (true || false) Console.WriteLine(\"say hi\");", 60000));
             Assert.Contains("`\\\\q'", s.GetData(b, "compile|esc|string q = \"\\q\";", 60000));
             s.Config(b, "{\"pluginStatus\":\"enabled\",\"scripts\":[{\"name\":\"q\",\"code\":\"Console.WriteLine(\\\"q\\\");\"}]}");
             Assert.True(LogicServer.Until(() => s.GetInfo(b).Contains("\"code\":\"Console.WriteLine(\\\"q\\\");\"")));

@@ -259,6 +259,8 @@ namespace Bridge_Plugin
         {
 
             this.EVEdebug("Save new configuration", this);
+            if (json.StartsWith("{\\\""))
+                json = json.Replace("\\\"", "\"");
             this.pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             if (this.pluginConfig.pluginStatus == "disabled") {

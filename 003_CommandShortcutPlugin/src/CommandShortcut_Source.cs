@@ -103,6 +103,8 @@ namespace CommandShortcut_Plugin
         {
             this.EVEdebug("Save new configuration", this);
 
+            if (json.StartsWith("{\\\""))
+                json = json.Replace("\\", "");
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             foreach (ComponentLogic componentLogic in pluginConfig.response)

@@ -264,7 +264,8 @@ namespace GraphBuilder_Plugin
         public override String updateInfo(String json)
         {
             this.EVEdebug("Save new configuration", this);
-            json = json.Replace("\\\"", "\"");
+            if (json.StartsWith("{\\\""))
+                json = json.Replace("\\\"", "\"");
             this.pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             Component lGraphBuilderMainSensor;

@@ -215,7 +215,8 @@ namespace GraphBuilderPro_Plugin {
 
 		public override string updateInfo(string json) {
 			EVEdebug("Save new configuration", this);
-			json = json.Replace("\\\"","\"");
+			if (json.StartsWith("{\\\""))
+				json = json.Replace("\\\"","\"");
 			this.pluginConfig = Newtonsoft.Json.JsonConvert.DeserializeObject<PluginConfig>(json);
 			if (pluginConfig.pluginStatus == "disabled") {				
 				Component plugOnOffC = PlugIn.globalComponentList.searchUID("GraphBuilderProPluginOnOff");

@@ -155,6 +155,9 @@ namespace AdvancedLogic_Plugin
         {
             EVEdebug("Save new configuration", this);
 
+            if (json.StartsWith("{\\\""))
+                json = json.Replace("\\\"","\"");
+
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             // keep the on/off switch in sync with the configuration
@@ -228,7 +231,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "compile") {
-                String s = functionDefinitionHeader + scriptCode + functionDefinitionTail;
+                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
@@ -254,7 +257,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "save") {
-                String s = functionDefinitionHeader + scriptCode + functionDefinitionTail;
+                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
@@ -288,7 +291,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "run") {
-                String s = functionDefinitionHeader + scriptCode + functionDefinitionTail;
+                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
