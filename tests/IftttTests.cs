@@ -52,7 +52,7 @@ public class IftttTests
     }
 
     static string Rule(string uid, string value, string then, string newValue, int minutes = 0) =>
-        "{'uid':'" + uid + "','name':'n" + uid + "','category':'" + (uid == "12" ? "eveswitch" : "eveinfo") + "','value':'" + value +
+        "{'uid':'" + uid + "','name':'n" + uid + "','category':'" + (uid == "12" || uid == "SW" ? "eveswitch" : "eveinfo") + "','value':'" + value +
         "','thenComponent':{'uid':'" + then + "','name':'n" + then + "','category':'eveswitch','newValue':'" + newValue + "','minutes':" + minutes + "}}";
 
     [Fact]
@@ -60,7 +60,7 @@ public class IftttTests
     {
         using (var s = new LogicServer(eve: true, edenArgs: Params()))
         {
-            Configure(s, "Ifttt Plugin", "Ifttt_Base", "{'pluginStatus':'enabled','response':[" + Rule("12", "=on", "13", "on") + "," + Rule("12", "=on", "14", "on", 1) + "]}");
+            Configure(s, "Ifttt Plugin", "Ifttt_Base", "{'pluginStatus':'enabled','response':[" + Rule("12", "=on", "13", "on") + "," + Rule("12", "=on", "14", "on", 1) + "," + Rule("SW", "=on", "15", "on") + "]}");
             Assert.Contains("\"thenComponent\"", File.ReadAllText(Path.Combine(s.Dir, "plugins", "simplelogic", "config.cfg")));
 
             s.EdenSays("set 12 1");
@@ -68,6 +68,11 @@ public class IftttTests
             // a whole minute is the least: the timer is seen started, its set is not awaited
             Assert.True(s.OutputShows("n14 timer started, value true will be set in 1 minutes"));
             Assert.Equal(0, Count(s, "SET 14"));
+
+            // a switch of the logic (not a bus one) under a switch rule
+            s.StartLogic(LogicServer.Comp("SW", "Switch", 1, 1));
+            s.Info("SW", "<x event=\"click\"/>");
+            Assert.True(s.EdenShows("SET 15 Pump_2 = 1"));
         }
     }
 

@@ -144,7 +144,7 @@ namespace ConditionalEmail_Plugin
                     switch (operatore)
                     {
                         case "=":
-                            if (componentLogic.category.ToLower() == "eveswitch")
+                            if (c.name.ToLower() == "eveswitch" || componentLogic.category.ToLower() == "eveswitch")
                             {
                                 if (c.value.ToString().ToLower() != valore)
                                 {

@@ -97,7 +97,7 @@ namespace Ifttt_Plugin {
 					float read;
 					switch (op) {
 						case "=":
-							if (c.name.ToLower() == "eveswitch") {
+							if (c.name.ToLower() == "eveswitch" || ir.category.ToLower() == "eveswitch") {
 								if (c.value.ToString().ToLower() != value)
 									continue;
 							} else {
