@@ -94,11 +94,11 @@ public class GraphBuilderTests
 
     // Changes inside a component's threshold around the last recorded value are skipped; a change of exactly the
     // threshold is recorded, up or down. chartNumber is saved into the configuration. GraphBuilder, on with a store
-    // whose last values it cannot read, leaves every change to the others.
+    // it cannot open, starts and leaves every change to the others.
     [Fact]
     public void GraphBuilderPro_SkipsChangesInsideTheThresholdAndSavesChartNumber()
     {
-        using (var s = SqlitePlugins.Start(x => LogicServer.Start("python3", "-c \"import os,sqlite3; os.makedirs('plugins/graphbuilder', exist_ok=True); sqlite3.connect('plugins/graphbuilder/stats.sqlite').execute('CREATE TABLE components_stats (id INTEGER, uid TEXT)')\"", x.Dir, new System.Text.StringBuilder()).WaitForExit()))
+        using (var s = SqlitePlugins.Start(x => Directory.CreateDirectory(Path.Combine(x.Dir, "plugins", "graphbuilder", "stats.sqlite"))))
         {
             s.Config(s.PaletteUid("GraphBuilder_Base"), SqlitePlugins.Json("{'error':0,'description':'GraphBuilder','pluginStatus':'enabled'}"));
             string b = s.PaletteUid("GraphBuilderPro_Base");
