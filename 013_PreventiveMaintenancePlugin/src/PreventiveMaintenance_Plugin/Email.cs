@@ -35,10 +35,11 @@ namespace PreventiveMaintenance_Plugin
             emailMittente = _emailMittente;
         }
 
-        public static void SendPendingEmails()
+        public static bool SendPendingEmails()
         {
-            // Sends in queue order with a new client per message, disposed after its send, removing
-            // each message only after it succeeds. The first failure is printed and ends the loop.
+            // Sends in queue order with a new client per message, disposed after its send. A message
+            // that fails is printed and leaves the queue, and the result says that not all were sent.
+            bool sent = true;
             while (messggiPendenti.Count > 0)
             {
 
@@ -74,13 +75,15 @@ namespace PreventiveMaintenance_Plugin
                 catch (Exception t)
                 {
                     Console.WriteLine(t.ToString());
-                    break;
+                    messggiPendenti.RemoveAt(0);
+                    sent = false;
                 }
                 finally
                 {
                     client.Dispose();
                 }
             }
+            return sent;
         }
 
         public static bool sendMail(string emailDestinatario, string oggetto, string messaggio)

@@ -571,7 +571,7 @@ namespace PreventiveMaintenance_Plugin
 
             if (cmd.Trim().ToLower() == "testmail")
             {
-                string dest_mail = parameterSplit[1];
+                string dest_mail = par2;
                 string emails = par2;
 
                 string[] mails = emails.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -586,8 +586,8 @@ namespace PreventiveMaintenance_Plugin
                     Email.EmailSetup("Preventive Maintenance Plugin Message", pluginConfig.emailAccountSettings.username, pluginConfig.emailAccountSettings.username, pluginConfig.emailAccountSettings.password, pluginConfig.emailAccountSettings.serverAddress, Convert.ToInt32(pluginConfig.emailAccountSettings.port), ssl);
                     foreach (string mail in mails)
                         Email.sendMail(mail, "EVE Preventive Maintenance Plugin - Mail Test", "This email has been sent as a test. Your plugin's email account settings are correct.");
-                    // Stops at the first failed send, leaving the rest queued for the next call.
-                    Email.SendPendingEmails();
+                    if (!Email.SendPendingEmails())
+                        return "{\"error\":1,\"description\":\"ConditionalEmail_Plugin\",\"message\":\"test email not sent\"}";
                     EVEdebug("Mail test, an email sent to: " + dest_mail, this);
            
                     return "{\"error\":0,\"description\":\"ConditionalEmail_Plugin\",\"message\":\"test email sent\"}";
