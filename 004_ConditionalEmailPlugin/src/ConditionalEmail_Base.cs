@@ -192,7 +192,7 @@ namespace ConditionalEmail_Plugin
 
                             myTimer.Elapsed += new ElapsedEventHandler(timerEnded);
                             myTimer.Start();
-                            runningTimers.Add(myTimer);
+                            lock (runningTimers) runningTimers.Add(myTimer);
 
                             EVEdebug(c.parameterName + " " + componentLogic.value + ", timer started: " + componentLogic.minutes, this);
                         }
@@ -211,6 +211,7 @@ namespace ConditionalEmail_Plugin
         {
             bool found = false;
 
+            lock (runningTimers)
             for (int i = 0; i < runningTimers.Count; i++)
             {
                 MyTimer myTimer = runningTimers[i];
@@ -235,7 +236,7 @@ namespace ConditionalEmail_Plugin
             myTimer.Enabled = false;
             myTimer.Dispose();
 
-            runningTimers.RemoveAt(runningTimers.IndexOf(myTimer));
+            lock (runningTimers) runningTimers.RemoveAt(runningTimers.IndexOf(myTimer));
         }
 
         private void sendEmail(ComponentLogic componentLogic)
