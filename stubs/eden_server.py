@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the EVE bus server (the home's device bus, "Eden" frames over TCP) that the Logic
-server's Eden client (006_Logic/src/eve) connects to.
+server's Eden client (Logic/src/eve) connects to.
 
     python3 stubs/eden_server.py --port 18000 [--params stubs/eden_params.txt] [--user logic --password logic]
 
