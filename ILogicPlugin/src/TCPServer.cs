@@ -105,11 +105,11 @@ namespace ILogicPlugin
                 while (running)
                 {
 
-                    ClientContext ClientContext = ctx;
+                    ClientContext context = ctx;
                     if (messageOutList.Count > 0)
                     {
-                        if (ClientContext!=null)
-                            if (ClientContext.Client.Connected) {
+                        if (context!=null)
+                            if (context.Client.Connected) {
 
                                 try
                                 {
@@ -123,11 +123,11 @@ namespace ILogicPlugin
                                     }
 
                                     byte[] messageBuffer = Encoding.UTF8.GetBytes(message);
-                                    ClientContext.MessageWrite.SetLength(0);
-                                    ClientContext.BufferWrite = BitConverter.GetBytes(messageBuffer.Length);
-                                    ClientContext.Client.GetStream().Write(ClientContext.BufferWrite, 0, 4);
-                                    ClientContext.Client.GetStream().Write(messageBuffer, 0, messageBuffer.Length);
-                                    ClientContext.Client.GetStream().Flush();
+                                    context.MessageWrite.SetLength(0);
+                                    context.BufferWrite = BitConverter.GetBytes(messageBuffer.Length);
+                                    context.Client.GetStream().Write(context.BufferWrite, 0, 4);
+                                    context.Client.GetStream().Write(messageBuffer, 0, messageBuffer.Length);
+                                    context.Client.GetStream().Flush();
                                 }
                                 catch (Exception e)
                                 {
@@ -147,17 +147,17 @@ namespace ILogicPlugin
 
         }
 
-        static void OnMessageReceived(ClientContext ClientContext)
+        static void OnMessageReceived(ClientContext context)
         {
 
-            byte[] tmp = new byte[ClientContext.MessageRead.Length];
+            byte[] tmp = new byte[context.MessageRead.Length];
 
             UTF8Encoding enc = new UTF8Encoding();
 
-            int remainingBytes = (int)BitConverter.ToUInt32(ClientContext.BufferRead, 0);
-            ClientContext.MessageRead.Seek(4, SeekOrigin.Begin);
-            ClientContext.MessageRead.Read(tmp, 0, remainingBytes);
-            ClientContext.MessageRead.SetLength(0);
+            int remainingBytes = (int)BitConverter.ToUInt32(context.BufferRead, 0);
+            context.MessageRead.Seek(4, SeekOrigin.Begin);
+            context.MessageRead.Read(tmp, 0, remainingBytes);
+            context.MessageRead.SetLength(0);
             string message = enc.GetString(tmp, 0, remainingBytes);
 
             message = message.Substring(0, message.Length - 1);
@@ -176,29 +176,29 @@ namespace ILogicPlugin
             }
         }
 
-        static void OnClientRead(IAsyncResult client)
+        static void OnClientRead(IAsyncResult ar)
         {
-            ClientContext ClientContext = client.AsyncState as ClientContext;
+            ClientContext context = ar.AsyncState as ClientContext;
 
-            if (ClientContext == null)
+            if (context == null)
                 return;
 
             try
             {
-                int bytesRead = ClientContext.Stream.EndRead(client);
+                int bytesRead = context.Stream.EndRead(ar);
 
                 if (bytesRead == 0)
                 {
-                    if (ctx == ClientContext)
+                    if (ctx == context)
                         ctx = null;
-                    ClientContext = null;
+                    context = null;
                     Console.WriteLine("Disconnected");
                     running = false;
                     return;
                 }
-                ClientContext.MessageRead.Write(ClientContext.BufferRead, 0, bytesRead);
+                context.MessageRead.Write(context.BufferRead, 0, bytesRead);
 
-                int remainingBytes = (int)BitConverter.ToUInt32(ClientContext.BufferRead, 0);
+                int remainingBytes = (int)BitConverter.ToUInt32(context.BufferRead, 0);
                 Console.WriteLine("Bytes to read: " + remainingBytes);
 
                 if (remainingBytes < 0)
@@ -208,28 +208,28 @@ namespace ILogicPlugin
 
                 while (remainingBytes > 0)
                 {
-                    bytesRead = ClientContext.Stream.Read(buffer, 0, Math.Min(buffer.Length, remainingBytes));
+                    bytesRead = context.Stream.Read(buffer, 0, Math.Min(buffer.Length, remainingBytes));
                     if (bytesRead == 0)
                         throw new EndOfStreamException();
-                    ClientContext.MessageRead.Write(buffer, 0, bytesRead);
+                    context.MessageRead.Write(buffer, 0, bytesRead);
                     remainingBytes -= bytesRead;
                 }
-                ClientContext.Stream.Flush();
-                OnMessageReceived(ClientContext);
+                context.Stream.Flush();
+                OnMessageReceived(context);
 
             }
             catch (Exception)
             {
                 //NEEDD to dispose all the stuff otherwise a new client can't connec until the server is restarted
-                ClientContext.Client.Close();
-                ClientContext.Stream.Dispose();
-                ClientContext.MessageRead.Dispose();
-                ClientContext = null;
+                context.Client.Close();
+                context.Stream.Dispose();
+                context.MessageRead.Dispose();
+                context = null;
             }
             finally
             {
-                if (ClientContext != null)
-                    ClientContext.Stream.BeginRead(ClientContext.BufferRead, 0, ClientContext.BufferRead.Length, OnClientRead, ClientContext);
+                if (context != null)
+                    context.Stream.BeginRead(context.BufferRead, 0, context.BufferRead.Length, OnClientRead, context);
             }
         }
 
