@@ -24,7 +24,7 @@ namespace ILogicPlugin
         //implements the interface used to talk with the SL server
         //on different thread reads the incoming messages
 
-        static ClientContext ctx;
+        static ClientContext currentContext;
 
         //riceve ogni messaggio arrivato dall'editor
         public static event Action<string> MessageReceived;
@@ -36,13 +36,13 @@ namespace ILogicPlugin
         public void Start()
         {
             //initialize the thread
-            Thread thread = new Thread(ThreadTaskRead);
-            thread.IsBackground = true;
-            thread.Start();
+            Thread readThread = new Thread(ThreadTaskRead);
+            readThread.IsBackground = true;
+            readThread.Start();
 
-            Thread thread2 = new Thread(ThreadTaskWrite);
-            thread2.IsBackground = true;
-            thread2.Start();
+            Thread writeThread = new Thread(ThreadTaskWrite);
+            writeThread.IsBackground = true;
+            writeThread.Start();
 
         }
 
@@ -105,7 +105,7 @@ namespace ILogicPlugin
                 while (running)
                 {
 
-                    ClientContext context = ctx;
+                    ClientContext context = currentContext;
                     if (messageOutList.Count > 0)
                     {
                         if (context!=null)
@@ -150,15 +150,15 @@ namespace ILogicPlugin
         static void OnMessageReceived(ClientContext context)
         {
 
-            byte[] tmp = new byte[context.MessageRead.Length];
+            byte[] messageBytes = new byte[context.MessageRead.Length];
 
             UTF8Encoding enc = new UTF8Encoding();
 
             int remainingBytes = (int)BitConverter.ToUInt32(context.BufferRead, 0);
             context.MessageRead.Seek(4, SeekOrigin.Begin);
-            context.MessageRead.Read(tmp, 0, remainingBytes);
+            context.MessageRead.Read(messageBytes, 0, remainingBytes);
             context.MessageRead.SetLength(0);
-            string message = enc.GetString(tmp, 0, remainingBytes);
+            string message = enc.GetString(messageBytes, 0, remainingBytes);
 
             message = message.Substring(0, message.Length - 1);
 
@@ -169,7 +169,7 @@ namespace ILogicPlugin
 
         public static void sendMessage(string s)
         {
-            if (ctx != null)
+            if (currentContext != null)
             {
                 lock (messageOutList) messageOutList.Add(s);
 
@@ -189,8 +189,8 @@ namespace ILogicPlugin
 
                 if (bytesRead == 0)
                 {
-                    if (ctx == context)
-                        ctx = null;
+                    if (currentContext == context)
+                        currentContext = null;
                     context = null;
                     Console.WriteLine("Disconnected");
                     running = false;
@@ -247,7 +247,7 @@ namespace ILogicPlugin
                 newClientContext.Client = listener.EndAcceptTcpClient(ar);
                 newClientContext.Stream = newClientContext.Client.GetStream();
                 newClientContext.Stream.BeginRead(newClientContext.BufferRead, 0, newClientContext.BufferRead.Length, OnClientRead, newClientContext);
-                ctx = newClientContext;
+                currentContext = newClientContext;
             }
             finally
             {
