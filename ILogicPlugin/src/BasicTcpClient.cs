@@ -54,8 +54,8 @@ namespace ILogicPlugin
 
         private string host;
         private ushort port;
-        private Thread trd;
-        private Thread twr;
+        private Thread readThread;
+        private Thread sendThread;
 
         private List<string> sendingQueue = new List<string>();
         private bool stopThreads = false;
@@ -75,11 +75,11 @@ namespace ILogicPlugin
             host = strHost;
             port = usPort;
 
-            trd = new Thread(new ThreadStart(this.tcpClientRead));
-            trd.Start();
+            readThread = new Thread(new ThreadStart(this.tcpClientRead));
+            readThread.Start();
 
-            twr = new Thread(new ThreadStart(this.tcpClientSend));
-            twr.Start();
+            sendThread = new Thread(new ThreadStart(this.tcpClientSend));
+            sendThread.Start();
         }
 
         public void tcpClientRead()
@@ -101,14 +101,14 @@ namespace ILogicPlugin
                 {
                     try
                     {
-                        string msg1 = clientStreamReader.ReadLine();
-                        if (msg1 == null)
+                        string msg = clientStreamReader.ReadLine();
+                        if (msg == null)
                             break;
-                        OnMessageReceived(ref msg1);
+                        OnMessageReceived(ref msg);
                     }
-                    catch (Exception e1)
+                    catch (Exception ex)
                     {
-                        Console.WriteLine(e1.Message + " " + (e1.InnerException != null ? e1.InnerException.Message : ""));
+                        Console.WriteLine(ex.Message + " " + (ex.InnerException != null ? ex.InnerException.Message : ""));
                         break;
                     }
                 }
@@ -152,10 +152,10 @@ namespace ILogicPlugin
         public int Stop()
         {
 
-            if (trd != null)
-                trd.Abort();
-            if (twr != null)
-                twr.Abort();
+            if (readThread != null)
+                readThread.Abort();
+            if (sendThread != null)
+                sendThread.Abort();
 
             return 0;
         }
