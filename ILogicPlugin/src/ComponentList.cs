@@ -221,9 +221,8 @@ namespace ILogicPlugin
             {
                 //non fare se ha questo uid
                 bool foundUid = false;
-                foreach (string idUid in uids)
+                foreach (string uid in uids)
                 {
-                    string uid = idUid;
                     if (uid.ToLower() == c.uid.ToLower())
                     {
                         foundUid = true;
@@ -248,9 +247,8 @@ namespace ILogicPlugin
                 Component c = components.ElementAt(i);
 
                 bool foundUid = false;
-                foreach (string idUid in uids)
+                foreach (string uid in uids)
                 {
-                    string uid = idUid;
                     if (uid.ToLower() == c.uid.ToLower())
                     {
                         foundUid = true;
@@ -270,8 +268,7 @@ namespace ILogicPlugin
         {
             if (ComponentChanged != null)
             {
-                ComponentChangeEventArgs cca = new ComponentChangeEventArgs("Changed", e.comp);
-                ComponentChanged(this, cca);
+                ComponentChanged(this, new ComponentChangeEventArgs("Changed", e.comp));
             }
         }
 
