@@ -151,40 +151,40 @@ namespace ILogicPlugin
 
         }
 
-        public void Add(Component x)
+        public void Add(Component component)
         {
 
-            if (x != null)
-                if (searchUID(x.uid) == null)
+            if (component != null)
+                if (searchUID(component.uid) == null)
                 {
                     //registrazione degli handler dei subcomponenti
-                    x.subComponents.ComponentAdded += component_added;
-                    x.subComponents.ComponentChanged += component_changed;
+                    component.subComponents.ComponentAdded += component_added;
+                    component.subComponents.ComponentChanged += component_changed;
 
                     //registrazione dell'evento di cambiamento del componente
-                    x.Change -= OnComponentChanged;
-                    x.Change += OnComponentChanged;
+                    component.Change -= OnComponentChanged;
+                    component.Change += OnComponentChanged;
 
                     //tutti gli eventi output del componente
-                    foreach (Connector con in x.outputs)
+                    foreach (Connector con in component.outputs)
                     {
                         con.Change -= OnConnectorChanged;
                         con.Change += OnConnectorChanged;
                     }
 
-                    if (x.parameterComponent != null)
+                    if (component.parameterComponent != null)
                     {
-                        x.parameterComponent.Change -= OnComponentChanged;
-                        x.parameterComponent.Change += OnComponentChanged;
+                        component.parameterComponent.Change -= OnComponentChanged;
+                        component.parameterComponent.Change += OnComponentChanged;
 
-                        foreach (Connector con in x.outputs)
+                        foreach (Connector con in component.outputs)
                         {
                             con.Change -= OnConnectorChanged;
                             con.Change += OnConnectorChanged;
                         }
                     }
 
-                    lock (sync) components.Add(x);
+                    lock (sync) components.Add(component);
                 }
         }
 
@@ -284,14 +284,14 @@ namespace ILogicPlugin
             doc.AppendChild(root);
 
 
-            foreach (Component m in toList())
+            foreach (Component component in toList())
             {
-                m.AddToXML(doc, root);
+                component.AddToXML(doc, root);
 
-                foreach (Component m1 in m.subComponents.toList())
+                foreach (Component subComponent in component.subComponents.toList())
                 {
 
-                    m1.AddToXML(doc, root);
+                    subComponent.AddToXML(doc, root);
 
                 }
             }
@@ -307,10 +307,10 @@ namespace ILogicPlugin
             XmlNode root = doc.CreateElement("Logic");
             doc.AppendChild(root);
 
-            foreach (Component m in components)
+            foreach (Component component in components)
             {
-                if (m.type != "Parameter")
-                    m.AddToXML(doc, root);
+                if (component.type != "Parameter")
+                    component.AddToXML(doc, root);
             }
 
             return doc;
