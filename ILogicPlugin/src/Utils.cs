@@ -22,8 +22,7 @@ namespace ILogicPlugin
 
         public static implicit operator Color(ColorRGB rgb)
         {
-            Color c = Color.FromArgb(rgb.R, rgb.G, rgb.B);
-            return c;
+            return Color.FromArgb(rgb.R, rgb.G, rgb.B);
         }
 
         public static explicit operator ColorRGB(Color c)
