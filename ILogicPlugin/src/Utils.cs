@@ -124,9 +124,9 @@ namespace ILogicPlugin
         //all values in range 0 - 1
         public static void RGB2HSL(ColorRGB rgb, out double h, out double s, out double l)
         {
-            double r = ((double)rgb.R) / 255d;
-            double g = ((double)rgb.G) / 255d;
-            double b = ((double)rgb.B) / 255d;
+            double r = rgb.R / 255d;
+            double g = rgb.G / 255d;
+            double b = rgb.B / 255d;
 
             h = 0;
             s = 0;
