@@ -32,25 +32,25 @@ namespace Logic.Components
 
         public override void updateValue(Object newValue, Component comp, long msDelay = 0)
         {
-            string[] c = Regex.Split(newValue.ToString(), " ");
+            string[] fields = Regex.Split(newValue.ToString(), " ");
             // Rules are separated by carriage returns and their fields by single spaces. Only the
             // first field (the keyword, case-insensitive) and the third (the output number) are
             // read.
-            string[] sign = Regex.Split(texts, "\r");
-            foreach (string i in sign.ToList())
+            string[] rules = Regex.Split(texts, "\r");
+            foreach (string rule in rules.ToList())
             {
-                string[] x = Regex.Split(i.ToString(), " ");
-                if (x[0].ToString().ToUpper() == c[0].ToString().ToUpper())
+                string[] ruleFields = Regex.Split(rule.ToString(), " ");
+                if (ruleFields[0].ToString().ToUpper() == fields[0].ToString().ToUpper())
                 {
-                    short out1, out2;
+                    short outputNumber, messageNumber;
                     // The incoming value's third field is parsed as a number, so text such as "01"
                     // is forwarded as "1". A rule or value without a numeric third field sends
                     // nothing.
-                    if (x.Length > 2 && c.Length > 2 && Int16.TryParse(x[2], out out1) && Int16.TryParse(c[2], out out2))
+                    if (ruleFields.Length > 2 && fields.Length > 2 && Int16.TryParse(ruleFields[2], out outputNumber) && Int16.TryParse(fields[2], out messageNumber))
                     {
-                        Connector con = searchOutputByName("OUT" + out1);
+                        Connector con = searchOutputByName("OUT" + outputNumber);
                         if (con != null)
-                            con.sendMessage(out2.ToString());
+                            con.sendMessage(messageNumber.ToString());
                     }
                     // Only the first matching rule fires.
                     break;
@@ -67,11 +67,11 @@ namespace Logic.Components
                 try
                 {
                     doc.LoadXml(newInfo);
-                    foreach (XmlElement nodeList in doc.ChildNodes)
+                    foreach (XmlElement element in doc.ChildNodes)
                     {
                         // The rules come from the root element's val attribute. A failed load
                         // leaves the previous rules in place.
-                        texts = nodeList.GetAttribute("val");
+                        texts = element.GetAttribute("val");
                     }
                 }
                 catch (Exception ex)
@@ -85,21 +85,21 @@ namespace Logic.Components
 
         public override void newMessage(string s, Connector con, long msDelay = 0)
         {
-            string[] a = Regex.Split(texts, "\r");
-            foreach (string i in a)
+            string[] rules = Regex.Split(texts, "\r");
+            foreach (string rule in rules)
             {
-                int j = i.IndexOf(s);
-                if (j != 0 || i.Length <= s.Length)
+                int keywordIndex = rule.IndexOf(s);
+                if (keywordIndex != 0 || rule.Length <= s.Length)
                     continue;
                 // The text after the keyword must start with an output name such as "OUT2",
                 // followed by the message word. Unlike updateValue, every matching rule sends.
-                string k = i.Substring(s.Length + 1, i.Length - s.Length - 1);
-                if (k.Length < 3 || k.Substring(0, 3) != "OUT")
+                string rest = rule.Substring(s.Length + 1, rule.Length - s.Length - 1);
+                if (rest.Length < 3 || rest.Substring(0, 3) != "OUT")
                     continue;
-                string[] z = Regex.Split(k, " ");
-                Connector con2 = searchOutputByName(z[0]);
-                if (con2 != null && z.Length > 1)
-                    con2.sendMessage(z[1]);
+                string[] fields = Regex.Split(rest, " ");
+                Connector output = searchOutputByName(fields[0]);
+                if (output != null && fields.Length > 1)
+                    output.sendMessage(fields[1]);
             }
         }
     }
