@@ -25,23 +25,23 @@ namespace Logic.Components
                 XmlDocument sunriseSunset = new XmlDocument();
                 sunriseSunset.XmlResolver = null;
                 sunriseSunset.LoadXml(htmlCode);
-                XmlNodeList sunriseSted = sunriseSunset.SelectNodes("sun/morning/sunrise");
+                XmlNodeList sunriseNodes = sunriseSunset.SelectNodes("sun/morning/sunrise");
                 String sunrise = "";
-                foreach (XmlNode s in sunriseSted)
+                foreach (XmlNode s in sunriseNodes)
                 {
                     sunrise = s.InnerText;
                 }
-                XmlNodeList sunsetSted = sunriseSunset.SelectNodes("sun/evening/sunset");
+                XmlNodeList sunsetNodes = sunriseSunset.SelectNodes("sun/evening/sunset");
                 String sunset = "";
-                foreach (XmlNode s in sunsetSted)
+                foreach (XmlNode s in sunsetNodes)
                 {
                     sunset = s.InnerText;
                 }
-                DateTime dt1 = Convert.ToDateTime(sunrise);
-                DateTime dt2 = Convert.ToDateTime(sunset);
+                DateTime sunriseTime = Convert.ToDateTime(sunrise);
+                DateTime sunsetTime = Convert.ToDateTime(sunset);
                 DateTime now = System.DateTime.Now;
                 bool light = false;
-                if (now > dt1 & now < dt2)
+                if (now > sunriseTime & now < sunsetTime)
                 {
                     light = true;
                 }
