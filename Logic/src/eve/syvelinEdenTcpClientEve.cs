@@ -410,17 +410,17 @@ namespace eve
           {
             
             UTF8Encoding oEncoding = new UTF8Encoding();
-            byte[] dest_file_ameu = oEncoding.GetBytes(strDestinationFile);
-            byte[] data = new byte[1+dest_file_ameu.Length+blockSize];
-            data[0] = (byte)dest_file_ameu.Length;
-            System.Buffer.BlockCopy(dest_file_ameu, 0, data, 1, dest_file_ameu.Length);
+            byte[] dest_file_bytes = oEncoding.GetBytes(strDestinationFile);
+            byte[] data = new byte[1+dest_file_bytes.Length+blockSize];
+            data[0] = (byte)dest_file_bytes.Length;
+            System.Buffer.BlockCopy(dest_file_bytes, 0, data, 1, dest_file_bytes.Length);
             
             System.IO.FileStream oFile = System.IO.File.Open(strSourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
             oFile.Seek(offset, System.IO.SeekOrigin.Begin);
             System.IO.BinaryReader oReader = new System.IO.BinaryReader(oFile);
             byte[] chunk = new byte[blockSize];
             oReader.Read(chunk, 0, blockSize);
-            System.Buffer.BlockCopy(chunk, 0, data, dest_file_ameu.Length+1, blockSize);
+            System.Buffer.BlockCopy(chunk, 0, data, dest_file_bytes.Length+1, blockSize);
             
             
             syvelinEdenFrame oFrame = new syvelinEdenFrame();
