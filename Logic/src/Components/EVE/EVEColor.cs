@@ -128,8 +128,8 @@ namespace Logic.Components.EVE
         /// </summary>
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame new_val = (syvelinEdenFrame)newVal;
-            value = new_val.GetAsUInt();
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            value = frame.GetAsUInt();
 
             MessageManager.add(null, this, value);
 

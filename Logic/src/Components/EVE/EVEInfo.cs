@@ -120,8 +120,8 @@ namespace Logic.Components.EVE
 
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame o = (syvelinEdenFrame)newVal;
-            String vo = o.GetAsString();
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            String vo = frame.GetAsString();
 
             value = vo;
             

@@ -282,9 +282,9 @@ namespace Logic.Components.EVE
             if ((newValue+40<Convert.ToInt32(value)) || (newValue-40>Convert.ToInt32(value)))
             {
                 value = newValue;
-                float v = (float)Convert.ToDouble(value);
-                float vr = v / 1000;
-                oEve.SendParameterValue((uint)parameterID, vr);
+                float thousandths = (float)Convert.ToDouble(value);
+                float busValue = thousandths / 1000;
+                oEve.SendParameterValue((uint)parameterID, busValue);
                 outputs[0].setValue(value);
             }
         }

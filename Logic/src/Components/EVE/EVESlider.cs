@@ -85,10 +85,10 @@ namespace Logic.Components.EVE
             if (new_val+40 < Convert.ToInt32(value) || new_val-40 > Convert.ToInt32(value) )
             {
                 value = new_val;
-                float x = (float)Convert.ToDouble(value);
-                float new_valx = x / 1000;
+                float thousandths = (float)Convert.ToDouble(value);
+                float busValue = thousandths / 1000;
 
-                oEve.SendParameterValue((uint)parameterID, new_valx);
+                oEve.SendParameterValue((uint)parameterID, busValue);
 
                 this.outputs[0].setValue(value);
 
@@ -109,14 +109,14 @@ namespace Logic.Components.EVE
         public override int parameterChanged(syvelinEdenFrame o)
         {
             // Scaling and rounding turn 0.75f into 750.
-            float new_val = o.GetAsFloat()*1000;
-            int x = Convert.ToInt32(new_val);
+            float recValue = o.GetAsFloat()*1000;
+            int newValue = Convert.ToInt32(recValue);
             
             // Exact comparison with no dead band, unlike busChangeValue. This needs value to hold
             // a boxed int.
-            if (x != (int)value)
+            if (newValue != (int)value)
             {
-                value = x;
+                value = newValue;
 
 
                 this.outputs[0].setValue(value);
@@ -145,14 +145,14 @@ namespace Logic.Components.EVE
 
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame new_val = (syvelinEdenFrame)newVal;
-            float new_val2 = new_val.GetAsFloat() * 1000;
-            int x = Convert.ToInt32(new_val2);
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            float recValue = frame.GetAsFloat() * 1000;
+            int newValue = Convert.ToInt32(recValue);
 
             // Same ±40 dead band as updateValue. Smaller bus moves are neither stored nor queued.
-            if (x + 40 < Convert.ToInt32(value) || x - 40 > Convert.ToInt32(value))
+            if (newValue + 40 < Convert.ToInt32(value) || newValue - 40 > Convert.ToInt32(value))
             {
-                value = x;
+                value = newValue;
 
                 MessageManager.add(null, this, value);
             }

@@ -75,9 +75,9 @@ namespace Logic.Components.EVE
             
 
                 value = new_val;
-                float x = (float)Convert.ToDouble(value);
-                float new_valx = x / 1000;
-                oEve.SendParameterValue((uint)parameterID, new_valx);
+                float thousandths = (float)Convert.ToDouble(value);
+                float busValue = thousandths / 1000;
+                oEve.SendParameterValue((uint)parameterID, busValue);
 
                 this.outputs[0].setValue(value);
            
@@ -87,9 +87,9 @@ namespace Logic.Components.EVE
         {
             // Scaling by 1000 and rounding with Convert.ToInt32 absorbs float noise, so 21.4999f *
             // 1000 = 21499.9 becomes 21500.
-            float new_val = o.GetAsFloat()*1000;
-            int x = Convert.ToInt32(new_val);
-                value = x;
+            float recValue = o.GetAsFloat()*1000;
+            int newValue = Convert.ToInt32(recValue);
+                value = newValue;
 
 
                 this.outputs[0].setValue(value);
@@ -120,11 +120,11 @@ namespace Logic.Components.EVE
         /// </summary>
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame new_val = (syvelinEdenFrame)newVal;
-            float new_val2 = new_val.GetAsFloat() * 1000;
-            int x = Convert.ToInt32(new_val2);
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            float recValue = frame.GetAsFloat() * 1000;
+            int newValue = Convert.ToInt32(recValue);
 
-            value = x;
+            value = newValue;
 
             MessageManager.add(null, this, value);
 

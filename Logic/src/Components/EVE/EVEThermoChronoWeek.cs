@@ -120,8 +120,8 @@ namespace Logic.Components.EVE
         /// </summary>
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame new_val = (syvelinEdenFrame)newVal;
-            value = (byte)new_val.GetAsChar();
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            value = (byte)frame.GetAsChar();
 
             MessageManager.add(null, this, value);
         }

@@ -108,8 +108,8 @@ namespace Logic.Components.EVE
 
     public override void busChangeValue(System.Object newVal) //from interface
     {
-      eve.syvelinEdenFrame o = (eve.syvelinEdenFrame)newVal;
-      value = (byte)o.GetAsChar();
+      eve.syvelinEdenFrame frame = (eve.syvelinEdenFrame)newVal;
+      value = (byte)frame.GetAsChar();
       ILogicPlugin.Objects.Messages.MessageManager.add(null, (ILogicPlugin.Component)this, value);
     }
     
