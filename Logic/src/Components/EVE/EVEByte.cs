@@ -85,10 +85,10 @@ namespace Logic.Components.EVE
         }
 
 
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
            // In an unchecked context the cast keeps the low 8 bits, so char 0x01FF becomes 255.
-           byte new_val = (byte) o.GetAsChar();
+           byte new_val = (byte) frame.GetAsChar();
                                                                                                                             
             value = new_val;
 

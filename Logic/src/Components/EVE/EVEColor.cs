@@ -84,12 +84,12 @@ namespace Logic.Components.EVE
 
 
         //EVENT--EDEN
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
             // Returns 1 and updates content and output only when the value changed (compared by
             // string), otherwise 0. On a change it also sends the value back to the bus through
             // updateValue.
-            uint new_val = o.GetAsUInt();
+            uint new_val = frame.GetAsUInt();
             // X8 prints eight hex digits, so 255 is shown as "000000FF".
             Console.WriteLine("Color: "+new_val.ToString("X8"));
             if (value.ToString() != new_val.ToString())

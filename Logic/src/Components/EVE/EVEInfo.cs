@@ -76,9 +76,9 @@ namespace Logic.Components.EVE
 
             return "";
         }
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
-            var vo = o.GetAsString();
+            var vo = frame.GetAsString();
 
             value = vo;
             try

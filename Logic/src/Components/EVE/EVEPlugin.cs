@@ -67,10 +67,10 @@ namespace Logic.Components.EVE
             content = value.ToString();
         }
 
-        public override int parameterChanged(eve.syvelinEdenFrame o)
+        public override int parameterChanged(eve.syvelinEdenFrame frame)
         {
             // The byte becomes text, so value has the same form as after updateValue.
-            String recValue = o.GetAsUChar().ToString().ToUpper();
+            String recValue = frame.GetAsUChar().ToString().ToUpper();
             if (recValue == "0")
                 recValue = "FALSE";
             else
@@ -179,9 +179,9 @@ namespace Logic.Components.EVE
             content = value.ToString();
         }
 
-        public override int parameterChanged(eve.syvelinEdenFrame o)
+        public override int parameterChanged(eve.syvelinEdenFrame frame)
         {
-            byte recValue = (byte)o.GetAsChar();
+            byte recValue = (byte)frame.GetAsChar();
             value = recValue;
             content = value.ToString();
             outputs[0].setValue(value);
@@ -289,11 +289,11 @@ namespace Logic.Components.EVE
             }
         }
 
-        public override int parameterChanged(eve.syvelinEdenFrame o)
+        public override int parameterChanged(eve.syvelinEdenFrame frame)
         {
             // The float is scaled back to thousandths and rounded to the nearest int, so 0.1234f
             // becomes 123. Convert.ToInt32 rounds an exact .5 to the even neighbour.
-            float recValue = o.GetAsFloat()*1000;
+            float recValue = frame.GetAsFloat()*1000;
             int newValue = Convert.ToInt32(recValue);
             // Returns 1 only when the rounded value differs, and 0 with no output change when it
             // is the same.
@@ -395,9 +395,9 @@ namespace Logic.Components.EVE
             content = value.ToString();
         }
 
-        public override int parameterChanged(eve.syvelinEdenFrame o)
+        public override int parameterChanged(eve.syvelinEdenFrame frame)
         {
-            byte recValue = (byte)o.GetAsChar();
+            byte recValue = (byte)frame.GetAsChar();
             value = recValue;
             content = value.ToString();
             outputs[0].setValue(value);

@@ -106,10 +106,10 @@ namespace Logic.Components.EVE
         }
 
 
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
             // Scaling and rounding turn 0.75f into 750.
-            float recValue = o.GetAsFloat()*1000;
+            float recValue = frame.GetAsFloat()*1000;
             int newValue = Convert.ToInt32(recValue);
             
             // Exact comparison with no dead band, unlike busChangeValue. This needs value to hold

@@ -83,11 +83,11 @@ namespace Logic.Components.EVE
            
         }
 
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
             // Scaling by 1000 and rounding with Convert.ToInt32 absorbs float noise, so 21.4999f *
             // 1000 = 21499.9 becomes 21500.
-            float recValue = o.GetAsFloat()*1000;
+            float recValue = frame.GetAsFloat()*1000;
             int newValue = Convert.ToInt32(recValue);
                 value = newValue;
 

@@ -82,11 +82,11 @@ namespace Logic.Components.EVE
             
         }
 
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
             // In an unchecked context the char-to-byte cast keeps the low 8 bits, so 0x0141
             // becomes 0x41.
-            byte new_val = (byte)o.GetAsChar();
+            byte new_val = (byte)frame.GetAsChar();
             
                 value = new_val;
 

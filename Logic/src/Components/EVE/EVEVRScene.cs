@@ -84,10 +84,10 @@ namespace Logic.Components.EVE
         }
 
 
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
            // In an unchecked context only the low 8 bits of the char survive, so 0x0203 becomes 3.
-           byte new_val = (byte) o.GetAsChar();
+           byte new_val = (byte) frame.GetAsChar();
                                                                                                                             
             value = new_val;
 

@@ -84,10 +84,10 @@ namespace Logic.Components.EVE
     }
 
    
-    public override Int32 parameterChanged(eve.syvelinEdenFrame o)
+    public override Int32 parameterChanged(eve.syvelinEdenFrame frame)
     {
         byte byteValue;
-        byteValue = (Byte)o.GetAsChar();
+        byteValue = (Byte)frame.GetAsChar();
         value = byteValue;
         content = string.Format("{0}", value);
         outputs[0].setValue(value); //notreset
