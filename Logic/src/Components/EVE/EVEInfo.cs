@@ -63,9 +63,9 @@ namespace Logic.Components.EVE
             {
                 xmlLogic.LoadXml(info);
 
-                foreach (XmlElement xnn in xmlLogic.SelectNodes("*"))
+                foreach (XmlElement element in xmlLogic.SelectNodes("*"))
                 {
-                    String val = xnn.GetAttribute("val");
+                    String val = element.GetAttribute("val");
                     updateValue(val);
                 }
             }
@@ -78,14 +78,14 @@ namespace Logic.Components.EVE
         }
         public override int parameterChanged(syvelinEdenFrame frame)
         {
-            var vo = frame.GetAsString();
+            var text = frame.GetAsString();
 
-            value = vo;
+            value = text;
             try
             {
-                vo = vo.Replace(".", ",");
+                text = text.Replace(".", ",");
 
-                lastInfoReceived = vo;
+                lastInfoReceived = text;
                 outputs[0].setValue(value);
             }
             catch (Exception e)
@@ -121,17 +121,17 @@ namespace Logic.Components.EVE
         public override void busChangeValue(object newVal)
         {
             syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
-            String vo = frame.GetAsString();
+            String text = frame.GetAsString();
 
-            value = vo;
+            value = text;
             
-            MessageManager.add(null, this, vo);
+            MessageManager.add(null, this, text);
         }
         
         public override void busChangeEvent(object newValue)
         {
-            String vo = newValue.ToString().ToUpper();
-            value = vo;
+            String text = newValue.ToString().ToUpper();
+            value = text;
             content = value.ToString();
             outputs[0].setValue(value);
         }
