@@ -391,7 +391,7 @@ namespace eve
 
             // The client try to connect as an monitor.
             syvelinEdenFrame frame = new syvelinEdenFrame();
-            frame.SetFrameScope(1);
+            frame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             if (bIsMonitor)
                 frame.SetParameterID(1000001u);
             else
@@ -415,7 +415,7 @@ namespace eve
 		    syvelinEdenFrame responseFrame= new syvelinEdenFrame();
 
             read_frame(ref responseFrame, out err);
-            if ((responseFrame.GetParameterID() == frame.GetParameterID()) && (responseFrame.GetTypeValue() == 13))
+            if ((responseFrame.GetParameterID() == frame.GetParameterID()) && (responseFrame.GetTypeValue() == (byte)syvelinEValue.BLOB))
             {
                 if ( responseFrame.GetBufferPtr()[responseFrame.GetDataPtrIndex()] == 0)
                 {
@@ -535,7 +535,7 @@ namespace eve
 	        int read = 0;
 	        int chunks = 0;
 
-            int cnt = 9;
+            int cnt = (int)syvelinEdenFrame.SYVELIN_EDEN_FRAM_HEADER_SIZE;
             Byte[] buf = new Byte[cnt];     // index 0 is the DataIndex
 
             io_pFrame.Reset();

@@ -741,7 +741,7 @@ namespace eve
         
         private void command_OnConnection(syvelinEdenTcpClient oClient, syvelinEdenTcpClient.EConnectionState state, string msg)
         {
-            if((int)state != 0 && state != syvelinEdenTcpClient.EConnectionState.InvalidData)
+            if(state != syvelinEdenTcpClient.EConnectionState.OK && state != syvelinEdenTcpClient.EConnectionState.InvalidData)
             {
                 m_status &= ~((UInt32)0x02);
             }

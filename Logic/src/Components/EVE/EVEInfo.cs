@@ -46,7 +46,7 @@ namespace Logic.Components.EVE
             Console.WriteLine("COMPONENT inChanged: " + cmp.uid + " " + cn.name);
             syvelinEdenFrame oFrame = new syvelinEdenFrame();
             oFrame.SetParameterID((uint)parameterID);
-            oFrame.SetFrameScope(1);
+            oFrame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             oFrame.SetAsString(value.ToString());
 
             oEve.SendParameterValue(oFrame);

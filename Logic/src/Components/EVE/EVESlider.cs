@@ -64,7 +64,7 @@ namespace Logic.Components.EVE
 
             syvelinEdenFrame frame = new syvelinEdenFrame();
             frame.SetParameterID(((uint)parameterID));
-            frame.SetFrameScope(1);
+            frame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             // (int)value requires a boxed int. For example, 750 is sent as 0.75f.
             frame.SetAsFloat(((int)value) / 1000.0f);
 

@@ -56,7 +56,7 @@ namespace Logic.Components.EVE
             // whichever input fired.
             syvelinEdenFrame frame = new syvelinEdenFrame();
             frame.SetParameterID(((uint)parameterID));
-            frame.SetFrameScope(1);
+            frame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             frame.SetAsString(value.ToString());
 
             oEve.SendParameterValue(frame);
