@@ -14,7 +14,7 @@ namespace Logic.Components
                 bool in1 = (bool)inputs[0].getValue();
                 bool in2 = (bool)inputs[1].getValue();
                 value = (in1 && in2);
-                outputs[0].setValue((bool)value);
+                outputs[0].setValue(value);
                 Console.WriteLine(in1 + " AND " + in2 + " = " + value);
                 return "";
             }

@@ -119,7 +119,7 @@ namespace Logic.Components
         public override void inChanged(object sender, ILogicPlugin.PropertyChangeEventArgs ca)
         {
             ILogicPlugin.Connector con = (ILogicPlugin.Connector)sender;
-            ILogicPlugin.Component c = (ILogicPlugin.Component)con.component;
+            ILogicPlugin.Component c = con.component;
 
             System.Console.WriteLine("COMPONENT Switch inChanged: " + c.uid + " " + con.name);
             execute("");

@@ -18,7 +18,7 @@ namespace Logic.Components
         public override string execute(string info = null)
         {
             outputs[0].setValue(value);
-            Console.WriteLine("Slider changed" + ((object)value).ToString());
+            Console.WriteLine("Slider changed" + value.ToString());
             return "";
         }
         public override int init(ILogicPlugin.PlugIn p)
@@ -55,7 +55,7 @@ namespace Logic.Components
         /// </summary>
         public override void updateValue(object newValue, Component comp, long msDelay = 0)
         {
-            if (((object)value).ToString() != ((object)newValue).ToString())
+            if (value.ToString() != newValue.ToString())
             {
             
                 value = newValue;
@@ -78,10 +78,10 @@ namespace Logic.Components
                 {
                    
                     string strval = el.GetAttribute("val");
-                    this.updateValue((object)strval);
+                    this.updateValue(strval);
                     // The current value is sent even when updateValue left it unchanged, so every
                     // request gets an echo.
-                    outputs[0].sendMessage(((object)value).ToString());
+                    outputs[0].sendMessage(value.ToString());
                 }
             }
             catch (Exception e)
@@ -98,7 +98,7 @@ namespace Logic.Components
         public override void specific(System.Xml.XmlDocument xmlLogic, System.Xml.XmlNode comp1)
         {
             System.Xml.XmlAttribute typeAttr = xmlLogic.CreateAttribute("info");
-            typeAttr.Value = ((object)value).ToString();
+            typeAttr.Value = value.ToString();
             comp1.Attributes.Append(typeAttr);
             base.specific(xmlLogic, comp1);
         }
@@ -134,7 +134,7 @@ namespace Logic.Components
             this.value = inputs[0].getValue();
             outputs[0].setValue(value);
             sendChange("Changed", this);
-            Console.WriteLine("Switch changed" + ((object)value).ToString());
+            Console.WriteLine("Switch changed" + value.ToString());
             return "";
         }
 
@@ -179,10 +179,10 @@ namespace Logic.Components
         /// </summary>
         private void changeValueAfterTimer()
         {
-            if (!object.Equals(valAfterDelay, ((object)value).ToString().ToUpper()))
+            if (!object.Equals(valAfterDelay, value.ToString().ToUpper()))
             {
                 value = valAfterDelay;
-                outputs[0].sendMessageToConnectedComponents(((object)value).ToString());
+                outputs[0].sendMessageToConnectedComponents(value.ToString());
                 sendChange("Changed", this);
             }
         }
@@ -190,9 +190,9 @@ namespace Logic.Components
         {
             // Normalising both sides to upper case makes the comparison case-insensitive, so
             // "true" and "TRUE" are treated as the same.
-            value = ((object)value).ToString().ToUpper();
-            newValue = ((object)newValue).ToString().ToUpper();
-            string s = ((object)newValue).ToString().ToUpper();
+            value = value.ToString().ToUpper();
+            newValue = newValue.ToString().ToUpper();
+            string s = newValue.ToString().ToUpper();
             valAfterDelay = s;
 
             // The earlier timer is stopped and disposed before a new one is armed, so a superseded
@@ -240,7 +240,7 @@ namespace Logic.Components
                     else
                     {
                         string strval = el.GetAttribute("val");
-                        this.updateValue((object)strval);
+                        this.updateValue(strval);
                     }
                 }
             }
@@ -262,10 +262,10 @@ namespace Logic.Components
         /// </summary>
         public  void invertState()
         {
-            if (((object)value).ToString().ToUpper() == "TRUE")
-                this.updateValue((object)"FALSE");
+            if (value.ToString().ToUpper() == "TRUE")
+                this.updateValue("FALSE");
             else
-                this.updateValue((object)"TRUE");
+                this.updateValue("TRUE");
         }
 
 
@@ -277,7 +277,7 @@ namespace Logic.Components
         {
 
             Console.WriteLine("New message in Switch: " + s);
-            this.updateValue((object)s);
+            this.updateValue(s);
 
             sendChange("Changed", this);
         }
@@ -288,7 +288,7 @@ namespace Logic.Components
         public override void specific(System.Xml.XmlDocument xmlLogic, System.Xml.XmlNode comp1)
         {
             System.Xml.XmlAttribute typeAttr = xmlLogic.CreateAttribute("info");
-            typeAttr.Value = ((object)value).ToString();
+            typeAttr.Value = value.ToString();
             comp1.Attributes.Append(typeAttr);
             base.specific(xmlLogic, comp1);
         }

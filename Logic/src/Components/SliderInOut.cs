@@ -20,7 +20,7 @@ namespace Logic.Components
 
             value = inputs[0].getValue();
             outputs[0].setValue(value);
-            Console.WriteLine("SliderInOut changed" + ((object)value).ToString());
+            Console.WriteLine("SliderInOut changed" + value.ToString());
             return "";
         }
 
@@ -61,7 +61,7 @@ namespace Logic.Components
         {
             // Convert.ToInt32 rounds halves to even, so 2.5 becomes 2 and 3.5 becomes 4. Text must
             // be an integer. OUT1 is set on every call, even when the value is unchanged.
-            value = (object)Convert.ToInt32(newValue);
+            value = Convert.ToInt32(newValue);
             outputs[0].setValue(value);
 
         }

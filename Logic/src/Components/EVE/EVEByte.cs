@@ -34,7 +34,7 @@ namespace Logic.Components.EVE
         {
            
             this.plugin=p;
-            this.value = (int)0;
+            this.value = 0;
             setComponentInitVar();
             this.name = "EVEByte";
             setOriginalUID();

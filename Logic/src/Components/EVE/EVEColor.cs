@@ -57,7 +57,7 @@ namespace Logic.Components.EVE
                 {
                     string strval = el.GetAttribute("val");
 
-                    this.updateValue((object)strval);
+                    this.updateValue(strval);
                 }
             }
             catch (Exception e)

@@ -50,7 +50,7 @@ namespace Logic.Components.EVE
             frame.SetFrameScope((byte)eve.syvelinEFrameScope.syvelinFrameScope_All);
             // A bool goes on the bus as a single byte: 1 for true, 0 for false.
             frame.SetAsUChar((bool)value ? ((byte)1) : ((byte)0));
-            oEve.SendParameterValue((eve.syvelinIEdenFrame)frame);
+            oEve.SendParameterValue(frame);
             outputs[0].setValue(value);
         }
 
@@ -270,7 +270,7 @@ namespace Logic.Components.EVE
             frame.SetFrameScope((byte)eve.syvelinEFrameScope.syvelinFrameScope_All);
             // value must be a boxed int, because it is cast to int before the float division.
             frame.SetAsFloat((float)(int)value / 1000);
-            oEve.SendParameterValue((eve.syvelinIEdenFrame)frame);
+            oEve.SendParameterValue(frame);
             outputs[0].setValue(value);
         }
 
@@ -383,7 +383,7 @@ namespace Logic.Components.EVE
             // Sends the current value as text, not the input's value. updateValue sends the same
             // parameter as a byte.
             frame.SetAsString(value.ToString());
-            oEve.SendParameterValue((eve.syvelinIEdenFrame)frame);
+            oEve.SendParameterValue(frame);
             outputs[0].setValue(value);
         }
 

@@ -110,7 +110,7 @@ namespace Logic.Components.EVE
     {
       eve.syvelinEdenFrame frame = (eve.syvelinEdenFrame)newVal;
       value = (byte)frame.GetAsChar();
-      ILogicPlugin.Objects.Messages.MessageManager.add(null, (ILogicPlugin.Component)this, value);
+      ILogicPlugin.Objects.Messages.MessageManager.add(null, this, value);
     }
     
     public override void busChangeEvent(System.Object newValue)
