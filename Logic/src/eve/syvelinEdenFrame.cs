@@ -126,28 +126,28 @@ namespace eve {
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsBool(bool val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.Bool);
             m_pBuffer[4] = val ? (byte)1 : (byte)0;
             m_pBuffer[5] = m_pBuffer[6] = m_pBuffer[7] = 0;
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsChar(char val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.Char);
             m_pBuffer[4] = (byte)val;
             m_pBuffer[5] = m_pBuffer[6] = m_pBuffer[7] = 0;
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsUChar(byte val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.UChar);
             m_pBuffer[4] = val;
             m_pBuffer[5] = m_pBuffer[6] = m_pBuffer[7] = 0;
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsShort(short val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.Short);
             m_pBuffer[4] = (byte)(val & 0xFF);
             m_pBuffer[5] = (byte)((val >> 8) & 0xFF);
@@ -155,7 +155,7 @@ namespace eve {
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsUShort(ushort val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.UShort);
             m_pBuffer[4] = (byte)(val & 0xFF);
             m_pBuffer[5] = (byte)((val >> 8) & 0xFF);
@@ -163,7 +163,7 @@ namespace eve {
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsInt(int val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.Int);
             m_pBuffer[4] = (byte)(val & 0xFF);
             m_pBuffer[5] = (byte)((val >> 8) & 0xFF);
@@ -172,7 +172,7 @@ namespace eve {
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsUInt(uint val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.UInt);
             m_pBuffer[4] = (byte)(val & 0xFF);
             m_pBuffer[5] = (byte)((val >> 8) & 0xFF);
@@ -181,7 +181,7 @@ namespace eve {
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsLong(long val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.Long);
             m_pBuffer[4] = (byte)(val & 0xFF);
             m_pBuffer[5] = (byte)((val >> 8) & 0xFF);
@@ -190,7 +190,7 @@ namespace eve {
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsULong(ulong val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.ULong);
             m_pBuffer[4] = (byte)(val & 0xFF);
             m_pBuffer[5] = (byte)((val >> 8) & 0xFF);
@@ -199,7 +199,7 @@ namespace eve {
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
         }
         public void SetAsFloat(float val) {
-            adjust_buffer((uint)SYVELIN_EDEN_FRAM_HEADER_SIZE);
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE);
             SetTypeValue((byte)syvelinEValue.Float);
             var data = System.BitConverter.GetBytes(val);
             m_pBuffer[4] = data[0];
@@ -210,7 +210,7 @@ namespace eve {
         }
 
         public void SetAsDouble(double val) {
-            adjust_buffer((uint)(SYVELIN_EDEN_FRAM_HEADER_SIZE + 8));
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE + 8);
             SetTypeValue((byte)syvelinEValue.Double);
             var data = System.BitConverter.GetBytes(val);
             m_pBuffer[9] = data[0];
@@ -538,7 +538,7 @@ namespace eve {
         private bool reinterpret_frame() {
             if (IsSmallFrame()) return true;
             var size = SYVELIN_EDEN_FRAME_GET_DATASIZE(m_pBuffer[4], m_pBuffer[5], m_pBuffer[6], m_pBuffer[7]);
-            adjust_buffer((uint)(SYVELIN_EDEN_FRAM_HEADER_SIZE + size));
+            adjust_buffer(SYVELIN_EDEN_FRAM_HEADER_SIZE + size);
             m_pBuffer[8] = SYVELIN_EDEN_FRAME_GET_CHK(m_pBuffer);
             return true;
         }

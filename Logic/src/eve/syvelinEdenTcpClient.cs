@@ -362,7 +362,7 @@ namespace eve
 
                 m_eventConnection.Reset();
 
-                m_pSocket.BeginConnect(strHost, (int)usPort, new AsyncCallback(connect_async), this);
+                m_pSocket.BeginConnect(strHost, usPort, new AsyncCallback(connect_async), this);
 
 
                 wait_async_connection_result();
@@ -600,7 +600,7 @@ namespace eve
                             return;
                         }
 
-                        read = (int)stream.Read(io_pFrame.GetBufferPtr(), (int)io_pFrame.GetDataPtrIndex() + chunks, cnt);
+                        read = stream.Read(io_pFrame.GetBufferPtr(), (int)io_pFrame.GetDataPtrIndex() + chunks, cnt);
                         if (read == 0) { o_error = -2; return; }
 
                         chunks += read;
