@@ -192,8 +192,7 @@ namespace Logic.Components
             // "true" and "TRUE" are treated as the same.
             value = value.ToString().ToUpper();
             newValue = newValue.ToString().ToUpper();
-            string s = newValue.ToString().ToUpper();
-            valAfterDelay = s;
+            valAfterDelay = newValue.ToString().ToUpper();
 
             // The earlier timer is stopped and disposed before a new one is armed, so a superseded
             // update never fires.

@@ -91,8 +91,7 @@ namespace Logic.Components
                     xmlLogic.LoadXml(info);
                     foreach (System.Xml.XmlElement comp1 in xmlLogic.ChildNodes)
                     {
-                        string compName = comp1.GetAttribute("val");
-                        updateValue(compName);
+                        updateValue(comp1.GetAttribute("val"));
                     }
                 }
                 else

@@ -324,9 +324,7 @@ namespace eve
             stop();
 
             // Connect to the host (Timeout in ms)
-            int result = connect_sockets();
-
-            return result;
+            return connect_sockets();
         }
 
         int stop()

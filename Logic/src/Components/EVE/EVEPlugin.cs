@@ -160,8 +160,7 @@ namespace Logic.Components.EVE
                 xmlLogic.LoadXml(info);
                 foreach (XmlElement comp1 in xmlLogic.SelectNodes("*"))
                 {
-                    string compName = comp1.GetAttribute("val");
-                    updateValue(compName);
+                    updateValue(comp1.GetAttribute("val"));
                 }
             }
             catch (Exception ex) { Console.Write(ex.Message); }
