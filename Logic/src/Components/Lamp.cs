@@ -147,11 +147,11 @@ namespace Logic.Components
                 {
                     // words[1] must be an integer number of seconds. The interval must come out
                     // above zero, or setting it throws.
-                    int ms=Convert.ToInt32(words[1]);
+                    int seconds=Convert.ToInt32(words[1]);
                     // Stopping before starting restarts the countdown. "TRUE 5" gives a 5000 ms
                     // interval measured from this message.
                     lamp_timer.Stop();
-                    lamp_timer.Interval = ms*1000;
+                    lamp_timer.Interval = seconds*1000;
                     lamp_timer.Start();
                 }
             }

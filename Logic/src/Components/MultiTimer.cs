@@ -381,13 +381,13 @@ namespace Logic.Components
                                         if (cmd[0] == "R" || cmd[0] == "REPEAT")
                                         {
                                             st.repeat = 0;
-                                            int tmp = 0;
-                                            Int32.TryParse(cmd[1], out tmp);
+                                            int runs = 0;
+                                            Int32.TryParse(cmd[1], out runs);
                                             // The count is the total number of runs, so one is
                                             // taken off for the pass already under way. A missing
                                             // or non-numeric count gives -1, and the body is not
                                             // repeated.
-                                            st.repeat = tmp - 1;
+                                            st.repeat = runs - 1;
                                             canRepeat = true;
                                         }
                                     
