@@ -827,11 +827,11 @@ namespace eve
                       case 0: //everything ok
                         System.Security.Cryptography.MD5 MD5file = System.Security.Cryptography.MD5.Create();
                         oFile = System.IO.File.OpenRead(m_oDownloadConfiguration.strClientDbFile);
-                        string aux = BitConverter.ToString(MD5file.ComputeHash(oFile)).Replace("-", "").ToLower();
+                        string strMd5 = BitConverter.ToString(MD5file.ComputeHash(oFile)).Replace("-", "").ToLower();
                         oFile.Close();
-                        if(aux == m_oDownloadConfiguration.strServerMd5)
+                        if(strMd5 == m_oDownloadConfiguration.strServerMd5)
                         {
-                          m_oDownloadConfiguration.strClientMd5 = m_oDownloadConfiguration.strServerMd5 = aux;
+                          m_oDownloadConfiguration.strClientMd5 = m_oDownloadConfiguration.strServerMd5 = strMd5;
                         }
                         else
                         {
