@@ -97,9 +97,9 @@ namespace Logic.Components
         /// </summary>
         public override void specific(System.Xml.XmlDocument xmlLogic, System.Xml.XmlNode comp1)
         {
-            System.Xml.XmlAttribute typeAttr = xmlLogic.CreateAttribute("info");
-            typeAttr.Value = value.ToString();
-            comp1.Attributes.Append(typeAttr);
+            System.Xml.XmlAttribute infoAttr = xmlLogic.CreateAttribute("info");
+            infoAttr.Value = value.ToString();
+            comp1.Attributes.Append(infoAttr);
             base.specific(xmlLogic, comp1);
         }
 
@@ -286,9 +286,9 @@ namespace Logic.Components
         /// </summary>
         public override void specific(System.Xml.XmlDocument xmlLogic, System.Xml.XmlNode comp1)
         {
-            System.Xml.XmlAttribute typeAttr = xmlLogic.CreateAttribute("info");
-            typeAttr.Value = value.ToString();
-            comp1.Attributes.Append(typeAttr);
+            System.Xml.XmlAttribute infoAttr = xmlLogic.CreateAttribute("info");
+            infoAttr.Value = value.ToString();
+            comp1.Attributes.Append(infoAttr);
             base.specific(xmlLogic, comp1);
         }
     }

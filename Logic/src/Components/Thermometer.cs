@@ -114,9 +114,9 @@ namespace Logic.Components
 
         public override void specific(System.Xml.XmlDocument xmlLogic, System.Xml.XmlNode comp1)
         {
-            System.Xml.XmlAttribute aSubType = xmlLogic.CreateAttribute("info");
-            aSubType.Value = value.ToString();
-            comp1.Attributes.Append(aSubType);
+            System.Xml.XmlAttribute aInfo = xmlLogic.CreateAttribute("info");
+            aInfo.Value = value.ToString();
+            comp1.Attributes.Append(aInfo);
             base.specific(xmlLogic, comp1);
         }
     }
