@@ -39,8 +39,8 @@ namespace Logic.Components
             string[] rules = Regex.Split(texts, "\r");
             foreach (string rule in rules.ToList())
             {
-                string[] ruleFields = Regex.Split(rule.ToString(), " ");
-                if (ruleFields[0].ToString().ToUpper() == fields[0].ToString().ToUpper())
+                string[] ruleFields = Regex.Split(rule, " ");
+                if (ruleFields[0].ToUpper() == fields[0].ToUpper())
                 {
                     short outputNumber, messageNumber;
                     // The incoming value's third field is parsed as a number, so text such as "01"

@@ -50,7 +50,7 @@ namespace Logic.Components
             // TEMPERATURE message needs at least three words.
             if (words.Length > 1)
             {
-                if (words[0].ToString().ToUpper() == "TEMPERATURE" && words.Length > 2)
+                if (words[0].ToUpper() == "TEMPERATURE" && words.Length > 2)
                 {
                     value = Convert.ToInt16(words[2]);
                     outputs[0].setValue(value);

@@ -33,7 +33,7 @@ namespace Logic.Components.EVE
         public override string setOriginalUID()
         {
             string myUID = company + "." + plugin.name + "." + name;
-            originalUID = myUID.ToString();
+            originalUID = myUID;
             return myUID;
         }
 
@@ -255,7 +255,7 @@ namespace Logic.Components.EVE
         public override string setOriginalUID()
         {
             string myUID = company + "." + plugin.name + "." + name;
-            originalUID = myUID.ToString();
+            originalUID = myUID;
             return myUID;
         }
 
