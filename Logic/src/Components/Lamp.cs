@@ -93,8 +93,7 @@ namespace Logic.Components
                 xmlLogic.LoadXml(info);
                 foreach (System.Xml.XmlElement comp1 in xmlLogic.ChildNodes)
                 {
-                    string compName = comp1.GetAttribute("val");
-                    updateValue(compName);
+                    updateValue(comp1.GetAttribute("val"));
                 }
             }
             catch (Exception ex) { Console.Write(ex.Message); }
@@ -148,11 +147,11 @@ namespace Logic.Components
                 {
                     // words[1] must be an integer number of seconds. The interval must come out
                     // above zero, or setting it throws.
-                    int ms=Convert.ToInt32(words[1]);
+                    int seconds=Convert.ToInt32(words[1]);
                     // Stopping before starting restarts the countdown. "TRUE 5" gives a 5000 ms
                     // interval measured from this message.
                     lamp_timer.Stop();
-                    lamp_timer.Interval = ms*1000;
+                    lamp_timer.Interval = seconds*1000;
                     lamp_timer.Start();
                 }
             }
@@ -160,9 +159,9 @@ namespace Logic.Components
 
         public override void specific(System.Xml.XmlDocument xmlLogic, System.Xml.XmlNode comp1)
         {
-            System.Xml.XmlAttribute aSubType = xmlLogic.CreateAttribute("info");
-            aSubType.Value = value.ToString();
-            comp1.Attributes.Append(aSubType);
+            System.Xml.XmlAttribute aInfo = xmlLogic.CreateAttribute("info");
+            aInfo.Value = value.ToString();
+            comp1.Attributes.Append(aInfo);
             base.specific(xmlLogic, comp1);
         }
     }

@@ -50,7 +50,7 @@ namespace Logic.Components
             // TEMPERATURE message needs at least three words.
             if (words.Length > 1)
             {
-                if (words[0].ToString().ToUpper() == "TEMPERATURE" && words.Length > 2)
+                if (words[0].ToUpper() == "TEMPERATURE" && words.Length > 2)
                 {
                     value = Convert.ToInt16(words[2]);
                     outputs[0].setValue(value);
@@ -91,8 +91,7 @@ namespace Logic.Components
                     xmlLogic.LoadXml(info);
                     foreach (System.Xml.XmlElement comp1 in xmlLogic.ChildNodes)
                     {
-                        string compName = comp1.GetAttribute("val");
-                        updateValue(compName);
+                        updateValue(comp1.GetAttribute("val"));
                     }
                 }
                 else
@@ -115,9 +114,9 @@ namespace Logic.Components
 
         public override void specific(System.Xml.XmlDocument xmlLogic, System.Xml.XmlNode comp1)
         {
-            System.Xml.XmlAttribute aSubType = xmlLogic.CreateAttribute("info");
-            aSubType.Value = value.ToString();
-            comp1.Attributes.Append(aSubType);
+            System.Xml.XmlAttribute aInfo = xmlLogic.CreateAttribute("info");
+            aInfo.Value = value.ToString();
+            comp1.Attributes.Append(aInfo);
             base.specific(xmlLogic, comp1);
         }
     }

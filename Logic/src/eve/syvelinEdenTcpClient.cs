@@ -324,9 +324,7 @@ namespace eve
             stop();
 
             // Connect to the host (Timeout in ms)
-            int result = connect_sockets();
-
-            return result;
+            return connect_sockets();
         }
 
         int stop()
@@ -362,7 +360,7 @@ namespace eve
 
                 m_eventConnection.Reset();
 
-                m_pSocket.BeginConnect(strHost, (int)usPort, new AsyncCallback(connect_async), this);
+                m_pSocket.BeginConnect(strHost, usPort, new AsyncCallback(connect_async), this);
 
 
                 wait_async_connection_result();
@@ -391,7 +389,7 @@ namespace eve
 
             // The client try to connect as an monitor.
             syvelinEdenFrame frame = new syvelinEdenFrame();
-            frame.SetFrameScope(1);
+            frame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             if (bIsMonitor)
                 frame.SetParameterID(1000001u);
             else
@@ -415,7 +413,7 @@ namespace eve
 		    syvelinEdenFrame responseFrame= new syvelinEdenFrame();
 
             read_frame(ref responseFrame, out err);
-            if ((responseFrame.GetParameterID() == frame.GetParameterID()) && (responseFrame.GetTypeValue() == 13))
+            if ((responseFrame.GetParameterID() == frame.GetParameterID()) && (responseFrame.GetTypeValue() == (byte)syvelinEValue.BLOB))
             {
                 if ( responseFrame.GetBufferPtr()[responseFrame.GetDataPtrIndex()] == 0)
                 {
@@ -535,7 +533,7 @@ namespace eve
 	        int read = 0;
 	        int chunks = 0;
 
-            int cnt = 9;
+            int cnt = (int)syvelinEdenFrame.SYVELIN_EDEN_FRAM_HEADER_SIZE;
             Byte[] buf = new Byte[cnt];     // index 0 is the DataIndex
 
             io_pFrame.Reset();
@@ -600,7 +598,7 @@ namespace eve
                             return;
                         }
 
-                        read = (int)stream.Read(io_pFrame.GetBufferPtr(), (int)io_pFrame.GetDataPtrIndex() + chunks, cnt);
+                        read = stream.Read(io_pFrame.GetBufferPtr(), (int)io_pFrame.GetDataPtrIndex() + chunks, cnt);
                         if (read == 0) { o_error = -2; return; }
 
                         chunks += read;

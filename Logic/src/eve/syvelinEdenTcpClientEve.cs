@@ -410,17 +410,17 @@ namespace eve
           {
             
             UTF8Encoding oEncoding = new UTF8Encoding();
-            byte[] dest_file_ameu = oEncoding.GetBytes(strDestinationFile);
-            byte[] data = new byte[1+dest_file_ameu.Length+blockSize];
-            data[0] = (byte)dest_file_ameu.Length;
-            System.Buffer.BlockCopy(dest_file_ameu, 0, data, 1, dest_file_ameu.Length);
+            byte[] dest_file_bytes = oEncoding.GetBytes(strDestinationFile);
+            byte[] data = new byte[1+dest_file_bytes.Length+blockSize];
+            data[0] = (byte)dest_file_bytes.Length;
+            System.Buffer.BlockCopy(dest_file_bytes, 0, data, 1, dest_file_bytes.Length);
             
             System.IO.FileStream oFile = System.IO.File.Open(strSourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
             oFile.Seek(offset, System.IO.SeekOrigin.Begin);
             System.IO.BinaryReader oReader = new System.IO.BinaryReader(oFile);
             byte[] chunk = new byte[blockSize];
             oReader.Read(chunk, 0, blockSize);
-            System.Buffer.BlockCopy(chunk, 0, data, dest_file_ameu.Length+1, blockSize);
+            System.Buffer.BlockCopy(chunk, 0, data, dest_file_bytes.Length+1, blockSize);
             
             
             syvelinEdenFrame oFrame = new syvelinEdenFrame();
@@ -741,7 +741,7 @@ namespace eve
         
         private void command_OnConnection(syvelinEdenTcpClient oClient, syvelinEdenTcpClient.EConnectionState state, string msg)
         {
-            if((int)state != 0 && state != syvelinEdenTcpClient.EConnectionState.InvalidData)
+            if(state != syvelinEdenTcpClient.EConnectionState.OK && state != syvelinEdenTcpClient.EConnectionState.InvalidData)
             {
                 m_status &= ~((UInt32)0x02);
             }
@@ -827,11 +827,11 @@ namespace eve
                       case 0: //everything ok
                         System.Security.Cryptography.MD5 MD5file = System.Security.Cryptography.MD5.Create();
                         oFile = System.IO.File.OpenRead(m_oDownloadConfiguration.strClientDbFile);
-                        string aux = BitConverter.ToString(MD5file.ComputeHash(oFile)).Replace("-", "").ToLower();
+                        string strMd5 = BitConverter.ToString(MD5file.ComputeHash(oFile)).Replace("-", "").ToLower();
                         oFile.Close();
-                        if(aux == m_oDownloadConfiguration.strServerMd5)
+                        if(strMd5 == m_oDownloadConfiguration.strServerMd5)
                         {
-                          m_oDownloadConfiguration.strClientMd5 = m_oDownloadConfiguration.strServerMd5 = aux;
+                          m_oDownloadConfiguration.strClientMd5 = m_oDownloadConfiguration.strServerMd5 = strMd5;
                         }
                         else
                         {

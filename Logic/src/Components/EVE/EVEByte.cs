@@ -34,7 +34,7 @@ namespace Logic.Components.EVE
         {
            
             this.plugin=p;
-            this.value = (int)0;
+            this.value = 0;
             setComponentInitVar();
             this.name = "EVEByte";
             setOriginalUID();
@@ -58,7 +58,7 @@ namespace Logic.Components.EVE
 
             syvelinEdenFrame frame = new syvelinEdenFrame();
             frame.SetParameterID(((uint)parameterID));
-            frame.SetFrameScope(1);
+            frame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             frame.SetAsString(value.ToString());
 
             oEve.SendParameterValue(frame);
@@ -85,10 +85,10 @@ namespace Logic.Components.EVE
         }
 
 
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
            // In an unchecked context the cast keeps the low 8 bits, so char 0x01FF becomes 255.
-           byte new_val = (byte) o.GetAsChar();
+           byte new_val = (byte) frame.GetAsChar();
                                                                                                                             
             value = new_val;
 
@@ -123,8 +123,8 @@ namespace Logic.Components.EVE
         /// </summary>
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame new_val = (syvelinEdenFrame)newVal;
-            value = (byte)new_val.GetAsChar();
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            value = (byte)frame.GetAsChar();
 
             MessageManager.add(null, this, value);
         }

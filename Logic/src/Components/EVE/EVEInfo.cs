@@ -46,7 +46,7 @@ namespace Logic.Components.EVE
             Console.WriteLine("COMPONENT inChanged: " + cmp.uid + " " + cn.name);
             syvelinEdenFrame oFrame = new syvelinEdenFrame();
             oFrame.SetParameterID((uint)parameterID);
-            oFrame.SetFrameScope(1);
+            oFrame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             oFrame.SetAsString(value.ToString());
 
             oEve.SendParameterValue(oFrame);
@@ -63,9 +63,9 @@ namespace Logic.Components.EVE
             {
                 xmlLogic.LoadXml(info);
 
-                foreach (XmlElement xnn in xmlLogic.SelectNodes("*"))
+                foreach (XmlElement element in xmlLogic.SelectNodes("*"))
                 {
-                    String val = xnn.GetAttribute("val");
+                    String val = element.GetAttribute("val");
                     updateValue(val);
                 }
             }
@@ -76,16 +76,16 @@ namespace Logic.Components.EVE
 
             return "";
         }
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
-            var vo = o.GetAsString();
+            var text = frame.GetAsString();
 
-            value = vo;
+            value = text;
             try
             {
-                vo = vo.Replace(".", ",");
+                text = text.Replace(".", ",");
 
-                lastInfoReceived = vo;
+                lastInfoReceived = text;
                 outputs[0].setValue(value);
             }
             catch (Exception e)
@@ -120,18 +120,18 @@ namespace Logic.Components.EVE
 
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame o = (syvelinEdenFrame)newVal;
-            String vo = o.GetAsString();
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            String text = frame.GetAsString();
 
-            value = vo;
+            value = text;
             
-            MessageManager.add(null, this, vo);
+            MessageManager.add(null, this, text);
         }
         
         public override void busChangeEvent(object newValue)
         {
-            String vo = newValue.ToString().ToUpper();
-            value = vo;
+            String text = newValue.ToString().ToUpper();
+            value = text;
             content = value.ToString();
             outputs[0].setValue(value);
         }

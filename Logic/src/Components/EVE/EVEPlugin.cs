@@ -33,7 +33,7 @@ namespace Logic.Components.EVE
         public override string setOriginalUID()
         {
             string myUID = company + "." + plugin.name + "." + name;
-            originalUID = myUID.ToString();
+            originalUID = myUID;
             return myUID;
         }
 
@@ -50,7 +50,7 @@ namespace Logic.Components.EVE
             frame.SetFrameScope((byte)eve.syvelinEFrameScope.syvelinFrameScope_All);
             // A bool goes on the bus as a single byte: 1 for true, 0 for false.
             frame.SetAsUChar((bool)value ? ((byte)1) : ((byte)0));
-            oEve.SendParameterValue((eve.syvelinIEdenFrame)frame);
+            oEve.SendParameterValue(frame);
             outputs[0].setValue(value);
         }
 
@@ -67,10 +67,10 @@ namespace Logic.Components.EVE
             content = value.ToString();
         }
 
-        public override int parameterChanged(eve.syvelinEdenFrame o)
+        public override int parameterChanged(eve.syvelinEdenFrame frame)
         {
             // The byte becomes text, so value has the same form as after updateValue.
-            String recValue = o.GetAsUChar().ToString().ToUpper();
+            String recValue = frame.GetAsUChar().ToString().ToUpper();
             if (recValue == "0")
                 recValue = "FALSE";
             else
@@ -160,8 +160,7 @@ namespace Logic.Components.EVE
                 xmlLogic.LoadXml(info);
                 foreach (XmlElement comp1 in xmlLogic.SelectNodes("*"))
                 {
-                    string compName = comp1.GetAttribute("val");
-                    updateValue(compName);
+                    updateValue(comp1.GetAttribute("val"));
                 }
             }
             catch (Exception ex) { Console.Write(ex.Message); }
@@ -179,9 +178,9 @@ namespace Logic.Components.EVE
             content = value.ToString();
         }
 
-        public override int parameterChanged(eve.syvelinEdenFrame o)
+        public override int parameterChanged(eve.syvelinEdenFrame frame)
         {
-            byte recValue = (byte)o.GetAsChar();
+            byte recValue = (byte)frame.GetAsChar();
             value = recValue;
             content = value.ToString();
             outputs[0].setValue(value);
@@ -256,7 +255,7 @@ namespace Logic.Components.EVE
         public override string setOriginalUID()
         {
             string myUID = company + "." + plugin.name + "." + name;
-            originalUID = myUID.ToString();
+            originalUID = myUID;
             return myUID;
         }
 
@@ -270,7 +269,7 @@ namespace Logic.Components.EVE
             frame.SetFrameScope((byte)eve.syvelinEFrameScope.syvelinFrameScope_All);
             // value must be a boxed int, because it is cast to int before the float division.
             frame.SetAsFloat((float)(int)value / 1000);
-            oEve.SendParameterValue((eve.syvelinIEdenFrame)frame);
+            oEve.SendParameterValue(frame);
             outputs[0].setValue(value);
         }
 
@@ -282,18 +281,18 @@ namespace Logic.Components.EVE
             if ((newValue+40<Convert.ToInt32(value)) || (newValue-40>Convert.ToInt32(value)))
             {
                 value = newValue;
-                float v = (float)Convert.ToDouble(value);
-                float vr = v / 1000;
-                oEve.SendParameterValue((uint)parameterID, vr);
+                float thousandths = (float)Convert.ToDouble(value);
+                float busValue = thousandths / 1000;
+                oEve.SendParameterValue((uint)parameterID, busValue);
                 outputs[0].setValue(value);
             }
         }
 
-        public override int parameterChanged(eve.syvelinEdenFrame o)
+        public override int parameterChanged(eve.syvelinEdenFrame frame)
         {
             // The float is scaled back to thousandths and rounded to the nearest int, so 0.1234f
             // becomes 123. Convert.ToInt32 rounds an exact .5 to the even neighbour.
-            float recValue = o.GetAsFloat()*1000;
+            float recValue = frame.GetAsFloat()*1000;
             int newValue = Convert.ToInt32(recValue);
             // Returns 1 only when the rounded value differs, and 0 with no output change when it
             // is the same.
@@ -383,7 +382,7 @@ namespace Logic.Components.EVE
             // Sends the current value as text, not the input's value. updateValue sends the same
             // parameter as a byte.
             frame.SetAsString(value.ToString());
-            oEve.SendParameterValue((eve.syvelinIEdenFrame)frame);
+            oEve.SendParameterValue(frame);
             outputs[0].setValue(value);
         }
 
@@ -395,9 +394,9 @@ namespace Logic.Components.EVE
             content = value.ToString();
         }
 
-        public override int parameterChanged(eve.syvelinEdenFrame o)
+        public override int parameterChanged(eve.syvelinEdenFrame frame)
         {
-            byte recValue = (byte)o.GetAsChar();
+            byte recValue = (byte)frame.GetAsChar();
             value = recValue;
             content = value.ToString();
             outputs[0].setValue(value);

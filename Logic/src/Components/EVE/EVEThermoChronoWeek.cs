@@ -56,7 +56,7 @@ namespace Logic.Components.EVE
             // whichever input fired.
             syvelinEdenFrame frame = new syvelinEdenFrame();
             frame.SetParameterID(((uint)parameterID));
-            frame.SetFrameScope(1);
+            frame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             frame.SetAsString(value.ToString());
 
             oEve.SendParameterValue(frame);
@@ -82,11 +82,11 @@ namespace Logic.Components.EVE
             
         }
 
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
             // In an unchecked context the char-to-byte cast keeps the low 8 bits, so 0x0141
             // becomes 0x41.
-            byte new_val = (byte)o.GetAsChar();
+            byte new_val = (byte)frame.GetAsChar();
             
                 value = new_val;
 
@@ -120,8 +120,8 @@ namespace Logic.Components.EVE
         /// </summary>
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame new_val = (syvelinEdenFrame)newVal;
-            value = (byte)new_val.GetAsChar();
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            value = (byte)frame.GetAsChar();
 
             MessageManager.add(null, this, value);
         }

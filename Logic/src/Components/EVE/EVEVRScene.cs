@@ -57,7 +57,7 @@ namespace Logic.Components.EVE
 
             syvelinEdenFrame frame = new syvelinEdenFrame();
             frame.SetParameterID(((uint)parameterID));
-            frame.SetFrameScope(1);
+            frame.SetFrameScope((byte)syvelinEFrameScope.EFrame_Set);
             frame.SetAsString(value.ToString());
 
             oEve.SendParameterValue(frame);
@@ -84,10 +84,10 @@ namespace Logic.Components.EVE
         }
 
 
-        public override int parameterChanged(syvelinEdenFrame o)
+        public override int parameterChanged(syvelinEdenFrame frame)
         {
            // In an unchecked context only the low 8 bits of the char survive, so 0x0203 becomes 3.
-           byte new_val = (byte) o.GetAsChar();
+           byte new_val = (byte) frame.GetAsChar();
                                                                                                                             
             value = new_val;
 
@@ -122,8 +122,8 @@ namespace Logic.Components.EVE
         /// </summary>
         public override void busChangeValue(object newVal)
         {
-            syvelinEdenFrame new_val = (syvelinEdenFrame)newVal;
-            value = (byte)new_val.GetAsChar();
+            syvelinEdenFrame frame = (syvelinEdenFrame)newVal;
+            value = (byte)frame.GetAsChar();
 
             MessageManager.add(null, this, value);
         }

@@ -84,10 +84,10 @@ namespace Logic.Components.EVE
     }
 
    
-    public override Int32 parameterChanged(eve.syvelinEdenFrame o)
+    public override Int32 parameterChanged(eve.syvelinEdenFrame frame)
     {
         byte byteValue;
-        byteValue = (Byte)o.GetAsChar();
+        byteValue = (Byte)frame.GetAsChar();
         value = byteValue;
         content = string.Format("{0}", value);
         outputs[0].setValue(value); //notreset
@@ -108,9 +108,9 @@ namespace Logic.Components.EVE
 
     public override void busChangeValue(System.Object newVal) //from interface
     {
-      eve.syvelinEdenFrame o = (eve.syvelinEdenFrame)newVal;
-      value = (byte)o.GetAsChar();
-      ILogicPlugin.Objects.Messages.MessageManager.add(null, (ILogicPlugin.Component)this, value);
+      eve.syvelinEdenFrame frame = (eve.syvelinEdenFrame)newVal;
+      value = (byte)frame.GetAsChar();
+      ILogicPlugin.Objects.Messages.MessageManager.add(null, this, value);
     }
     
     public override void busChangeEvent(System.Object newValue)
