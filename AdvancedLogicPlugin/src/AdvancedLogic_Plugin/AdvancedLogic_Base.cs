@@ -144,8 +144,7 @@ namespace AdvancedLogic_Plugin
                 }
 
                 foreach (Script s in this.scriptInstances) {
-                    Object instance = s.instance;
-                    RuntimeCodeCompiler.ExecuteInstanceMethod(instance, "runscript", null);
+                    RuntimeCodeCompiler.ExecuteInstanceMethod(s.instance, "runscript", null);
                 }
             }
         }

@@ -67,8 +67,7 @@ namespace AdvancedLogic_Plugin
             mainComponent.start();
 
 		    // describe plugin ports in xml
-		    string xml = "\r\n            <Plugin>\r\n              <FirstName status=\"required\">Jim</FirstName>\r\n              <LastName status=\"required\">Smith</LastName>\r\n            </Plugin>\r\n            ";
-		    return xml;
+		    return "\r\n            <Plugin>\r\n              <FirstName status=\"required\">Jim</FirstName>\r\n              <LastName status=\"required\">Smith</LastName>\r\n            </Plugin>\r\n            ";
 	    }
 
 
