@@ -39,8 +39,8 @@ namespace AdvancedLogicPlugin
             this.results = results;
             if (results.Errors.HasErrors) {
                 var errors = new StringBuilder();
-                int c = results.Errors.Count;
-                for (int i = 0; i < c; i++) {
+                int errorCount = results.Errors.Count;
+                for (int i = 0; i < errorCount; i++) {
                     errors.AppendLine("Compilation Error: " + results.Errors[i].ErrorText);
                 }
 

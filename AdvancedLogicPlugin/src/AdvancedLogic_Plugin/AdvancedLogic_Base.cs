@@ -143,8 +143,8 @@ namespace AdvancedLogic_Plugin
                     return;
                 }
 
-                foreach (Script s in this.scriptInstances) {
-                    RuntimeCodeCompiler.ExecuteInstanceMethod(s.instance, "runscript", null);
+                foreach (Script script in this.scriptInstances) {
+                    RuntimeCodeCompiler.ExecuteInstanceMethod(script.instance, "runscript", null);
                 }
             }
         }
@@ -230,7 +230,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "compile") {
-                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
+                String source = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
@@ -243,7 +243,7 @@ namespace AdvancedLogic_Plugin
 
 	            var runCode = new RuntimeCodeCompiler(provider, compilerParams);
 	            runCode.AddReferencedAssembly(Path.Combine(this.basePath, "plugins", "ILogicPlugin.dll"));
-	            string ret = runCode.CompileSource(s);
+	            string ret = runCode.CompileSource(source);
 
                 ret = ret.Replace("\\","\\\\")
                     .Replace("\n","\\n")
@@ -256,7 +256,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "save") {
-                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
+                String source = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
@@ -269,7 +269,7 @@ namespace AdvancedLogic_Plugin
 
 	            var runCode = new RuntimeCodeCompiler(provider, compilerParams);
 	            runCode.AddReferencedAssembly(Path.Combine(this.basePath, "plugins", "ILogicPlugin.dll"));
-	            string ret = runCode.CompileSource(s);
+	            string ret = runCode.CompileSource(source);
 
                 ret = ret.Replace("\\","\\\\")
                     .Replace("\n","\\n")
@@ -290,7 +290,7 @@ namespace AdvancedLogic_Plugin
 
             //--------------------------------------------------------
 	        if(commandType == "run") {
-                String s = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
+                String source = functionDefinitionHeader + scriptCode.Replace("\\\"","\"") + functionDefinitionTail;
 
                 var providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
 	            var provider = new CSharpCodeProvider(providerOptions);
@@ -304,7 +304,7 @@ namespace AdvancedLogic_Plugin
 	            var runCode = new RuntimeCodeCompiler(provider, compilerParams);
 	            runCode.AddReferencedAssembly(Path.Combine(this.basePath, "plugins", "ILogicPlugin.dll"));
 
-	            string ret = runCode.CompileSource(s);
+	            string ret = runCode.CompileSource(source);
                 ret = ret.Replace("\\","\\\\")
                     .Replace("\n","\\n")
                     .Replace("\r","\\r")

@@ -57,9 +57,9 @@ namespace AdvancedLogic_Plugin
             this.componentList.Add(mainComponent);
 
             // base subcomponents
-            Component ecp = newComponent("Plugin_OnOff", "AdvancedLogicPluginOnOff", "EVESwitch", "");
-            ecp.parameterName = "AdvancedLogicPluginOnOff";
-            mainComponent.subComponents.Add(ecp);
+            Component onOff = newComponent("Plugin_OnOff", "AdvancedLogicPluginOnOff", "EVESwitch", "");
+            onOff.parameterName = "AdvancedLogicPluginOnOff";
+            mainComponent.subComponents.Add(onOff);
 
             comp = this.componentList;
 
