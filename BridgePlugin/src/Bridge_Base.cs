@@ -47,7 +47,7 @@ namespace Bridge_Plugin
             base.setComponentInitVar();
             this.name = "Bridge_Base";
             this.company = "JALROVEX";
-            this.originalUID = "Bridge_Base"; ;
+            this.originalUID = "Bridge_Base";
         }
         public override int start()
         {
