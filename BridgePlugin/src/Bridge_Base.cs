@@ -93,21 +93,21 @@ namespace Bridge_Plugin
                 {
                     if (r.leftUid == c.uid)
                     {
-                        Component c2 = PlugIn.globalComponentList.searchUID(r.rightUid);
-                        if (c2 != null)
+                        Component target = PlugIn.globalComponentList.searchUID(r.rightUid);
+                        if (target != null)
                         {
-                            if (c2.value.ToString().ToLower() != c.value.ToString().ToLower())
+                            if (target.value.ToString().ToLower() != c.value.ToString().ToLower())
                             {
                                 // right component may be an input that needs a number instead of text
                                 if (c.name.ToLower() == "eveinfo")
                                 {
-                                    switch (c2.name.ToLower()) {
+                                    switch (target.name.ToLower()) {
                                         case "eveinfo":
                                             if (c.value != null && c.value.ToString() != null && c.value.ToString().Trim() != "") {
-                                                c2.updateValue(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim());
+                                                target.updateValue(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim());
                                             }
                                             else {
-                                                c2.updateValue("n.d.");
+                                                target.updateValue("n.d.");
                                             }
                                             break;
                                         case "eveswitch":
@@ -121,9 +121,9 @@ namespace Bridge_Plugin
                                                 break;
                                             }
                                             if (floatValue > 0)
-                                                c2.updateValue("true");
+                                                target.updateValue("true");
                                             else
-                                                c2.updateValue("false");
+                                                target.updateValue("false");
                                             break;
                                         case "eveshutter":
                                             //digits, periods, '-'
@@ -134,11 +134,11 @@ namespace Bridge_Plugin
                                                 break;
                                             }
                                             if (floatValue > 3)
-                                                c2.updateValue(3);
+                                                target.updateValue(3);
                                             else if (floatValue < 1)
-                                                c2.updateValue(1);
+                                                target.updateValue(1);
                                             else
-                                                c2.updateValue(floatValue);
+                                                target.updateValue(floatValue);
                                             break;
                                         case "evecolor":
                                             stringValue = Regex.Replace(c.value.ToString(), "[^.0-9]", "").Trim();
@@ -147,7 +147,7 @@ namespace Bridge_Plugin
                                                 this.EVEdebug(c.parameterName + " number format error " + stringValue, this);
                                                 break;
                                             }
-                                            c2.updateValue(Convert.ToInt32(floatValue));
+                                            target.updateValue(Convert.ToInt32(floatValue));
                                             break;
                                         case "eveslider":
                                         case "evetuner":
@@ -158,7 +158,7 @@ namespace Bridge_Plugin
                                                 this.EVEdebug(c.parameterName + " number format error " + stringValue, this);  
                                                 break;
                                             }
-                                            c2.updateValue(Convert.ToInt32(floatValue*1000));
+                                            target.updateValue(Convert.ToInt32(floatValue*1000));
                                             break;
                                         default:
                                             stringValue = Regex.Replace(c.value.ToString(), "[^.0-9]", "").Trim();
@@ -167,13 +167,13 @@ namespace Bridge_Plugin
                                                 this.EVEdebug(c.parameterName + " number format error " + stringValue, this);
                                                 break;
                                             }
-                                            c2.updateValue(Convert.ToInt32(floatValue));
+                                            target.updateValue(Convert.ToInt32(floatValue));
                                             break;
                                     }
                                     continue;
                                 }
-                                if (c2.name.ToLower()=="eveslider") {
-                                    int currentBrightness = Convert.ToInt32(c2.value.ToString());
+                                if (target.name.ToLower()=="eveslider") {
+                                    int currentBrightness = Convert.ToInt32(target.value.ToString());
                                     int demandedBrightness;
                                     if (!sliderValue(c.value, out demandedBrightness))
                                     {
@@ -182,36 +182,36 @@ namespace Bridge_Plugin
                                     }
                                     if (currentBrightness < demandedBrightness - 40 || currentBrightness > demandedBrightness + 40)
                                     {
-                                        c2.updateValue(demandedBrightness, this, 100);
+                                        target.updateValue(demandedBrightness, this, 100);
                                     }
                                     continue;
                                 }
-                                if (c2.name.ToLower() == "eveinfo") {
+                                if (target.name.ToLower() == "eveinfo") {
                                     if (c.value == null || c.value.ToString() == null || c.value.ToString().Trim() == "")
                                     {
-                                        c2.updateValue("n.d.");
+                                        target.updateValue("n.d.");
                                     }
                                     else {
-                                        c2.updateValue(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim());
+                                        target.updateValue(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim());
                                     }
                                     continue;
                                 }
-                                c2.updateValue(c.value);
+                                target.updateValue(c.value);
                             }
                         }
                         else this.EVEdebug("Component " + r.rightName + " not found", this);
                     }
                     if (r.way.ToLower() == "both" && r.rightUid == c.uid)
                     {
-                        Component c2 = PlugIn.globalComponentList.searchUID(r.leftUid);
-                        if (c2 != null)
+                        Component target = PlugIn.globalComponentList.searchUID(r.leftUid);
+                        if (target != null)
                         {
-                            if (c2.value.ToString().ToLower() != c.value.ToString().ToLower())
+                            if (target.value.ToString().ToLower() != c.value.ToString().ToLower())
                             {
 
-                                if (c2.name.ToLower() == "eveslider")
+                                if (target.name.ToLower() == "eveslider")
                                 {
-                                    int currentBrightness = Convert.ToInt32(c2.value.ToString());
+                                    int currentBrightness = Convert.ToInt32(target.value.ToString());
                                     int demandedBrightness;
                                     if (!sliderValue(c.value, out demandedBrightness))
                                     {
@@ -220,20 +220,20 @@ namespace Bridge_Plugin
                                     }
                                     if (currentBrightness < demandedBrightness - 40 || currentBrightness > demandedBrightness + 40)
                                     {
-                                        c2.updateValue(demandedBrightness, this, 100);
+                                        target.updateValue(demandedBrightness, this, 100);
                                     }
                                 }
-                                else if (c2.name.ToLower() == "eveinfo")
+                                else if (target.name.ToLower() == "eveinfo")
                                 {
                                     if (c.value == null || c.value.ToString() == null || c.value.ToString().Trim() == "")
                                     {
-                                        c2.updateValue("n.d.");
+                                        target.updateValue("n.d.");
                                     }
                                     else {
-                                        c2.updateValue(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim());
+                                        target.updateValue(Regex.Replace(c.value.ToString(), "[^-.0-9]", "").Trim());
                                     }
                                 }
-                                else c2.updateValue(c.value);
+                                else target.updateValue(c.value);
                             }
                         }
                         else this.EVEdebug("Component " + r.leftName + " not found", this);
@@ -264,15 +264,15 @@ namespace Bridge_Plugin
             this.pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
             if (this.pluginConfig.pluginStatus == "disabled") {
-                Component cValue = PlugIn.globalComponentList.searchUID("BridgePluginOnOff");
-                if (cValue.value.ToString().ToLower() == "true") {
-                    cValue.updateValue("false");
+                Component onOff = PlugIn.globalComponentList.searchUID("BridgePluginOnOff");
+                if (onOff.value.ToString().ToLower() == "true") {
+                    onOff.updateValue("false");
                 }
             }
             else {
-                Component cValue = PlugIn.globalComponentList.searchUID("BridgePluginOnOff");
-                if (cValue.value.ToString().ToLower() == "false") {
-                    cValue.updateValue("true");
+                Component onOff = PlugIn.globalComponentList.searchUID("BridgePluginOnOff");
+                if (onOff.value.ToString().ToLower() == "false") {
+                    onOff.updateValue("true");
                 }
             }
 
