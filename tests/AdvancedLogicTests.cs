@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using Xunit;
 using static IftttTests;
 
-// P1 and B4: AdvancedLogic scripts compiled by RuntimeCodeCompiler (Mono's CodeDom, mcs) against plugins/ILogicPlugin.dll.
+// AdvancedLogic scripts compiled by RuntimeCodeCompiler (Mono's CodeDom, mcs) against plugins/ILogicPlugin.dll.
 public class AdvancedLogicTests
 {
     [Fact]
