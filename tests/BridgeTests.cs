@@ -2,7 +2,7 @@ using System.IO;
 using Xunit;
 using static IftttTests;
 
-// P2: Bridge relations between EVE components changed on the bus stand-in (IftttTests.Params).
+// Bridge relations between EVE components changed on the bus stand-in (IftttTests.Params).
 public class BridgeTests
 {
     static string Relation(string left, string way, string right) =>
