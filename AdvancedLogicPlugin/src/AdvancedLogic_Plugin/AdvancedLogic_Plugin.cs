@@ -57,9 +57,9 @@ namespace AdvancedLogic_Plugin
             this.componentList.Add(mainComponent);
 
             // base subcomponents
-            Component ecp = newComponent("Plugin_OnOff", "AdvancedLogicPluginOnOff", "EVESwitch", "");
-            ecp.parameterName = "AdvancedLogicPluginOnOff";
-            mainComponent.subComponents.Add(ecp);
+            Component onOff = newComponent("Plugin_OnOff", "AdvancedLogicPluginOnOff", "EVESwitch", "");
+            onOff.parameterName = "AdvancedLogicPluginOnOff";
+            mainComponent.subComponents.Add(onOff);
 
             comp = this.componentList;
 
@@ -67,8 +67,7 @@ namespace AdvancedLogic_Plugin
             mainComponent.start();
 
 		    // describe plugin ports in xml
-		    string xml = "\r\n            <Plugin>\r\n              <FirstName status=\"required\">Jim</FirstName>\r\n              <LastName status=\"required\">Smith</LastName>\r\n            </Plugin>\r\n            ";
-		    return xml;
+		    return "\r\n            <Plugin>\r\n              <FirstName status=\"required\">Jim</FirstName>\r\n              <LastName status=\"required\">Smith</LastName>\r\n            </Plugin>\r\n            ";
 	    }
 
 
