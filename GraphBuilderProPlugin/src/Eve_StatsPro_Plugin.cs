@@ -455,7 +455,7 @@ namespace GraphBuilderPro_Plugin {
             this.name = "GraphBuilderPro Plugin";
 
             Component bs = newComponent("GraphBuilderPro_Base", null, "GraphBuilderPro_Base");
-            componentList.Add(bs as Component);
+            componentList.Add(bs);
 
             Component plugOnOff = newComponent("Plugin_OnOff", "GraphBuilderProPluginOnOff", "EVESwitch");
             plugOnOff.parameterName = "GraphBuilderProPluginOnOff";  
