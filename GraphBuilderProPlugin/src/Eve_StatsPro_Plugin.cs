@@ -152,8 +152,7 @@ namespace GraphBuilderPro_Plugin {
 				}
 											
 				if (compInsertQuery != null) {
-					bool result = executeInsertQuery(compInsertQuery.ToString(), insertParameters);
-					if (!result) EVEdebug(c.uid + " component status " + c.value.ToString() + " not saved", this);					
+					if (!executeInsertQuery(compInsertQuery.ToString(), insertParameters)) EVEdebug(c.uid + " component status " + c.value.ToString() + " not saved", this);					
 				}
 				else EVEdebug(c.uid + " component status " + c.value.ToString() + " not saved", this);
 			}
@@ -173,8 +172,7 @@ namespace GraphBuilderPro_Plugin {
 				foreach (KeyValuePair<string, object> insertParameter in insertParameters) {
 					addParameter(c, insertParameter.Key, insertParameter.Value);
 				}
-				int i = c.ExecuteNonQuery();
-				if (i > 0) return true;				
+				if (c.ExecuteNonQuery() > 0) return true;				
 				else return false;
 					
 			} catch (Exception e) {
@@ -246,7 +244,7 @@ namespace GraphBuilderPro_Plugin {
 					string q = "CREATE TABLE components_stats (id INTEGER PRIMARY KEY AUTOINCREMENT,uid VARCHAR(30), name VARCHAR(60), parameterName VARCHAR(60), value VARCHAR(20), change_time CHAR(19))";
 					IDbCommand cmnd = conn.CreateCommand();
 					cmnd.CommandText = q;
-					int result = cmnd.ExecuteNonQuery();	
+					cmnd.ExecuteNonQuery();	
 				} catch (Exception e) {				
 					if (conn != null) conn.Close();
 					conn = null;
@@ -260,7 +258,7 @@ namespace GraphBuilderPro_Plugin {
 					string q = "CREATE TABLE IF NOT EXISTS components_stats (id INTEGER PRIMARY KEY AUTOINCREMENT,uid VARCHAR(30), name VARCHAR(60), parameterName VARCHAR(60), value VARCHAR(20), change_time CHAR(19))";
 					IDbCommand cmnd = conn.CreateCommand();
 					cmnd.CommandText = q;
-					int result = cmnd.ExecuteNonQuery();	
+					cmnd.ExecuteNonQuery();	
 				} catch (Exception e) {				
 					if (conn != null) conn.Close();
 					conn = null;
@@ -307,8 +305,7 @@ namespace GraphBuilderPro_Plugin {
 			if (queryParams[0] == "chartNumber") {
 				if (queryParams[1] != null && queryParams[1] != "") {
 					this.pluginConfig.chartNumber = queryParams[1];
-					string plugConfigJson = Newtonsoft.Json.JsonConvert.SerializeObject(this.pluginConfig);
-					updateInfo(plugConfigJson);
+					updateInfo(Newtonsoft.Json.JsonConvert.SerializeObject(this.pluginConfig));
 					return "{\"error\":0,\"description\":\"GraphBuilder\",\"saveStatus\":\"ok\"}";
 				}
 				else return "{\"error\":0,\"description\":\"GraphBuilder\",\"saveStatus\":\"ko\"}";
