@@ -167,12 +167,12 @@ namespace GraphBuilderPro_Plugin {
 
 		private bool executeInsertQuery(string insertQuery, Dictionary<string, object> insertParameters) {
 			try {								
-				IDbCommand c = sqliteConnection.CreateCommand();
-				c.CommandText = insertQuery;
+				IDbCommand cmnd = sqliteConnection.CreateCommand();
+				cmnd.CommandText = insertQuery;
 				foreach (KeyValuePair<string, object> insertParameter in insertParameters) {
-					addParameter(c, insertParameter.Key, insertParameter.Value);
+					addParameter(cmnd, insertParameter.Key, insertParameter.Value);
 				}
-				if (c.ExecuteNonQuery() > 0) return true;				
+				if (cmnd.ExecuteNonQuery() > 0) return true;				
 				else return false;
 					
 			} catch (Exception e) {
