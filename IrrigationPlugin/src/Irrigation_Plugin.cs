@@ -722,22 +722,22 @@ namespace Irrigation_Plugin
             //do not specifiy UID to make first constructor create a unique GUID, 
             //otherwise it will behave in a similar way to EVESwitch
 
-            Component SuperKaskada = newComponent("Irrigation_Base", null, "Irrigation_Base", "");
-            componentList.Add(SuperKaskada);
+            Component irrigationBase = newComponent("Irrigation_Base", null, "Irrigation_Base", "");
+            componentList.Add(irrigationBase);
 
 
             //create last to avoid weird event trigger conditions, especially the ones that involve
             //updating cross-page widget counters
             Component onOff = newComponent("Plugin_OnOff", "IrrigationPluginOnOff", "EVESwitch", "");
             onOff.parameterName = "IrrigationPluginOnOff";
-            SuperKaskada.subComponents.Add(onOff);
+            irrigationBase.subComponents.Add(onOff);
 
 
 
 
             comp = componentList;
 
-            SuperKaskada.start();
+            irrigationBase.start();
 
             //your XML goes here. Make sure to escape it properly. If this XML is invalid you will get errors,
             // Visit http://www.freeformatter.com/xml-escape.html to escape your XML
