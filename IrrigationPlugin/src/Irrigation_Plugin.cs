@@ -198,15 +198,15 @@ namespace Irrigation_Plugin
 
                     foreach (ZoneSettings zone in zoneSettings)
                     {
-                        IrrigationDays _ir = zone.irrigationDays;
-                        if (_ir == null || zone.startAt == null || zone.startAt.Length < 5)
+                        IrrigationDays irrigationDays = zone.irrigationDays;
+                        if (irrigationDays == null || zone.startAt == null || zone.startAt.Length < 5)
                             continue;
-                        Type myType = _ir.GetType();
+                        Type myType = irrigationDays.GetType();
 
                         PropertyInfo prop = myType.GetProperty(nowDayOfWeek);
-                        bool returnVal = (bool)prop.GetValue(_ir, null);
+                        bool irrigationDay = (bool)prop.GetValue(irrigationDays, null);
 
-                        if (zone.included == true && returnVal == true)
+                        if (zone.included == true && irrigationDay == true)
                         {
                             string zoneStartedAt = zone.startAt.Substring(0, 5);
                             if (zoneStartedAt == now)
