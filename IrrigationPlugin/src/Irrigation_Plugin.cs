@@ -382,10 +382,7 @@ namespace Irrigation_Plugin
       */
         public override string getInfo()
         {
-            /*returned string*/
-            string retStr = "";
-            retStr = loadPluginConfig();
-            return retStr;
+            return loadPluginConfig();
         }
 
         public string getManuallyRunningZonesUids()
