@@ -152,8 +152,7 @@ namespace GraphBuilderPro_Plugin {
 				}
 											
 				if (compInsertQuery != null) {
-					bool result = executeInsertQuery(compInsertQuery.ToString(), insertParameters);
-					if (!result) EVEdebug(c.uid + " component status " + c.value.ToString() + " not saved", this);					
+					if (!executeInsertQuery(compInsertQuery.ToString(), insertParameters)) EVEdebug(c.uid + " component status " + c.value.ToString() + " not saved", this);					
 				}
 				else EVEdebug(c.uid + " component status " + c.value.ToString() + " not saved", this);
 			}
@@ -168,13 +167,12 @@ namespace GraphBuilderPro_Plugin {
 
 		private bool executeInsertQuery(string insertQuery, Dictionary<string, object> insertParameters) {
 			try {								
-				IDbCommand c = sqliteConnection.CreateCommand();
-				c.CommandText = insertQuery;
+				IDbCommand cmnd = sqliteConnection.CreateCommand();
+				cmnd.CommandText = insertQuery;
 				foreach (KeyValuePair<string, object> insertParameter in insertParameters) {
-					addParameter(c, insertParameter.Key, insertParameter.Value);
+					addParameter(cmnd, insertParameter.Key, insertParameter.Value);
 				}
-				int i = c.ExecuteNonQuery();
-				if (i > 0) return true;				
+				if (cmnd.ExecuteNonQuery() > 0) return true;				
 				else return false;
 					
 			} catch (Exception e) {
@@ -246,7 +244,7 @@ namespace GraphBuilderPro_Plugin {
 					string q = "CREATE TABLE components_stats (id INTEGER PRIMARY KEY AUTOINCREMENT,uid VARCHAR(30), name VARCHAR(60), parameterName VARCHAR(60), value VARCHAR(20), change_time CHAR(19))";
 					IDbCommand cmnd = conn.CreateCommand();
 					cmnd.CommandText = q;
-					int result = cmnd.ExecuteNonQuery();	
+					cmnd.ExecuteNonQuery();	
 				} catch (Exception e) {				
 					if (conn != null) conn.Close();
 					conn = null;
@@ -260,7 +258,7 @@ namespace GraphBuilderPro_Plugin {
 					string q = "CREATE TABLE IF NOT EXISTS components_stats (id INTEGER PRIMARY KEY AUTOINCREMENT,uid VARCHAR(30), name VARCHAR(60), parameterName VARCHAR(60), value VARCHAR(20), change_time CHAR(19))";
 					IDbCommand cmnd = conn.CreateCommand();
 					cmnd.CommandText = q;
-					int result = cmnd.ExecuteNonQuery();	
+					cmnd.ExecuteNonQuery();	
 				} catch (Exception e) {				
 					if (conn != null) conn.Close();
 					conn = null;
@@ -307,8 +305,7 @@ namespace GraphBuilderPro_Plugin {
 			if (queryParams[0] == "chartNumber") {
 				if (queryParams[1] != null && queryParams[1] != "") {
 					this.pluginConfig.chartNumber = queryParams[1];
-					string plugConfigJson = Newtonsoft.Json.JsonConvert.SerializeObject(this.pluginConfig);
-					updateInfo(plugConfigJson);
+					updateInfo(Newtonsoft.Json.JsonConvert.SerializeObject(this.pluginConfig));
 					return "{\"error\":0,\"description\":\"GraphBuilder\",\"saveStatus\":\"ok\"}";
 				}
 				else return "{\"error\":0,\"description\":\"GraphBuilder\",\"saveStatus\":\"ko\"}";
@@ -455,7 +452,7 @@ namespace GraphBuilderPro_Plugin {
             this.name = "GraphBuilderPro Plugin";
 
             Component bs = newComponent("GraphBuilderPro_Base", null, "GraphBuilderPro_Base");
-            componentList.Add(bs as Component);
+            componentList.Add(bs);
 
             Component plugOnOff = newComponent("Plugin_OnOff", "GraphBuilderProPluginOnOff", "EVESwitch");
             plugOnOff.parameterName = "GraphBuilderProPluginOnOff";  

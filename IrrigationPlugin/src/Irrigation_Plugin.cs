@@ -198,15 +198,15 @@ namespace Irrigation_Plugin
 
                     foreach (ZoneSettings zone in zoneSettings)
                     {
-                        IrrigationDays _ir = zone.irrigationDays;
-                        if (_ir == null || zone.startAt == null || zone.startAt.Length < 5)
+                        IrrigationDays irrigationDays = zone.irrigationDays;
+                        if (irrigationDays == null || zone.startAt == null || zone.startAt.Length < 5)
                             continue;
-                        Type myType = _ir.GetType();
+                        Type myType = irrigationDays.GetType();
 
                         PropertyInfo prop = myType.GetProperty(nowDayOfWeek);
-                        bool returnVal = (bool)prop.GetValue(_ir, null);
+                        bool irrigationDay = (bool)prop.GetValue(irrigationDays, null);
 
-                        if (zone.included == true && returnVal == true)
+                        if (zone.included == true && irrigationDay == true)
                         {
                             string zoneStartedAt = zone.startAt.Substring(0, 5);
                             if (zoneStartedAt == now)
@@ -382,10 +382,7 @@ namespace Irrigation_Plugin
       */
         public override string getInfo()
         {
-            /*returned string*/
-            string retStr = "";
-            retStr = loadPluginConfig();
-            return retStr;
+            return loadPluginConfig();
         }
 
         public string getManuallyRunningZonesUids()
@@ -722,22 +719,22 @@ namespace Irrigation_Plugin
             //do not specifiy UID to make first constructor create a unique GUID, 
             //otherwise it will behave in a similar way to EVESwitch
 
-            Component SuperKaskada = newComponent("Irrigation_Base", null, "Irrigation_Base", "");
-            componentList.Add(SuperKaskada);
+            Component irrigationBase = newComponent("Irrigation_Base", null, "Irrigation_Base", "");
+            componentList.Add(irrigationBase);
 
 
             //create last to avoid weird event trigger conditions, especially the ones that involve
             //updating cross-page widget counters
             Component onOff = newComponent("Plugin_OnOff", "IrrigationPluginOnOff", "EVESwitch", "");
             onOff.parameterName = "IrrigationPluginOnOff";
-            SuperKaskada.subComponents.Add(onOff);
+            irrigationBase.subComponents.Add(onOff);
 
 
 
 
             comp = componentList;
 
-            SuperKaskada.start();
+            irrigationBase.start();
 
             //your XML goes here. Make sure to escape it properly. If this XML is invalid you will get errors,
             // Visit http://www.freeformatter.com/xml-escape.html to escape your XML
