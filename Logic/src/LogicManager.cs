@@ -86,8 +86,8 @@ namespace Logic
 
             foreach (Connector con in c.outputs)
             {
-                con.Change -= car_Change;
-                con.Change += car_Change;
+                con.Change -= connector_Change;
+                con.Change += connector_Change;
             }
 
             c.AddToXML(doc, docNode);
@@ -112,7 +112,7 @@ namespace Logic
             c.AddToXML(doc, docNode);
             TcpServer.sendMessage("<<REMOVE COMPONENT>>" + doc.OuterXml);
         }
-        public static void car_Change(object sender, PropertyChangeEventArgs ca)
+        public static void connector_Change(object sender, PropertyChangeEventArgs ca)
         {
             Connector c = (Connector)sender;
 
@@ -360,7 +360,7 @@ namespace Logic
                             foreach (XmlElement conns in nodoAttributi.ChildNodes)
                             {
                                 //le uscite ricostruite di un componente gia' nella logica restano ascoltate dall'editor
-                                comp.addOutput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, connectorType(oldOutputs, comp.outputs.Count), conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value).Change += car_Change;
+                                comp.addOutput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, connectorType(oldOutputs, comp.outputs.Count), conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value).Change += connector_Change;
                                 if (comp.outputs.Count <= oldOutputs.Count) comp.outputs[comp.outputs.Count - 1].setValue(oldOutputs[comp.outputs.Count - 1].getValue());
                             }
                         }
