@@ -139,18 +139,18 @@ namespace Logic
             XmlNode docNode = doc.CreateElement("Logic");
             doc.AppendChild(docNode);
             XmlNode plugNode;
-            XmlAttribute att;
-            XmlAttribute att2;
+            XmlAttribute nameAtt;
+            XmlAttribute uidAtt;
             foreach (PlugIn plug in PluginRepository.PlugINs)
             {
                 plugNode = doc.CreateElement("plugin");
 
-                att = doc.CreateAttribute("name");
-                att.Value = plug.name;
-                plugNode.Attributes.Append(att);
-                att2 = doc.CreateAttribute("UID");
-                att2.Value = plug.UID;
-                plugNode.Attributes.Append(att2);
+                nameAtt = doc.CreateAttribute("name");
+                nameAtt.Value = plug.name;
+                plugNode.Attributes.Append(nameAtt);
+                uidAtt = doc.CreateAttribute("UID");
+                uidAtt.Value = plug.UID;
+                plugNode.Attributes.Append(uidAtt);
 
                 docNode.AppendChild(plugNode);
             }
