@@ -456,7 +456,7 @@ namespace Logic
                     {
                         doc.LoadXml(xml);
 
-                        XmlNode node = (XmlNode)doc.ChildNodes[0];
+                        XmlNode node = doc.ChildNodes[0];
 
                         foreach (XmlElement nodo in node)
                         {
@@ -481,7 +481,7 @@ namespace Logic
                     {
                         doc.LoadXml(xml);
 
-                        XmlNode node = (XmlNode)doc.ChildNodes[0];
+                        XmlNode node = doc.ChildNodes[0];
 
                         foreach (XmlElement nodo in node)
                         {
