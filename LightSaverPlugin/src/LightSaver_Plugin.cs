@@ -212,7 +212,7 @@ namespace LightSaver_Plugin
         public override int init(PlugIn p)
         {
             this.plugin = p;
-            this.value = (object)false;
+            this.value = false;
             this.setComponentInitVar();
 
             this.name = "PluginOnOff";
