@@ -183,9 +183,7 @@ namespace LightSaver_Plugin
 
         public override string getInfo()
         {
-            String response = loadPluginConfig();
-
-            return response;
+            return loadPluginConfig();
 
         }
 
