@@ -277,21 +277,21 @@ namespace LightSaver_Plugin
             this.name = "LightSaver Plugin";
 
 
-            Component c = newComponent("LightSaver_Base", null, "LightSaver_Base","");
+            Component lightSaverBase = newComponent("LightSaver_Base", null, "LightSaver_Base","");
 
-            componentList.Add(c);
+            componentList.Add(lightSaverBase);
 
-            Component c2 = newComponent("Plugin_OnOff", "LightSaverPluginOnOff", "EVESwitch", "");
-            c2.parameterName = "LightSaverPluginOnOff";
+            Component pluginOnOff = newComponent("Plugin_OnOff", "LightSaverPluginOnOff", "EVESwitch", "");
+            pluginOnOff.parameterName = "LightSaverPluginOnOff";
 
-            c.subComponents.Add(c2);
+            lightSaverBase.subComponents.Add(pluginOnOff);
 
 
             comp = componentList;
 
 
 
-            c.start();
+            lightSaverBase.start();
 
             return "\r\n            <Plugin>\r\n              <FirstName status=\"required\">Jim</FirstName>\r\n              <LastName status=\"required\">Smith</LastName>\r\n            </Plugin>\r\n            ";
 
