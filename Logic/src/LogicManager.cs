@@ -86,8 +86,8 @@ namespace Logic
 
             foreach (Connector con in c.outputs)
             {
-                con.Change -= car_Change;
-                con.Change += car_Change;
+                con.Change -= connector_Change;
+                con.Change += connector_Change;
             }
 
             c.AddToXML(doc, docNode);
@@ -112,7 +112,7 @@ namespace Logic
             c.AddToXML(doc, docNode);
             TcpServer.sendMessage("<<REMOVE COMPONENT>>" + doc.OuterXml);
         }
-        public static void car_Change(object sender, PropertyChangeEventArgs ca)
+        public static void connector_Change(object sender, PropertyChangeEventArgs ca)
         {
             Connector c = (Connector)sender;
 
@@ -139,18 +139,18 @@ namespace Logic
             XmlNode docNode = doc.CreateElement("Logic");
             doc.AppendChild(docNode);
             XmlNode plugNode;
-            XmlAttribute att;
-            XmlAttribute att2;
+            XmlAttribute nameAtt;
+            XmlAttribute uidAtt;
             foreach (PlugIn plug in PluginRepository.PlugINs)
             {
                 plugNode = doc.CreateElement("plugin");
 
-                att = doc.CreateAttribute("name");
-                att.Value = plug.name;
-                plugNode.Attributes.Append(att);
-                att2 = doc.CreateAttribute("UID");
-                att2.Value = plug.UID;
-                plugNode.Attributes.Append(att2);
+                nameAtt = doc.CreateAttribute("name");
+                nameAtt.Value = plug.name;
+                plugNode.Attributes.Append(nameAtt);
+                uidAtt = doc.CreateAttribute("UID");
+                uidAtt.Value = plug.UID;
+                plugNode.Attributes.Append(uidAtt);
 
                 docNode.AppendChild(plugNode);
             }
@@ -360,7 +360,7 @@ namespace Logic
                             foreach (XmlElement conns in nodoAttributi.ChildNodes)
                             {
                                 //le uscite ricostruite di un componente gia' nella logica restano ascoltate dall'editor
-                                comp.addOutput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, connectorType(oldOutputs, comp.outputs.Count), conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value).Change += car_Change;
+                                comp.addOutput(conns.Attributes["X"].Value, conns.Attributes["Y"].Value, connectorType(oldOutputs, comp.outputs.Count), conns.Attributes["NAME"].Value, "", conns.Attributes["UID"].Value).Change += connector_Change;
                                 if (comp.outputs.Count <= oldOutputs.Count) comp.outputs[comp.outputs.Count - 1].setValue(oldOutputs[comp.outputs.Count - 1].getValue());
                             }
                         }
@@ -456,7 +456,7 @@ namespace Logic
                     {
                         doc.LoadXml(xml);
 
-                        XmlNode node = (XmlNode)doc.ChildNodes[0];
+                        XmlNode node = doc.ChildNodes[0];
 
                         foreach (XmlElement nodo in node)
                         {
@@ -481,7 +481,7 @@ namespace Logic
                     {
                         doc.LoadXml(xml);
 
-                        XmlNode node = (XmlNode)doc.ChildNodes[0];
+                        XmlNode node = doc.ChildNodes[0];
 
                         foreach (XmlElement nodo in node)
                         {
