@@ -61,19 +61,19 @@ namespace CommandShortcut_Plugin
         {
             UID = "CommandShortcut Plugin";
             name = "CommandShortcut Plugin";
-            return (int)0;
+            return 0;
         }
 
         public override int Execute()
         {
 
-            return (int)0;
+            return 0;
         }
 
         public override int Term()
         {
 
-            return (int)0;
+            return 0;
         }
 
         public override string GetXmlDescription()

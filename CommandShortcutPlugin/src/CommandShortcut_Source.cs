@@ -63,7 +63,7 @@ namespace CommandShortcut_Plugin
 
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(loadPluginConfig());
 
-            return (int)0;
+            return 0;
         }
 
         public override void EVEConnected(object s = null, EventArgs e = null)
@@ -389,7 +389,7 @@ namespace CommandShortcut_Plugin
                     Component c = ILogicPlugin.PlugIn.globalComponentList.searchUID(componentLogic.uid);
                     if (c != null)
                     {
-                        c.updateValue((Object)componentLogic.valueToSet);
+                        c.updateValue(componentLogic.valueToSet);
                         this.EVEdebug(c +" value updated to: " + componentLogic.valueToSet.ToString(), this);
                         return getCommandHtmlPage(htmlName + " to " + (componentLogic.valueToSet == "true" ? "On" : "Off"), "<LINK REL='SHORTCUT ICON' HREF='../plugins/commandshortcut/" + htmlIcon + "' /><link rel='apple-touch-icon' HREF='../plugins/commandshortcut/" + htmlIcon + "' />", htmlName + " has been set to " + (componentLogic.valueToSet == "true" ? "On" : "Off"));
                     }
@@ -498,13 +498,13 @@ namespace CommandShortcut_Plugin
         public override int init(PlugIn p)
         {
             this.plugin = p;
-            this.value = (Object)false;
+            this.value = false;
             setComponentInitVar();
             this.name = "PluginOnOff";
             this.setOriginalUID();
             addInput("0", "0", "", "IN1");
             addOutput("0", "0", "", "OUT1");
-            return (int)1;
+            return 1;
         }
 
         public override string setOriginalUID()
@@ -517,7 +517,7 @@ namespace CommandShortcut_Plugin
         public override void updateValue(Object newValue)
         {
             outputs[0].setValue(newValue);
-            this.value = (string)newValue.ToString();
+            this.value = newValue.ToString();
         }
 
     }
