@@ -165,7 +165,7 @@ namespace CommandShortcut_Plugin
                     string query = "CREATE TABLE command_shortcuts (id INTEGER PRIMARY KEY AUTOINCREMENT, uid VARCHAR(30), name VARCHAR(60), parameterName VARCHAR(60), link VARCHAR (256), value_to_set VARCHAR (64), icon VARCHAR (128))";
                     IDbCommand dbcmd = conn.CreateCommand();
                     dbcmd.CommandText = query;
-                    int rowCount = dbcmd.ExecuteNonQuery();
+                    dbcmd.ExecuteNonQuery();
                 }
                 catch (Exception er)
                 {
@@ -185,7 +185,7 @@ namespace CommandShortcut_Plugin
                     string query = "CREATE TABLE IF NOT EXISTS command_shortcuts (id INTEGER PRIMARY KEY AUTOINCREMENT, uid VARCHAR(30), name VARCHAR(60), parameterName VARCHAR(60), link VARCHAR (256), value_to_set VARCHAR (64), icon VARCHAR (128))";
                     IDbCommand dbcmd = conn.CreateCommand();
                     dbcmd.CommandText = query;
-                    int rowCount = dbcmd.ExecuteNonQuery();
+                    dbcmd.ExecuteNonQuery();
                 }
                 catch (Exception er)
                 {
