@@ -109,14 +109,14 @@ namespace CommandShortcut_Plugin
 
             foreach (ComponentLogic componentLogic in pluginConfig.response)
             {
-                ComponentLogic c = getComponentLogic(componentLogic);
-                if (c == null)
+                ComponentLogic storedComponentLogic = getComponentLogic(componentLogic);
+                if (storedComponentLogic == null)
                 {
                     insertComponentLogic(componentLogic);
                 }
                 else
                 {
-                    componentLogic.id = c.id;
+                    componentLogic.id = storedComponentLogic.id;
                     updateComponentLogic(componentLogic);
                 }
             }
@@ -259,7 +259,7 @@ namespace CommandShortcut_Plugin
 
         }
 
-        private ComponentLogic getComponentLogic(ComponentLogic compoLogi)
+        private ComponentLogic getComponentLogic(ComponentLogic componentLogicToFind)
         {
             string query = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts WHERE uid=@uid AND value_to_set=@valueToSet";
             ComponentLogic componentLogic = null;
@@ -267,8 +267,8 @@ namespace CommandShortcut_Plugin
             {
                 IDbCommand dbcmd = sqliteConnection.CreateCommand();
                 dbcmd.CommandText = query;
-                addParameter(dbcmd, "@uid", compoLogi.uid ?? "");
-                addParameter(dbcmd, "@valueToSet", compoLogi.valueToSet ?? "");
+                addParameter(dbcmd, "@uid", componentLogicToFind.uid ?? "");
+                addParameter(dbcmd, "@valueToSet", componentLogicToFind.valueToSet ?? "");
                 IDataReader reader = dbcmd.ExecuteReader();
                 while (reader.Read())
                 {
@@ -449,46 +449,46 @@ namespace CommandShortcut_Plugin
             }
 
 
-            string query2 = "";
+            string selectQuery = "";
 
             if (action.Trim().ToLower() == "all")
             {
-                query2 = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts";
+                selectQuery = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts";
             }
 
             if (action.Trim().ToLower() == "single")
             {
-                query2 = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts WHERE id=@id";
+                selectQuery = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts WHERE id=@id";
             }
 
-            StringBuilder query = new StringBuilder("");
+            StringBuilder componentLogicsJson = new StringBuilder("");
             try
             {
                 IDbCommand dbcmd = sqliteConnection.CreateCommand();
-                dbcmd.CommandText = query2;
+                dbcmd.CommandText = selectQuery;
                 if (action.Trim().ToLower() == "single")
                     addParameter(dbcmd, "@id", signalId ?? "");
                 IDataReader reader = dbcmd.ExecuteReader();
-                query.Append("{\"componentLogics\":[");
+                componentLogicsJson.Append("{\"componentLogics\":[");
                 bool first = true;
                 while (reader.Read())
                 {
                     if (first)
                         first = false;
                     else
-                        query.Append(",");
+                        componentLogicsJson.Append(",");
 
-                    query.Append("{\"id\":" + reader["id"] + ",\"uid\":" + JsonConvert.ToString(reader["uid"]) + ",\"name\":" + JsonConvert.ToString(reader["name"]) + ",\"parameterName\":" + JsonConvert.ToString(reader["parameterName"]) + ",\"link\":" + JsonConvert.ToString(reader["link"]) + ",\"valueToSet\":" + JsonConvert.ToString(reader["value_to_set"]) + ",\"icon\":" + JsonConvert.ToString(reader["icon"]) + "}");
+                    componentLogicsJson.Append("{\"id\":" + reader["id"] + ",\"uid\":" + JsonConvert.ToString(reader["uid"]) + ",\"name\":" + JsonConvert.ToString(reader["name"]) + ",\"parameterName\":" + JsonConvert.ToString(reader["parameterName"]) + ",\"link\":" + JsonConvert.ToString(reader["link"]) + ",\"valueToSet\":" + JsonConvert.ToString(reader["value_to_set"]) + ",\"icon\":" + JsonConvert.ToString(reader["icon"]) + "}");
                 }
                 reader.Close();
-                query.Append("]}");
+                componentLogicsJson.Append("]}");
             }
             catch (Exception er)
             {
-                this.EVEdebug("error executing query: " + query2 + " " + er.Message, this);
-                query = new StringBuilder("{\"componentLogics\":[]}");
+                this.EVEdebug("error executing query: " + selectQuery + " " + er.Message, this);
+                componentLogicsJson = new StringBuilder("{\"componentLogics\":[]}");
             }
-            return query.ToString();
+            return componentLogicsJson.ToString();
         }
 
     }
