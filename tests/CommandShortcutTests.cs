@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
-// P3 CommandShortcut: shortcuts stored in SQLite with a generated link; GET DATA lnk sets the component's value.
+// CommandShortcut: shortcuts stored in SQLite with a generated link; GET DATA lnk sets the component's value.
 public class CommandShortcutTests
 {
     static string Config(params string[] shortcuts) =>
