@@ -354,7 +354,7 @@ namespace ConditionalEmail_Plugin
 
         public override string getData(string parameters)
         {
-            string par = Uri.UnescapeDataString(parameters).ToString();
+            string par = Uri.UnescapeDataString(parameters);
             string[] parametri = par.Split('|');
             string richiesta = parametri[0];
             string pass = parametri[1];
