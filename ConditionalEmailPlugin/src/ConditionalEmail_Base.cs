@@ -329,20 +329,20 @@ namespace ConditionalEmail_Plugin
         private string loadPluginConfig()
         {
             //tentativo apertura file di setup
-            string s = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""pluginStatus"":""disabled"",""emailAccountSettings"":{""serverAddress"":"""",""port"":"""",""username"":"""",""password"":""""},""emailGroups"":[],""response"":[]}";
+            string jsonPluginConfig = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""pluginStatus"":""disabled"",""emailAccountSettings"":{""serverAddress"":"""",""port"":"""",""username"":"""",""password"":""""},""emailGroups"":[],""response"":[]}";
 
             if (File.Exists(Path.Combine(configFileFolder, "config.cfg")))
             {
-                s = File.ReadAllText(Path.Combine(configFileFolder, "config.cfg"));
-                if (s == null || s == "") s = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""pluginStatus"":""disabled"",""emailAccountSettings"":{""serverAddress"":"""",""port"":"""",""username"":"""",""password"":""""},""emailGroups"":[],""response"":[]}";
+                jsonPluginConfig = File.ReadAllText(Path.Combine(configFileFolder, "config.cfg"));
+                if (jsonPluginConfig == null || jsonPluginConfig == "") jsonPluginConfig = @"{""error"":0,""description"":""ConditionalEmail_Plugin"",""pluginStatus"":""disabled"",""emailAccountSettings"":{""serverAddress"":"""",""port"":"""",""username"":"""",""password"":""""},""emailGroups"":[],""response"":[]}";
             }
             else
             {
                 //creo il file di salvataggio configurazione
-                savePluginConfig(s);
+                savePluginConfig(jsonPluginConfig);
             }
 
-            return s;
+            return jsonPluginConfig;
         }
 
         //-------------------funzioni server-----------------------------
