@@ -7,7 +7,7 @@ using netDumbster.smtp;
 using Xunit;
 using static LogicServer;
 
-// P4: rules on EVE components (changed on the bus stand-in) mail the rule's group; netDumbster is the SMTP server.
+// ConditionalEmail: rules on EVE components (changed on the bus stand-in) mail the rule's group; netDumbster is the SMTP server.
 public class ConditionalEmailTests
 {
     // the bus parameters the tests use: a switch, a thermometer (value in thousandths) and an info text
