@@ -63,7 +63,7 @@ namespace CommandShortcut_Plugin
 
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(loadPluginConfig());
 
-            return (int)0;
+            return 0;
         }
 
         public override void EVEConnected(object s = null, EventArgs e = null)
@@ -109,14 +109,14 @@ namespace CommandShortcut_Plugin
 
             foreach (ComponentLogic componentLogic in pluginConfig.response)
             {
-                ComponentLogic c = getComponentLogic(componentLogic);
-                if (c == null)
+                ComponentLogic storedComponentLogic = getComponentLogic(componentLogic);
+                if (storedComponentLogic == null)
                 {
                     insertComponentLogic(componentLogic);
                 }
                 else
                 {
-                    componentLogic.id = c.id;
+                    componentLogic.id = storedComponentLogic.id;
                     updateComponentLogic(componentLogic);
                 }
             }
@@ -165,7 +165,7 @@ namespace CommandShortcut_Plugin
                     string query = "CREATE TABLE command_shortcuts (id INTEGER PRIMARY KEY AUTOINCREMENT, uid VARCHAR(30), name VARCHAR(60), parameterName VARCHAR(60), link VARCHAR (256), value_to_set VARCHAR (64), icon VARCHAR (128))";
                     IDbCommand dbcmd = conn.CreateCommand();
                     dbcmd.CommandText = query;
-                    int rowCount = dbcmd.ExecuteNonQuery();
+                    dbcmd.ExecuteNonQuery();
                 }
                 catch (Exception er)
                 {
@@ -185,7 +185,7 @@ namespace CommandShortcut_Plugin
                     string query = "CREATE TABLE IF NOT EXISTS command_shortcuts (id INTEGER PRIMARY KEY AUTOINCREMENT, uid VARCHAR(30), name VARCHAR(60), parameterName VARCHAR(60), link VARCHAR (256), value_to_set VARCHAR (64), icon VARCHAR (128))";
                     IDbCommand dbcmd = conn.CreateCommand();
                     dbcmd.CommandText = query;
-                    int rowCount = dbcmd.ExecuteNonQuery();
+                    dbcmd.ExecuteNonQuery();
                 }
                 catch (Exception er)
                 {
@@ -259,7 +259,7 @@ namespace CommandShortcut_Plugin
 
         }
 
-        private ComponentLogic getComponentLogic(ComponentLogic compoLogi)
+        private ComponentLogic getComponentLogic(ComponentLogic componentLogicToFind)
         {
             string query = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts WHERE uid=@uid AND value_to_set=@valueToSet";
             ComponentLogic componentLogic = null;
@@ -267,8 +267,8 @@ namespace CommandShortcut_Plugin
             {
                 IDbCommand dbcmd = sqliteConnection.CreateCommand();
                 dbcmd.CommandText = query;
-                addParameter(dbcmd, "@uid", compoLogi.uid ?? "");
-                addParameter(dbcmd, "@valueToSet", compoLogi.valueToSet ?? "");
+                addParameter(dbcmd, "@uid", componentLogicToFind.uid ?? "");
+                addParameter(dbcmd, "@valueToSet", componentLogicToFind.valueToSet ?? "");
                 IDataReader reader = dbcmd.ExecuteReader();
                 while (reader.Read())
                 {
@@ -389,7 +389,7 @@ namespace CommandShortcut_Plugin
                     Component c = ILogicPlugin.PlugIn.globalComponentList.searchUID(componentLogic.uid);
                     if (c != null)
                     {
-                        c.updateValue((Object)componentLogic.valueToSet);
+                        c.updateValue(componentLogic.valueToSet);
                         this.EVEdebug(c +" value updated to: " + componentLogic.valueToSet.ToString(), this);
                         return getCommandHtmlPage(htmlName + " to " + (componentLogic.valueToSet == "true" ? "On" : "Off"), "<LINK REL='SHORTCUT ICON' HREF='../plugins/commandshortcut/" + htmlIcon + "' /><link rel='apple-touch-icon' HREF='../plugins/commandshortcut/" + htmlIcon + "' />", htmlName + " has been set to " + (componentLogic.valueToSet == "true" ? "On" : "Off"));
                     }
@@ -449,46 +449,46 @@ namespace CommandShortcut_Plugin
             }
 
 
-            string query2 = "";
+            string selectQuery = "";
 
             if (action.Trim().ToLower() == "all")
             {
-                query2 = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts";
+                selectQuery = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts";
             }
 
             if (action.Trim().ToLower() == "single")
             {
-                query2 = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts WHERE id=@id";
+                selectQuery = "SELECT id, uid, name, parameterName, link, value_to_set, icon FROM command_shortcuts WHERE id=@id";
             }
 
-            StringBuilder query = new StringBuilder("");
+            StringBuilder componentLogicsJson = new StringBuilder("");
             try
             {
                 IDbCommand dbcmd = sqliteConnection.CreateCommand();
-                dbcmd.CommandText = query2;
+                dbcmd.CommandText = selectQuery;
                 if (action.Trim().ToLower() == "single")
                     addParameter(dbcmd, "@id", signalId ?? "");
                 IDataReader reader = dbcmd.ExecuteReader();
-                query.Append("{\"componentLogics\":[");
+                componentLogicsJson.Append("{\"componentLogics\":[");
                 bool first = true;
                 while (reader.Read())
                 {
                     if (first)
                         first = false;
                     else
-                        query.Append(",");
+                        componentLogicsJson.Append(",");
 
-                    query.Append("{\"id\":" + reader["id"] + ",\"uid\":" + JsonConvert.ToString(reader["uid"]) + ",\"name\":" + JsonConvert.ToString(reader["name"]) + ",\"parameterName\":" + JsonConvert.ToString(reader["parameterName"]) + ",\"link\":" + JsonConvert.ToString(reader["link"]) + ",\"valueToSet\":" + JsonConvert.ToString(reader["value_to_set"]) + ",\"icon\":" + JsonConvert.ToString(reader["icon"]) + "}");
+                    componentLogicsJson.Append("{\"id\":" + reader["id"] + ",\"uid\":" + JsonConvert.ToString(reader["uid"]) + ",\"name\":" + JsonConvert.ToString(reader["name"]) + ",\"parameterName\":" + JsonConvert.ToString(reader["parameterName"]) + ",\"link\":" + JsonConvert.ToString(reader["link"]) + ",\"valueToSet\":" + JsonConvert.ToString(reader["value_to_set"]) + ",\"icon\":" + JsonConvert.ToString(reader["icon"]) + "}");
                 }
                 reader.Close();
-                query.Append("]}");
+                componentLogicsJson.Append("]}");
             }
             catch (Exception er)
             {
-                this.EVEdebug("error executing query: " + query2 + " " + er.Message, this);
-                query = new StringBuilder("{\"componentLogics\":[]}");
+                this.EVEdebug("error executing query: " + selectQuery + " " + er.Message, this);
+                componentLogicsJson = new StringBuilder("{\"componentLogics\":[]}");
             }
-            return query.ToString();
+            return componentLogicsJson.ToString();
         }
 
     }
@@ -498,13 +498,13 @@ namespace CommandShortcut_Plugin
         public override int init(PlugIn p)
         {
             this.plugin = p;
-            this.value = (Object)false;
+            this.value = false;
             setComponentInitVar();
             this.name = "PluginOnOff";
             this.setOriginalUID();
             addInput("0", "0", "", "IN1");
             addOutput("0", "0", "", "OUT1");
-            return (int)1;
+            return 1;
         }
 
         public override string setOriginalUID()
@@ -517,7 +517,7 @@ namespace CommandShortcut_Plugin
         public override void updateValue(Object newValue)
         {
             outputs[0].setValue(newValue);
-            this.value = (string)newValue.ToString();
+            this.value = newValue.ToString();
         }
 
     }
