@@ -20,7 +20,7 @@ namespace ConditionalSms_Plugin
       
       if (component != null) 
       {
-        component.init((ILogicPlugin.PlugIn) this);
+        component.init(this);
         component.parameters = par;
         component.plugin = this;
         component.name = componentName;
