@@ -561,8 +561,8 @@ namespace PreventiveMaintenance_Plugin
 
             StringBuilder response = new StringBuilder("");
 
-            string codeComponent = Uri.UnescapeDataString(parameters);
-            parameterSplit = codeComponent.Split('|');
+            string unescapedParameters = Uri.UnescapeDataString(parameters);
+            parameterSplit = unescapedParameters.Split('|');
             cmd = parameterSplit[0];
             par1 = parameterSplit[1];
             par2 = parameterSplit[2];
