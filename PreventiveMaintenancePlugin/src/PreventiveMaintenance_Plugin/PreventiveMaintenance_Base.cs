@@ -572,9 +572,8 @@ namespace PreventiveMaintenance_Plugin
             if (cmd.Trim().ToLower() == "testmail")
             {
                 string dest_mail = par2;
-                string emails = par2;
 
-                string[] mails = emails.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] mails = par2.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (mails.Length > 0)
                 {
                     bool ssl = false;
