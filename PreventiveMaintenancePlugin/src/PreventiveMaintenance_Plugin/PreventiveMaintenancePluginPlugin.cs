@@ -101,9 +101,9 @@ namespace PreventiveMaintenance_Plugin
             Component c = newComponent("PreventiveMaintenance_Base", null, "PreventiveMaintenance_Base", "");
             componentList.Add(c);
 
-            Component component1 = newComponent("Plugin_OnOff", "PreventiveMaintenancePluginOnOff", "EVESwitch", "");
-            component1.parameterName = "PreventiveMaintenancePluginOnOff";
-            c.subComponents.Add(component1);
+            Component compOnOff = newComponent("Plugin_OnOff", "PreventiveMaintenancePluginOnOff", "EVESwitch", "");
+            compOnOff.parameterName = "PreventiveMaintenancePluginOnOff";
+            c.subComponents.Add(compOnOff);
 
             comp = componentList;
 

@@ -251,27 +251,27 @@ namespace PreventiveMaintenance_Plugin
             //update json configuration file
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
-            Component pluginStatus;
+            Component compOnOff;
             // Only the exact value "disabled" turns the switch off; any other status, null
             // included, turns it on.
             if (pluginConfig.pluginStatus == "disabled")
             {
-                pluginStatus = PlugIn.globalComponentList.searchUID("PreventiveMaintenancePluginOnOff");
+                compOnOff = PlugIn.globalComponentList.searchUID("PreventiveMaintenancePluginOnOff");
                 // The switch is changed only when it differs, so an unchanged status raises no
                 // componentChanged event.
-                if (pluginStatus.value.ToString().ToLower() == "true")
+                if (compOnOff.value.ToString().ToLower() == "true")
                 {
-                    pluginStatus.updateValue("false");
-                    pluginStatus.sendChange("componentChanged", pluginStatus);
+                    compOnOff.updateValue("false");
+                    compOnOff.sendChange("componentChanged", compOnOff);
                 }
             }
             else
             {
-                pluginStatus = PlugIn.globalComponentList.searchUID("PreventiveMaintenancePluginOnOff");
-                if (pluginStatus.value.ToString().ToLower() == "false")
+                compOnOff = PlugIn.globalComponentList.searchUID("PreventiveMaintenancePluginOnOff");
+                if (compOnOff.value.ToString().ToLower() == "false")
                 {
-                    pluginStatus.updateValue("true");
-                    pluginStatus.sendChange("componentChanged", pluginStatus);
+                    compOnOff.updateValue("true");
+                    compOnOff.sendChange("componentChanged", compOnOff);
                 }
             }
 
