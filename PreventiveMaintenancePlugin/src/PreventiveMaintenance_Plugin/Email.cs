@@ -52,8 +52,7 @@ namespace PreventiveMaintenance_Plugin
                     client.UseDefaultCredentials = false;
 
                     client.DeliveryMethod = SmtpDeliveryMethod.Network;
-                    NetworkCredential SMTPUserInfo = new NetworkCredential(login, password);
-                    client.Credentials = SMTPUserInfo;
+                    client.Credentials = new NetworkCredential(login, password);
                 }
                 else
                 {
@@ -61,8 +60,7 @@ namespace PreventiveMaintenance_Plugin
                     client.UseDefaultCredentials = false;
 
                     client.DeliveryMethod = SmtpDeliveryMethod.Network;
-                    NetworkCredential SMTPUserInfo = new NetworkCredential(login, password);
-                    client.Credentials = SMTPUserInfo;
+                    client.Credentials = new NetworkCredential(login, password);
                 }
 
                 try
