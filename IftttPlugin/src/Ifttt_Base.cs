@@ -77,21 +77,21 @@ namespace Ifttt_Plugin {
 					string value = ir.value.Substring(1).ToLower().Trim();
 					ThenComponent tc = ir.thenComponent;
 
-					Component cc = PlugIn.globalComponentList.searchUID(tc.uid);
-					if (cc == null)
+					Component target = PlugIn.globalComponentList.searchUID(tc.uid);
+					if (target == null)
 						continue;
 
-					string stringValue = tc.newValue.ToLower().Trim();
+					string newValue = tc.newValue.ToLower().Trim();
 
 					if (ir.category.ToLower() == "eveswitch" && value == "on")
 						value = "true";
 					if (ir.category.ToLower() == "eveswitch" && value == "off")
 						value = "false";
 
-					if (tc.category.ToLower() == "eveswitch" && stringValue == "on")
-						stringValue = "true";
-					if (tc.category.ToLower() == "eveswitch" && stringValue == "off")
-						stringValue = "false";
+					if (tc.category.ToLower() == "eveswitch" && newValue == "on")
+						newValue = "true";
+					if (tc.category.ToLower() == "eveswitch" && newValue == "off")
+						newValue = "false";
 
 
 					float read;
@@ -121,12 +121,12 @@ namespace Ifttt_Plugin {
 					EVEdebug(c.parameterName + " initializing ifttt logic for value " + op + " " + value, this);
 
 					if (tc.minutes == 0) {
-						cc.updateValue(stringValue);
-						EVEdebug(tc.name + " value set to " + stringValue, this);
+						target.updateValue(newValue);
+						EVEdebug(tc.name + " value set to " + newValue, this);
 					} else {
-						cc.stopTimer(this);
-						cc.updateValue(stringValue, this, tc.minutes * 60000);
-						EVEdebug(tc.name + " timer started, value " + stringValue + " will be set in " + tc.minutes + " minutes", this);
+						target.stopTimer(this);
+						target.updateValue(newValue, this, tc.minutes * 60000);
+						EVEdebug(tc.name + " timer started, value " + newValue + " will be set in " + tc.minutes + " minutes", this);
 					}
 
 				}
