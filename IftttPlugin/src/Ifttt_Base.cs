@@ -146,17 +146,17 @@ namespace Ifttt_Plugin {
 				stopAllTimers(this);
 
 				//Reset eveswitch
-				ILogicPlugin.Component cc = PlugIn.globalComponentList.searchUID("SimpleLogicPluginOnOff");
-				if (cc.value.ToString().ToLower() == "true") {
-					cc.updateValue("false");
-					cc.sendChange("componentChanged", cc);
+				ILogicPlugin.Component compOnOff = PlugIn.globalComponentList.searchUID("SimpleLogicPluginOnOff");
+				if (compOnOff.value.ToString().ToLower() == "true") {
+					compOnOff.updateValue("false");
+					compOnOff.sendChange("componentChanged", compOnOff);
 				}
 			} else {
 				//Reset eveswitch
-				ILogicPlugin.Component cc = PlugIn.globalComponentList.searchUID("SimpleLogicPluginOnOff");
-				if (cc.value.ToString().ToLower() == "false") {
-					cc.updateValue("true");
-					cc.sendChange("componentChanged", cc);
+				ILogicPlugin.Component compOnOff = PlugIn.globalComponentList.searchUID("SimpleLogicPluginOnOff");
+				if (compOnOff.value.ToString().ToLower() == "false") {
+					compOnOff.updateValue("true");
+					compOnOff.sendChange("componentChanged", compOnOff);
 				}
 			}
 

@@ -38,9 +38,9 @@ namespace Ifttt_Plugin {
 			Component c_base = newComponent("Ifttt_Base",null, "Ifttt_Base");
 			componentList.Add(c_base);
 
-			Component c1 = newComponent("Plugin_OnOff", "SimpleLogicPluginOnOff", "EVESwitch", "");
-			c1.parameterName = "SimpleLogicPluginOnOff";
-			c_base.subComponents.Add(c1);
+			Component c_onoff = newComponent("Plugin_OnOff", "SimpleLogicPluginOnOff", "EVESwitch", "");
+			c_onoff.parameterName = "SimpleLogicPluginOnOff";
+			c_base.subComponents.Add(c_onoff);
 
 
 			comp = componentList;
