@@ -251,27 +251,27 @@ namespace PreventiveMaintenance_Plugin
             //update json configuration file
             pluginConfig = JsonConvert.DeserializeObject<PluginConfig>(json);
 
-            Component pluginStatus;
+            Component compOnOff;
             // Only the exact value "disabled" turns the switch off; any other status, null
             // included, turns it on.
             if (pluginConfig.pluginStatus == "disabled")
             {
-                pluginStatus = PlugIn.globalComponentList.searchUID("PreventiveMaintenancePluginOnOff");
+                compOnOff = PlugIn.globalComponentList.searchUID("PreventiveMaintenancePluginOnOff");
                 // The switch is changed only when it differs, so an unchanged status raises no
                 // componentChanged event.
-                if (pluginStatus.value.ToString().ToLower() == "true")
+                if (compOnOff.value.ToString().ToLower() == "true")
                 {
-                    pluginStatus.updateValue("false");
-                    pluginStatus.sendChange("componentChanged", pluginStatus);
+                    compOnOff.updateValue("false");
+                    compOnOff.sendChange("componentChanged", compOnOff);
                 }
             }
             else
             {
-                pluginStatus = PlugIn.globalComponentList.searchUID("PreventiveMaintenancePluginOnOff");
-                if (pluginStatus.value.ToString().ToLower() == "false")
+                compOnOff = PlugIn.globalComponentList.searchUID("PreventiveMaintenancePluginOnOff");
+                if (compOnOff.value.ToString().ToLower() == "false")
                 {
-                    pluginStatus.updateValue("true");
-                    pluginStatus.sendChange("componentChanged", pluginStatus);
+                    compOnOff.updateValue("true");
+                    compOnOff.sendChange("componentChanged", compOnOff);
                 }
             }
 
@@ -561,8 +561,8 @@ namespace PreventiveMaintenance_Plugin
 
             StringBuilder response = new StringBuilder("");
 
-            string codeComponent = Uri.UnescapeDataString(parameters);
-            parameterSplit = codeComponent.Split('|');
+            string unescapedParameters = Uri.UnescapeDataString(parameters);
+            parameterSplit = unescapedParameters.Split('|');
             cmd = parameterSplit[0];
             par1 = parameterSplit[1];
             par2 = parameterSplit[2];
@@ -572,9 +572,8 @@ namespace PreventiveMaintenance_Plugin
             if (cmd.Trim().ToLower() == "testmail")
             {
                 string dest_mail = par2;
-                string emails = par2;
 
-                string[] mails = emails.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] mails = par2.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (mails.Length > 0)
                 {
                     bool ssl = false;
